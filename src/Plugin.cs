@@ -255,7 +255,7 @@ namespace GaldrMagic
             // as StaffVisuals.Changed, which was subscribed after this one.
             Log.Guard("RegisterMana", () =>
             {
-                ManaShieldApi.RegisterManaItem("GaldrStaff_DGM", PluginConfig.StaffMana.Value);
+                ManaShieldApi.RegisterManaItem(GaldrStaff.PrefabName, PluginConfig.StaffMana.Value);
             });
         }
 

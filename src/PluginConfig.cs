@@ -91,7 +91,7 @@ namespace GaldrMagic
     public static float OrbSize(string spell) => OrbSizes.TryGetValue(spell, out var entry) ? entry.Value : 0.25f;
 
     /// Default orb size for a spell.
-    public static float OrbSizeDefault(string spell) => spell == "fireball" ? 0.6f : 0.25f;
+    public static float OrbSizeDefault(string spell) => OrbSizeNew(spell);
 
     /// Removes settings the config file holds that this version no longer uses (BepInEx keeps them as orphaned entries).
     static void RemoveUnusedSettings(ConfigFile config)

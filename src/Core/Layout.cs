@@ -16,7 +16,7 @@ namespace GaldrMagic.Core
         /// Y per row, first row at <paramref name="top"/>, stepping by
         /// <paramref name="spacing"/>; a row that would land between
         /// <paramref name="gapFrom"/> and <paramref name="gapTo"/> is moved past the gap,
-        /// when the two differ.
+        /// when the two differ and <paramref name="gapTo"/> is not zero.
         /// </summary>
         public static List<float> RuneRowsFromTop(int count, float top, float spacing, float gapFrom, float gapTo)
         {
@@ -26,7 +26,7 @@ namespace GaldrMagic.Core
             // exactly on either edge count as inside. Example: top 0, spacing 10 and a gap from 15
             // to 25 give 0 and 10; the next row, 20, is inside, so it becomes 30, and then 40
             // follows.
-            bool gap = hi - lo > 1e-4f;
+            bool gap = Math.Abs(gapTo) > 1e-4f && hi - lo > 1e-4f;
             float y = top;
             for (int i = 0; i < count; i++)
             {

@@ -256,7 +256,7 @@ public class DragonCastView : MonoBehaviour
     /// </summary>
     private Material Material(Texture2D tex)
     {
-        var m = new Material(Tools.Prefabs.Additive("dgm_dragoncast_" + tex.name, tex, _colour, two: true));
+        var m = new Material(Tools.Prefabs.Additive("dgm_dragoncast_" + tex.name, tex, _colour, alphaBlend: true));
         _materials.Add(m);                                   // every cast brightens its own clones
         return m;
     }

@@ -55,7 +55,7 @@ namespace GaldrMagic.Patches
                     // When a spell has no config entry, s is null. The spell's own MinLevel then
                     // applies, the power is 0, and the name is shown without a number.
                     int need = PluginConfig.Spell.TryGetValue(id, out SpellSettings s) ? s.MinStaffLevel.Value : spell.MinLevel;
-                    float power = s != null ? s.PowerAt(astral: false, level) : 0f;
+                    float power = s != null ? s.PowerAt(alt: false, level) : 0f;
                     string shown = power > 0f ? $"{spell.Name} {power:0.#}" : spell.Name;
                     // A spell whose required level is above the quality level is greyed out. For
                     // example, need 3 at level 2 shows the name followed by the needs-3 note.

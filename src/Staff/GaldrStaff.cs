@@ -26,8 +26,8 @@ namespace GaldrMagic.Staff
     internal static class GaldrStaff
     {
         public const string PrefabName = "GaldrStaff_OBDALIO";
-        public const string NameToken = "$item_obdalio_galdrstaff";
-        public const string DescToken = "$item_obdalio_galdrstaff_desc";
+        public const string NameToken = "$item_dgm_galdrstaff";
+        public const string DescToken = "$item_dgm_galdrstaff_desc";
 
         /// <summary>
         /// Name of the stock prefab whose shared item data (attacks, animation state, skill) the

@@ -138,7 +138,7 @@ namespace GaldrMagic.Staff
         {
             Live++;
 
-            Transform root = transform.Find("obdalio_runes");
+            Transform root = transform.Find(StaffVisuals.RunesName);
             // Without the runes root no slots are kept, and Update returns before ever polling.
             if (root == null)
             {
@@ -149,7 +149,7 @@ namespace GaldrMagic.Staff
             // and at most ten slots are taken.
             for (int index = 0; index < 10; index++)
             {
-                Transform slot = root.Find("obdalio_rune_" + index);
+                Transform slot = root.Find(StaffVisuals.SlotPrefix + index);
                 if (slot == null)
                 {
                     break;

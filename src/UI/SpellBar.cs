@@ -9,6 +9,7 @@
  * bar.
  */
 using System.Collections.Generic;
+using BepInEx.Configuration;
 using GaldrMagic.Core;
 using GaldrMagic.Magic;
 using GaldrMagic.Staff;

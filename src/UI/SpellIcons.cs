@@ -186,9 +186,9 @@ internal static class SpellIcons
 				return composed;
 			}
 		}
-		// "block" always uses Rune.Ward; other ids use their spell's glyph, and ids unknown to
-		// Spells use Rune.Flame.
-		Rune glyph = ((!(id == "block")) ? ((Spells.Get(id)?.Glyph) ?? Rune.Flame) : Rune.Ward);
+		// "block" always uses Rune.Algiz (the Shield rune's glyph); other ids use their spell's glyph,
+		// and ids unknown to Spells use Rune.Kenaz (Fireball's).
+		Rune glyph = ((!(id == "block")) ? ((Spells.Get(id)?.Glyph) ?? Rune.Kenaz) : Rune.Algiz);
 		Color color = ColourOf(id);
 		// Read as one blend weight per pixel in row-major order, with 128 × 128 = 16384 entries to
 		// match the pixel array.

@@ -53,7 +53,7 @@ namespace GaldrMagic
         public const string GuildsGuid = "org.bepinex.plugins.guilds";
 
         /// <summary>
-        /// Keyed by the plugin id, so UnpatchSelf in OnDestroy removes only patches made through
+        /// Keyed by the plugin id, so UnpatchAll(Id) in OnDestroy removes only patches made through
         /// this instance.
         /// </summary>
         private readonly Harmony _harmony = new(PluginGuid);
@@ -211,7 +211,7 @@ namespace GaldrMagic
         {
             // Disposing stops the watcher's events, so no flag is set for a destroyed plugin.
             _watcher?.Dispose();
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
         }
 
         /// <summary>

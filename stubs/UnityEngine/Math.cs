@@ -10,9 +10,41 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
+        public static Vector2 up => new(0, 1);
+        public static Vector2 down => new(0, -1);
+        public static Vector2 left => new(-1, 0);
+        public static Vector2 right => new(1, 0);
+        public float this[int i]
+        {
+            get => i == 0 ? x : y;
+            set { if (i == 0) x = value; else y = value; }
+        }
         public float magnitude => MathF.Sqrt(x * x + y * y);
+        public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+        public void Normalize() => this = normalized;
+        public void Set(float nx, float ny) { x = nx; y = ny; }
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
+        public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
+        public static Vector2 Min(Vector2 a, Vector2 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
+        public static Vector2 Max(Vector2 a, Vector2 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
+        public static Vector2 MoveTowards(Vector2 a, Vector2 b, float step)
+        {
+            var d = b - a;
+            var m = d.magnitude;
+            return m <= step || m == 0 ? b : a + d / m * step;
+        }
+        public static float Angle(Vector2 a, Vector2 b)
+        {
+            var d = a.magnitude * b.magnitude;
+            return d < 1e-10f ? 0 : MathF.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg;
+        }
+        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
+        public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
+        public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
@@ -25,6 +57,8 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => $"({x:F2}, {y:F2})";
+        public string ToString(string format) => $"({x.ToString(format, Inv)}, {y.ToString(format, Inv)})";
+        private static readonly IFormatProvider Inv = System.Globalization.CultureInfo.InvariantCulture;
     }
 
     [Serializable]
@@ -88,6 +122,45 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public string ToString(string format) => $"({x.ToString(format, Inv)}, {y.ToString(format, Inv)}, {z.ToString(format, Inv)})";
+        private static readonly IFormatProvider Inv = System.Globalization.CultureInfo.InvariantCulture;
+        public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
+        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
+        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
+        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
+        public static float Magnitude(Vector3 v) => v.magnitude;
+        public static Vector3 Normalize(Vector3 v) => v.normalized;
+        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
+        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * (Dot(axis, Cross(a, b)) < 0 ? -1 : 1);
+        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadians, float maxMagnitude)
+        {
+            var angle = Angle(current, target) * Mathf.Deg2Rad;
+            var mag = Mathf.MoveTowards(current.magnitude, target.magnitude, maxMagnitude);
+            if (angle < 1e-6f)
+            {
+                return target.normalized * mag;
+            }
+            var axis = Cross(current, target);
+            if (axis.sqrMagnitude < 1e-12f)
+            {
+                axis = Cross(current, MathF.Abs(current.x) < 0.9f ? right : up);
+            }
+            var dir = Quaternion.AngleAxis(MathF.Min(angle, maxRadians) * Mathf.Rad2Deg, axis) * current.normalized;
+            return dir * mag;
+        }
+        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime) =>
+            SmoothDamp(current, target, ref velocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
+        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime, float maxSpeed, float deltaTime)
+        {
+            var r = new Vector3(
+                Mathf.SmoothDamp(current.x, target.x, ref velocity.x, smoothTime, maxSpeed, deltaTime),
+                Mathf.SmoothDamp(current.y, target.y, ref velocity.y, smoothTime, maxSpeed, deltaTime),
+                Mathf.SmoothDamp(current.z, target.z, ref velocity.z, smoothTime, maxSpeed, deltaTime));
+            return r;
+        }
+        public static Vector3 operator *(Vector3 a, Vector3 b) => Scale(a, b);
+        public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
+        public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
     }
 
     [Serializable]
@@ -95,6 +168,24 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public static Vector4 zero => new(0, 0, 0, 0);
+        public static Vector4 one => new(1, 1, 1, 1);
+        public float this[int i]
+        {
+            get => i switch { 0 => x, 1 => y, 2 => z, _ => w };
+            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else w = value; }
+        }
+        public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
+        public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
+        public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
+        public static bool operator ==(Vector4 a, Vector4 b) => a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;
+        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+        public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
+        public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
+        public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
+        public override bool Equals(object o) => o is Vector4 v && v == this;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
     [Serializable]
@@ -213,6 +304,37 @@ namespace UnityEngine
         }
 
         public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
+        public string ToString(string format) => $"({x.ToString(format, Inv)}, {y.ToString(format, Inv)}, {z.ToString(format, Inv)}, {w.ToString(format, Inv)})";
+        private static readonly IFormatProvider Inv = System.Globalization.CultureInfo.InvariantCulture;
+
+        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        public Quaternion normalized
+        {
+            get
+            {
+                var n = MathF.Sqrt(Dot(this, this));
+                return n < 1e-10f ? identity : new Quaternion(x / n, y / n, z / n, w / n);
+            }
+        }
+        public void Normalize() => this = normalized;
+        public static Quaternion Normalize(Quaternion q) => q.normalized;
+        public void Set(float nx, float ny, float nz, float nw) { x = nx; y = ny; z = nz; w = nw; }
+        public void SetLookRotation(Vector3 forward, Vector3 up) => this = LookRotation(forward, up);
+        public void SetFromToRotation(Vector3 from, Vector3 to) => this = FromToRotation(from, to);
+        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) => Slerp(a, b, Mathf.Clamp01(t));
+        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) => Slerp(a, b, Mathf.Clamp01(t));
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            var q = normalized;
+            angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1, 1)) * Mathf.Rad2Deg;
+            var s = MathF.Sqrt(MathF.Max(0, 1 - q.w * q.w));
+            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
+        }
+        /// <summary>Unity's equality: the rotations are (almost) the same.</summary>
+        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
+        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public override bool Equals(object o) => o is Quaternion q && q.x == x && q.y == y && q.z == z && q.w == w;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 
     [Serializable]
@@ -226,6 +348,46 @@ namespace UnityEngine
         public static Color red => new(1, 0, 0);
         public static Color yellow => new(1, 0.92f, 0.016f);
         public static Color gray => new(0.5f, 0.5f, 0.5f);
+        public static Color grey => gray;
+        public static Color green => new(0, 1, 0);
+        public static Color blue => new(0, 0, 1);
+        public static Color cyan => new(0, 1, 1);
+        public static Color magenta => new(1, 0, 1);
+        public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
+        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+        public float this[int i]
+        {
+            get => i switch { 0 => r, 1 => g, 2 => b, _ => a };
+            set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else a = value; }
+        }
+        public static Color LerpUnclamped(Color x, Color y, float t) =>
+            new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+        public static Color operator *(float d, Color c) => c * d;
+        public static Color operator /(Color c, float d) => new(c.r / d, c.g / d, c.b / d, c.a / d);
+        public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
+        public static implicit operator Color32(Color c) => new(
+            (byte)Math.Round(Mathf.Clamp01(c.r) * 255f), (byte)Math.Round(Mathf.Clamp01(c.g) * 255f),
+            (byte)Math.Round(Mathf.Clamp01(c.b) * 255f), (byte)Math.Round(Mathf.Clamp01(c.a) * 255f));
+        public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
+        public static Color HSVToRGB(float h, float s, float v)
+        {
+            h = Mathf.Repeat(h, 1f) * 6f;
+            var i = (int)MathF.Floor(h) % 6;
+            var f = h - MathF.Floor(h);
+            float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
+            return i switch { 0 => new Color(v, t, p), 1 => new Color(q, v, p), 2 => new Color(p, v, t), 3 => new Color(p, q, v), 4 => new Color(t, p, v), _ => new Color(v, p, q) };
+        }
+        public static void RGBToHSV(Color c, out float h, out float s, out float v)
+        {
+            var max = MathF.Max(c.r, MathF.Max(c.g, c.b));
+            var min = MathF.Min(c.r, MathF.Min(c.g, c.b));
+            var d = max - min;
+            v = max;
+            s = max <= 0 ? 0 : d / max;
+            if (d <= 0) { h = 0; return; }
+            h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2 + (c.b - c.r) / d : 4 + (c.r - c.g) / d;
+            h = Mathf.Repeat(h / 6f, 1f);
+        }
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -247,6 +409,8 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     [Serializable]
@@ -254,6 +418,118 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+        public static Rect zero => new(0, 0, 0, 0);
+        public float xMin { get => x; set { width += x - value; x = value; } }
+        public float yMin { get => y; set { height += y - value; y = value; } }
+        public float xMax { get => x + width; set => width = value - x; }
+        public float yMax { get => y + height; set => height = value - y; }
+        public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
+        public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
+        public Vector2 center => new(x + width / 2, y + height / 2);
+        public Vector2 min => new(xMin, yMin);
+        public Vector2 max => new(xMax, yMax);
+        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+        public bool Contains(Vector3 p) => Contains((Vector2)p);
+        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
+        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+        public override bool Equals(object o) => o is Rect r && r == this;
+        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
+        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
+    }
+
+    /// <summary>An axis-aligned box: centre and half-size.</summary>
+    [Serializable]
+    public struct Bounds
+    {
+        private Vector3 _center, _extents;
+        public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
+        public Vector3 center { get => _center; set => _center = value; }
+        public Vector3 extents { get => _extents; set => _extents = value; }
+        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+        public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
+        public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 mn, Vector3 mx) { _extents = (mx - mn) * 0.5f; _center = mn + _extents; }
+        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Expand(float amount) => _extents += new Vector3(amount, amount, amount) * 0.5f;
+        public void Expand(Vector3 amount) => _extents += amount * 0.5f;
+        public bool Contains(Vector3 p)
+        {
+            var a = min;
+            var b = max;
+            return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
+        }
+        public bool Intersects(Bounds o)
+        {
+            var a = min; var b = max; var c = o.min; var d = o.max;
+            return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
+        }
+        public Vector3 ClosestPoint(Vector3 p)
+        {
+            var a = min;
+            var b = max;
+            return new Vector3(Mathf.Clamp(p.x, a.x, b.x), Mathf.Clamp(p.y, a.y, b.y), Mathf.Clamp(p.z, a.z, b.z));
+        }
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+            var o = ray.origin; var d = ray.direction; var a = min; var b = max;
+            for (var i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(d[i]) < 1e-12f)
+                {
+                    if (o[i] < a[i] || o[i] > b[i]) { distance = 0; return false; }
+                    continue;
+                }
+                var t1 = (a[i] - o[i]) / d[i];
+                var t2 = (b[i] - o[i]) / d[i];
+                tmin = MathF.Max(tmin, MathF.Min(t1, t2));
+                tmax = MathF.Min(tmax, MathF.Max(t1, t2));
+            }
+            distance = tmin < 0 ? 0 : tmin;
+            return tmax >= MathF.Max(tmin, 0);
+        }
+        public static bool operator ==(Bounds a, Bounds b) => a._center == b._center && a._extents == b._extents;
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+        public override bool Equals(object o) => o is Bounds b && b == this;
+        public override int GetHashCode() => HashCode.Combine(_center, _extents);
+        public override string ToString() => $"Center: {_center}, Extents: {_extents}";
+    }
+
+    /// <summary>A half-line: origin and unit direction.</summary>
+    public struct Ray
+    {
+        private Vector3 _direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public Vector3 GetPoint(float d) => origin + _direction * d;
+        public override string ToString() => $"Origin: {origin}, Dir: {_direction}";
+    }
+
+    /// <summary>An infinite plane: unit normal and distance, points p with Dot(normal, p) + distance = 0.</summary>
+    public struct Plane
+    {
+        public Vector3 normal;
+        public float distance;
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
+        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
+        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0;
+        public Vector3 ClosestPointOnPlane(Vector3 p) => p - normal * GetDistanceToPoint(p);
+        public bool Raycast(Ray ray, out float enter)
+        {
+            var vdot = Vector3.Dot(ray.direction, normal);
+            var ndot = -Vector3.Dot(ray.origin, normal) - distance;
+            if (Mathf.Approximately(vdot, 0f)) { enter = 0; return false; }
+            enter = ndot / vdot;
+            return enter > 0;
+        }
     }
 
     public static class Mathf
@@ -302,6 +578,57 @@ namespace UnityEngine
         public static int RoundToInt(float a) => (int)MathF.Round(a, MidpointRounding.ToEven);
         public static float Round(float a) => MathF.Round(a, MidpointRounding.ToEven);
         public static float DeltaAngle(float a, float b) { var d = Repeat(b - a, 360); return d > 180 ? d - 360 : d; }
+        public const float Infinity = float.PositiveInfinity;
+        public const float NegativeInfinity = float.NegativeInfinity;
+        public static float Min(params float[] v) { var m = v[0]; foreach (var x in v) m = MathF.Min(m, x); return m; }
+        public static int Max(params int[] v) { var m = v[0]; foreach (var x in v) m = Math.Max(m, x); return m; }
+        public static int Min(params int[] v) { var m = v[0]; foreach (var x in v) m = Math.Min(m, x); return m; }
+        public static float Atan(float a) => MathF.Atan(a);
+        public static float Log(float a) => MathF.Log(a);
+        public static float Log(float a, float b) => MathF.Log(a, b);
+        public static float Log10(float a) => MathF.Log10(a);
+        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
+        public static float MoveTowardsAngle(float a, float b, float d) { var delta = DeltaAngle(a, b); return -d < delta && delta < d ? b : MoveTowards(a, a + delta, d); }
+        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
+        public static int NextPowerOfTwo(int v) { var p = 1; while (p < v) p <<= 1; return p; }
+        public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime) =>
+            SmoothDamp(current, target, ref velocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
+        public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime)
+        {
+            // Unity's critically damped spring (Game Programming Gems 4).
+            smoothTime = MathF.Max(0.0001f, smoothTime);
+            var omega = 2f / smoothTime;
+            var x = omega * deltaTime;
+            var exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            var change = current - target;
+            var original = target;
+            var maxChange = maxSpeed * smoothTime;
+            change = Clamp(change, -maxChange, maxChange);
+            target = current - change;
+            var temp = (velocity + omega * change) * deltaTime;
+            velocity = (velocity - omega * temp) * exp;
+            var output = target + (change + temp) * exp;
+            if (original - current > 0f == output > original)
+            {
+                output = original;
+                velocity = (output - original) / deltaTime;
+            }
+            return output;
+        }
+        public static float PerlinNoise(float x, float y)
+        {
+            static float Fade(float t) => t * t * t * (t * (t * 6 - 15) + 10);
+            static float Grad(int h, float dx, float dy) => (h & 3) switch { 0 => dx + dy, 1 => -dx + dy, 2 => dx - dy, _ => -dx - dy };
+            static int Hash(int i, int j) { unchecked { var h = i * 374761393 + j * 668265263; h = (h ^ (h >> 13)) * 1274126177; return h ^ (h >> 16); } }
+            int xi = (int)MathF.Floor(x), yi = (int)MathF.Floor(y);
+            float xf = x - xi, yf = y - yi, u = Fade(xf), v = Fade(yf);
+            var n00 = Grad(Hash(xi, yi), xf, yf);
+            var n10 = Grad(Hash(xi + 1, yi), xf - 1, yf);
+            var n01 = Grad(Hash(xi, yi + 1), xf, yf - 1);
+            var n11 = Grad(Hash(xi + 1, yi + 1), xf - 1, yf - 1);
+            var n = LerpUnclamped(LerpUnclamped(n00, n10, u), LerpUnclamped(n01, n11, u), v);
+            return Clamp01(n * 0.5f + 0.5f);
+        }
     }
 
     public static class Random

@@ -10,7 +10,15 @@ using System.Reflection;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+    /// <summary>AddComponent adds the required components first when the object lacks them, as in Unity.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type t) { m_Type0 = t; }
+        public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
+        public RequireComponent(Type t0, Type t1, Type t2) { m_Type0 = t0; m_Type1 = t1; m_Type2 = t2; }
+    }
     [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
 
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
@@ -22,6 +30,14 @@ namespace UnityEngine
         internal bool _destroyed;
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
+
+        public Object()
+        {
+            if (this is not GameObject && this is not Component)
+            {
+                Resources.Track(this);
+            }
+        }
 
         public int GetInstanceID() => _id;
 
@@ -63,6 +79,8 @@ namespace UnityEngine
         {
             var copy = (Object)MemberwiseClone();
             Engine.Renumber(copy);
+            copy.name = name + "(Clone)";
+            Resources.Track(copy);
             return copy;
         }
         internal void SetId(int id) => typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, id);
@@ -81,11 +99,18 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            Components.Add(new Transform { _gameObject = this });
+            // A RectTransform among the components takes the Transform's place, as in Unity.
+            var rect = Array.Find(components, t => typeof(RectTransform).IsAssignableFrom(t));
+            Components.Add(rect != null ? (Transform)Activator.CreateInstance(rect, true) : new Transform());
+            Components[0]._gameObject = this;
+            Components[0].name = name;
             Engine.Objects.Add(this);
             foreach (var t in components)
             {
-                AddComponent(t);
+                if (!typeof(Transform).IsAssignableFrom(t))
+                {
+                    AddComponent(t);
+                }
             }
         }
 
@@ -112,6 +137,29 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                // One transform per object: a RectTransform replaces a plain Transform, else nothing is added.
+                if (type.IsInstanceOfType(transform))
+                {
+                    return null;
+                }
+                var rt = (Transform)Activator.CreateInstance(type, true);
+                rt._gameObject = this;
+                transform.MoveInto(rt);
+                Components[0] = rt;
+                return rt;
+            }
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                {
+                    if (t != null && t != type && GetComponent(t) == null && !(typeof(Transform).IsAssignableFrom(t) && t.IsInstanceOfType(transform)))
+                    {
+                        AddComponent(t);
+                    }
+                }
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             c.name = name;
@@ -331,6 +379,7 @@ namespace UnityEngine
             }
             Time.deltaTime = Time.fixedDeltaTime = dt;
             foreach (var b in Live()) Call(b, "FixedUpdate");
+            Physics.Step(dt);
             Time.deltaTime = dt;
             foreach (var b in Live()) Call(b, "Update");
             foreach (var b in Live()) b.StepRoutines();
@@ -353,6 +402,7 @@ namespace UnityEngine
                 }
             }
             Objects.RemoveAll(g => g._destroyed);
+            Input.EndFrame();
         }
 
         /// <summary>Runs frames for the given seconds.</summary>
@@ -572,7 +622,13 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject src, Dictionary<object, object> map)
         {
-            var dst = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            var dst = src.transform is RectTransform
+                ? new GameObject(src.name, src.transform.GetType()) { layer = src.layer, tag = src.tag }
+                : new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            if (src.transform is RectTransform srt)
+            {
+                ((RectTransform)dst.transform).CopyLayout(srt);
+            }
             dst.SetActiveSilently(src.activeSelf);
             map[src] = dst;
             map[src.transform] = dst.transform;
@@ -710,6 +766,8 @@ namespace UnityEngine
             }
             Objects.Clear();
             Timers.Clear();
+            Input.Reset();
+            Physics.ResetState();
         }
     }
 

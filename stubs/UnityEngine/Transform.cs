@@ -65,6 +65,27 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => b == 0 ? a : a / b;
 
+        /// <summary>Hands this transform's place (parent, children, local values) to its replacement.</summary>
+        internal void MoveInto(Transform t)
+        {
+            t._localPosition = _localPosition;
+            t._localRotation = _localRotation;
+            t._localScale = _localScale;
+            t._parent = _parent;
+            if (_parent != null)
+            {
+                _parent.Children[_parent.Children.IndexOf(this)] = t;
+            }
+            foreach (var c in Children)
+            {
+                c._parent = t;
+                t.Children.Add(c);
+            }
+            Children.Clear();
+            _parent = null;
+            _destroyed = true;
+        }
+
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }

@@ -1,0 +1,12 @@
+// Stand-in for Therzie's Wizardry content plug-in: for now only the plug-in itself (so a host can list
+// it as installed). The placeholder prefabs, pieces and recipes that Galdr Magic looks up by name come later.
+namespace Wizardry
+{
+    [BepInEx.BepInPlugin(Guid, Name, Version)]
+    public class WizardryPlugin : BepInEx.BaseUnityPlugin
+    {
+        public const string Guid = "Therzie.Wizardry";
+        public const string Name = "Wizardry";
+        public const string Version = "1.1.8";
+    }
+}

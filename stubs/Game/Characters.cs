@@ -1571,6 +1571,13 @@ public partial class PlayerController : MonoBehaviour
         bool run = ZInput.GetButton("Run");
         bool dodge = ZInput.GetButtonDown("Dodge");
         m_character.SetControls(move, attack, attackHold, secondary, secondaryHold, block, blockHold, jump, crouch, run, false, dodge);
+        for (int i = 1; i <= 8; i++)
+        {
+            if (ZInput.GetButtonDown("Hotbar" + i))
+            {
+                m_character.UseHotbarItem(i);
+            }
+        }
     }
 }
 

@@ -202,7 +202,7 @@ public partial class StatusEffect : ScriptableObject
     protected Character m_character;
     protected float m_time;
     protected int m_level;
-    protected float m_skillLevel;
+    protected float m_appliedSkillLevel;
     protected GameObject[] m_startEffectInstances;
     private int m_nameHash;
 
@@ -259,7 +259,7 @@ public partial class StatusEffect : ScriptableObject
     public virtual void SetLevel(int itemLevel, float skillLevel)
     {
         m_level = itemLevel;
-        m_skillLevel = skillLevel;
+        m_appliedSkillLevel = skillLevel;
     }
 
     public virtual void UpdateStatusEffect(float dt)

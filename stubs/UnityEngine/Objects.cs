@@ -64,7 +64,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, position, rotation);
         public static Object Instantiate(Object original) => Engine.Clone(original, null, null, null);
 
-        public static void Destroy(Object o) => Engine.Destroy(o);
+        public static void Destroy(Object o) => Engine.DestroyAtEndOfFrame(o);
         public static void Destroy(Object o, float t) => Engine.DestroyLater(o, t);
         public static void DestroyImmediate(Object o) => Engine.Destroy(o);
         public static void DestroyImmediate(Object o, bool allowAssets) => Engine.Destroy(o);
@@ -401,6 +401,7 @@ namespace UnityEngine
                     t.act();
                 }
             }
+            FlushDestroyed();
             Objects.RemoveAll(g => g._destroyed);
             Input.EndFrame();
         }
@@ -511,11 +512,34 @@ namespace UnityEngine
             }
         }
 
+        // Unity destroys at the end of the frame: until then the object still answers.
+        private static readonly List<Object> Doomed = new();
+        internal static void DestroyAtEndOfFrame(Object o)
+        {
+            if (!ReferenceEquals(o, null))
+            {
+                Doomed.Add(o);
+            }
+        }
+
+        private static void FlushDestroyed()
+        {
+            while (Doomed.Count > 0)
+            {
+                var batch = Doomed.ToArray();
+                Doomed.Clear();
+                foreach (var o in batch)
+                {
+                    Destroy(o);
+                }
+            }
+        }
+
         internal static void DestroyLater(Object o, float t)
         {
             if (t <= 0)
             {
-                Destroy(o);
+                DestroyAtEndOfFrame(o);
             }
             else
             {
@@ -766,6 +790,7 @@ namespace UnityEngine
             }
             Objects.Clear();
             Timers.Clear();
+            Doomed.Clear();
             Input.Reset();
             Physics.ResetState();
         }

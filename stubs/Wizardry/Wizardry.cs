@@ -1,5 +1,5 @@
-// Stand-in for Therzie's Wizardry content plug-in: for now only the plug-in itself (so a host can list
-// it as installed). The placeholder prefabs, pieces and recipes that Galdr Magic looks up by name come later.
+// Stand-in for Therzie's Wizardry content plug-in: the plug-in itself (so a host can list it as installed).
+// The placeholder prefabs, pieces and recipes that Galdr Magic looks up by name are in Content.cs.
 namespace Wizardry
 {
     [BepInEx.BepInPlugin(Guid, Name, Version)]

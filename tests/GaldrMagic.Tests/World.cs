@@ -15,12 +15,16 @@ namespace GaldrMagic.Tests
         private static readonly Lines Output = new(System.Console.Out);
 
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "galdr-tests-" + Guid.NewGuid().ToString("N"));
+        public string ConfigPath => Path.Combine(Root, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
         public Plugin Plugin { get; }
         public List<string> StartLines { get; }
 
         public World()
         {
             System.Console.SetOut(Output);
+            // A key that an earlier version wrote and this one no longer binds.
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, "[9 - Debug]\n\nRetiredSetting = 3\n");
             Plugin = Example.Host.Start(Root);
             StartLines = Output.All.ToList();
         }

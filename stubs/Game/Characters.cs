@@ -382,7 +382,32 @@ public partial class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetLookDir() => m_lookDir.sqrMagnitude > 1e-8f ? m_lookDir : transform.forward;
 
-    public bool IsOnGround() => !m_flying && !IsDebugFlying() && transform.position.y <= CombatSpace.GroundHeight(transform.position) + 0.05f;
+    public bool IsOnGround() => !m_flying && !IsDebugFlying() && (transform.position.y <= CombatSpace.GroundHeight(transform.position) + 0.05f || Footing(out _));
+
+    // Stand-in: the solid surface (the terrain or a piece's top) within a step under the feet.
+    private bool Footing(out RaycastHit hit) =>
+        Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out hit, 0.55f, CombatSpace.SolidMask, QueryTriggerInteraction.Ignore);
+
+    // A walker that is not rising stands on its footing and remembers it, with its normal.
+    private void UpdateGround()
+    {
+        bool rising = m_body != null && !m_body.isKinematic ? m_body.linearVelocity.y > 0f : m_verticalVel > 0f;
+        if (m_flying || IsDebugFlying() || rising || !Footing(out var hit))
+        {
+            return;
+        }
+        m_lastGroundCollider = hit.collider;
+        m_lastGroundNormal = hit.normal;
+        if (transform.position.y < hit.point.y)
+        {
+            transform.position = new Vector3(transform.position.x, hit.point.y, transform.position.z);
+            m_verticalVel = 0f;
+            if (m_body != null)
+            {
+                m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
+            }
+        }
+    }
 
     public void Jump(bool force = false)
     {
@@ -430,6 +455,7 @@ public partial class Character : MonoBehaviour, IDestructible
         }
         UpdateMotion(dt);
         UpdateRotation(m_run ? m_runTurnSpeed : m_turnSpeed, dt);
+        UpdateGround();
     }
 
     private void UpdateMotion(float dt)
@@ -945,6 +971,7 @@ public partial class Humanoid : Character
     }
 
     /// <summary>The attack animation's trigger: the running attack strikes or fires.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         m_currentAttack?.OnAttackTrigger();
@@ -1127,6 +1154,7 @@ public partial class Player : Humanoid
 
     public void SetLocalPlayer() => m_localPlayer = this;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie)
     {
         m_spawnEffects.Create(transform.position, Quaternion.identity);
@@ -1254,6 +1282,7 @@ public partial class Player : Humanoid
     public bool IsTeleportable() => m_debugFly || m_inventory == null || m_inventory.IsTeleportable();
 
     /// <summary>Starts a teleport: refused while one runs; the player arrives after TeleportTime.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting())
@@ -1443,6 +1472,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)
     {
         var item = m_inventory?.GetItemAt(index - 1, 0);
@@ -1689,7 +1719,36 @@ public partial class VisEquipment : MonoBehaviour
         m_shoulderItemVariant = variant;
     }
     public void SetUtilityItem(int hash) => m_utilityItem = hash;
-    public void SetRightItem(int hash, int itemWorldLevel) => m_rightItem = hash;
+    // The held item's "attach" part in the hand; another client's player follows the hash on its ZDO.
+    public Transform m_rightHand;
+    private GameObject m_rightItemInstance;
+    public void SetRightItem(int hash, int itemWorldLevel)
+    {
+        var nview = GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid() && nview.IsOwner())
+        {
+            nview.GetZDO().Set("RightItem", hash);
+        }
+        if (m_rightItem == hash && (hash == 0) == (m_rightItemInstance == null))
+        {
+            return;
+        }
+        m_rightItem = hash;
+        if (m_rightItemInstance != null)
+        {
+            Destroy(m_rightItemInstance);
+        }
+        var attach = hash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash)?.transform.Find("attach") : null;
+        m_rightItemInstance = attach != null ? Instantiate(attach.gameObject, m_rightHand != null ? m_rightHand : transform, false) : null;
+    }
+    private void LateUpdate()
+    {
+        var nview = GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid() && !nview.IsOwner())
+        {
+            SetRightItem(nview.GetZDO().GetInt("RightItem"), 0);
+        }
+    }
     public void SetLeftItem(int hash, int variant, int itemWorldLevel)
     {
         m_leftItem = hash;

@@ -724,6 +724,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     }
 
     /// <summary>The hit: damages what it struck, shows the hit effects, spawns its spawn-on-hit, deals its area damage.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         var hitObject = collider != null ? FindHitObject(collider) : null;
@@ -1021,6 +1022,7 @@ public partial class Aoe : MonoBehaviour, IProjectile
         var center = transform.position + transform.rotation * (Vector3.forward * m_hitOffset);
         bool hitAny = false;
         int count = 0;
+        Character last = null;
         foreach (var target in CombatSpace.DestructiblesInSphere(center, m_radius))
         {
             if (target.Collider == null || !ShouldHit(target.Collider))
@@ -1032,13 +1034,18 @@ public partial class Aoe : MonoBehaviour, IProjectile
             {
                 continue;
             }
-            m_hitList.Add(hitObject);
             if (m_maxTargetsFromCenter > 0 && ++count > m_maxTargetsFromCenter)
             {
                 break;
             }
+            m_hitList.Add(hitObject);
             OnHit(target.Collider, target.Point);
             hitAny = true;
+            last = hitObject.GetComponent<Character>() ?? last;
+        }
+        if (last != null)
+        {
+            Chain(last);
         }
         if (hitAny && m_owner != null && m_canRaiseSkill)
         {
@@ -1046,7 +1053,31 @@ public partial class Aoe : MonoBehaviour, IProjectile
         }
     }
 
+    // The chain: with m_chainChance it leaps from the last character struck to the nearest one within the radius
+    // not struck yet, up to m_chainMaxTargets times (past m_chainMinTargets each leap again with that chance).
+    private void Chain(Character from)
+    {
+        for (int jump = 0; jump < m_chainMaxTargets; jump++)
+        {
+            if ((jump == 0 || jump >= m_chainMinTargets) && UnityEngine.Random.value >= m_chainChance)
+            {
+                return;
+            }
+            var next = CombatSpace.DestructiblesInSphere(from.GetCenterPoint(), m_radius).Find(t =>
+                t.Destructible is Character c && !m_hitList.Contains(c.gameObject) && ShouldHit(t.Collider));
+            if (next.Collider == null)
+            {
+                return;
+            }
+            from = (Character)next.Destructible;
+            m_hitList.Add(from.gameObject);
+            OnHit(next.Collider, next.Point);
+            m_chainEffects.Create(next.Point, Quaternion.identity);
+        }
+    }
+
     /// <summary>Whether this blast may hit what the collider belongs to: owner, side and dodge rules.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool ShouldHit(Collider collider)
     {
         var hitObject = Projectile.FindHitObject(collider);

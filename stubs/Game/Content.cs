@@ -288,6 +288,8 @@ public static class GameContent
         chain.m_chainMinTargets = 1;
         chain.m_chainMaxTargets = 3;
         chain.m_chainStartDelay = new Vector2(0.1f, 0.3f);
+        chain.m_maxTargetsFromCenter = 1;
+        chain.m_hitInterval = 0f;
         var heal = Blast("DvergerStaffHeal_aoe", Dmg(), 6f, 2f, null, "heal", "sparkles");
         heal.gameObject.AddComponent<SphereCollider>().isTrigger = true;
     }
@@ -297,9 +299,12 @@ public static class GameContent
         var el = Skills.SkillType.ElementalMagic;
         var fire = Weapon("StaffFireball", IT.TwoHandedWeapon, el, Dmg(fire: 45f), Atk(AT.Projectile, "staff_fireball", Find("staff_fireball_projectile"), 25f));
         fire.m_attack.m_attackEitr = 35f;
+        fire.m_attack.m_projectileAccuracy = 1f;
+        fire.m_attack.m_projectileAccuracyMin = 4f;
         Particles(PrefabOf(fire), "attach/equiped/flames", "attach/equiped/embers");
         var ice = Weapon("StaffIceShards", IT.TwoHandedWeapon, el, Dmg(frost: 16f, pierce: 8f), Atk(AT.Projectile, "staff_rapidfire", Find("staff_iceshard_projectile"), 60f));
         ice.m_attack.m_projectileAccuracy = 4f;
+        ice.m_attack.m_projectileAccuracyMin = 6f;
         ice.m_attack.m_attackEitr = 4f;
         var shield = Weapon("StaffShield", IT.TwoHandedWeapon, Skills.SkillType.BloodMagic, Dmg(), Atk(AT.None, "staff_shield"));
         shield.m_attack.m_startEffect = Fx(Find("vfx_StaffShield"));
@@ -335,7 +340,7 @@ public static class GameContent
 
         foreach (var name in ("FineWood,SurtlingCore,Bronze,Iron,Silver,BlackMetal,Eitr,FlametalNew,CelestialFeather,BarkaBranch,NornThread," +
                               "Resin,FreezeGland,Dandelion,Raspberry,Ooze,Root,Needle,WitheredBone,GreydwarfEye,DragonTear,GoblinTotem").Split(','))
-            Item(name, IT.Material, 50);
+            Item(name, IT.Material, 50).m_teleportable = Array.IndexOf(new[] { "Bronze", "Iron", "Silver", "BlackMetal", "FlametalNew" }, name) < 0;
         foreach (var name in new[] { "TrophyDragonQueen", "TrophyGoblinKing", "TrophyBonemass" }) Item(name, IT.Trophy, 20, 2f);
         foreach (var name in new[] { "MeadHealthMedium", "MeadPoisonResist" }) Item(name, IT.Consumable, 10, 1f);
         Item("Demister", IT.Utility);

@@ -594,6 +594,15 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    // Stand-in: the window has no grid here, so a left click with an item on the cursor lands outside it.
+    private void Update()
+    {
+        if (m_visible && m_dragItem != null && ZInput.GetMouseButtonDown(0))
+        {
+            OnDropOutside();
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
@@ -730,6 +739,8 @@ public partial class GameCamera : MonoBehaviour
     public float m_minDistance = 1f;
     public float m_maxDistance = 6f;
     public float m_height = 1.6f;
+    // over the right shoulder (camera frame), so the view passes beside the player
+    public Vector3 m_3rdOffset = new Vector3(0.6f, 0f, 0f);
     /// <summary>Stand-in: the free-fly debug camera is on.</summary>
     public bool m_freeFly;
 
@@ -777,7 +788,7 @@ public partial class GameCamera : MonoBehaviour
         }
         var look = player.GetLookDir();
         rot = Quaternion.LookRotation(look.sqrMagnitude > 1e-6f ? look : Vector3.forward);
-        pos = player.transform.position + Vector3.up * m_height - look.normalized * m_distance;
+        pos = player.transform.position + Vector3.up * m_height + rot * m_3rdOffset - look.normalized * m_distance;
     }
 }
 

@@ -833,11 +833,17 @@ public partial class Recipe : ScriptableObject
         return true;
     }
 
-    /// <summary>Crafts (quality 1) or upgrades (quality above 1) from an inventory's resources:
-    /// false when something is missing, when the recipe is off, or when the result doesn't fit.
-    /// An upgrade raises <paramref name="upgrade"/>'s quality in place.</summary>
-    public bool Craft(Inventory inventory, int quality, ItemDrop.ItemData upgrade = null, long crafterID = 0L, string crafterName = "")
+    /// <summary>Crafts (quality 1) or upgrades (quality above 1) from an inventory's resources at a
+    /// station: false when the recipe's station isn't the one used or is below the level
+    /// GetRequiredStationLevel asks, when something is missing, when the recipe is off, or when the
+    /// result doesn't fit. An upgrade raises <paramref name="upgrade"/>'s quality in place.</summary>
+    public bool Craft(Inventory inventory, CraftingStation at, int quality, ItemDrop.ItemData upgrade = null, long crafterID = 0L, string crafterName = "")
     {
+        var needed = GetRequiredStation(quality);
+        if (needed != null && (at == null || at.m_name != needed.m_name || at.GetLevel() < GetRequiredStationLevel(quality)))
+        {
+            return false;
+        }
         if (!m_enabled || m_item == null || inventory == null || !HaveResources(inventory, quality))
         {
             return false;

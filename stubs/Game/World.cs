@@ -904,6 +904,11 @@ public partial class PlayerProfile
         m_customSpawnPoint = point;
     }
     public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
+
+    // Stand-in: of the player's saved data, its custom data.
+    private Dictionary<string, string> m_customData = new();
+    public void SavePlayerData(Player player) => m_customData = new Dictionary<string, string>(player.m_customData);
+    public void LoadPlayerData(Player player) => player.m_customData = new Dictionary<string, string>(m_customData);
 }
 
 /// <summary>The running game session.</summary>
@@ -927,6 +932,24 @@ public partial class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static bool IsPaused() => false;
+
+    /// <summary>Stand-in: leaving the world: the profile keeps the local player's data and the player goes.</summary>
+    public void Logout()
+    {
+        m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+    }
+
+    /// <summary>The local player comes in: made from the player prefab, loaded from the profile, then spawned.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        var prefab = m_playerPrefab != null ? m_playerPrefab : ZNetScene.instance.GetPrefab("Player");
+        var player = Instantiate(prefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        m_playerProfile.LoadPlayerData(player);
+        player.SetLocalPlayer();
+        player.OnSpawned(false);
+        return player;
+    }
 }
 
 /// <summary>The local platform user.</summary>

@@ -141,7 +141,9 @@ namespace ManaShield.Shield
         {
             var go = new GameObject("ManaShieldBubble");
             var nview = go.AddComponent<ZNetView>();
-            go.AddComponent<ShieldGenerator>();
+            // Its generator bursts when the bubble comes down (an ordinary bubble's look).
+            var burst = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("vfx_StaffShield") : null;
+            go.AddComponent<ShieldGenerator>().m_shieldStop.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = burst } };
             var bubble = go.AddComponent<ManaShieldBubble>();
             bubble.Owner = owner;
             bubble.Diameter = Mathf.Max(0.1f, diameter);
@@ -168,6 +170,7 @@ namespace ManaShield.Shield
         }
 
         /// <summary>Shows the bubble coming up (sets Appeared). Galdr Magic skips it for API bubbles.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void Appear()
         {
             Appeared = true;

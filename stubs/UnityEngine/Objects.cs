@@ -705,11 +705,15 @@ namespace UnityEngine
         {
             foreach (var f in Fields(t))
             {
-                if (f.IsInitOnly && f.DeclaringType.Namespace == "UnityEngine")
+                var ns = f.DeclaringType.Namespace;
+                var engine = ns == null || ns.StartsWith("UnityEngine") || ns == "TMPro";
+                var serialized = (f.IsPublic && !f.IsNotSerialized) || f.IsDefined(typeof(SerializeField));
+                // The engine's and the game stand-in's components copy all their state; a plug-in's script only what Unity serializes.
+                if (engine ? (f.IsInitOnly && ns != null) : !serialized)
                 {
                     continue;
                 }
-                f.SetValue(dst, CopyValue(f.GetValue(src), map, f.IsPublic || f.IsDefined(typeof(SerializeField))));
+                f.SetValue(dst, CopyValue(f.GetValue(src), map, serialized));
             }
         }
 

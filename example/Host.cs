@@ -33,9 +33,7 @@ namespace Example
             PrefabManager.RaiseVanillaPrefabsAvailable();
             ItemManager.RaiseItemsRegistered();
             PrefabManager.RaisePrefabsRegistered();
-            var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
-            player.SetLocalPlayer();
-            player.OnSpawned(false);
+            Game.instance.SpawnPlayer(Vector3.zero);
             Engine.Step();
             return Plugin;
         }

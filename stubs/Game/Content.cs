@@ -277,7 +277,7 @@ public static class GameContent
     {
         Particles(Child(Blast("aoe_nova", Dmg(blunt: 40f, fire: 60f, chop: 40f, pickaxe: 40f), 10f, 1f, null, "nova", "rings").gameObject, "splash spawner"));
         Blast("blob_frost_attack_aoe", Dmg(frost: 20f), 3f, 0.5f, null, "frost");
-        Blast("writhan_explosion", Dmg(blunt: 20f, pierce: 10f, poison: 30f, pickaxe: 20f), 3f, 0.5f, "Aoe", "explosion");
+        Blast("writhan_explosion", Dmg(blunt: 20f, pierce: 10f, poison: 30f, pickaxe: 20f), 3f, 0.5f, null, "explosion");
         Blast("blob_aoe", Dmg(poison: 20f), 4f, 6f, null, "cloud");
         Particles(Child(Blast("oozebomb_explosion", Dmg(poison: 30f), 4f, 8f, null, "cloud").gameObject, "splash spawner"));
         Blast("bonemass_aoe", Dmg(poison: 50f), 5f, 8f, null, "cloud", "bubbles");

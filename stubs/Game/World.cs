@@ -908,7 +908,11 @@ public partial class PlayerProfile
     // Stand-in: of the player's saved data, its custom data.
     private Dictionary<string, string> m_customData = new();
     public void SavePlayerData(Player player) => m_customData = new Dictionary<string, string>(player.m_customData);
-    public void LoadPlayerData(Player player) => player.m_customData = new Dictionary<string, string>(m_customData);
+    public void LoadPlayerData(Player player)
+    {
+        player.SetPlayerID(m_playerID, m_playerName);
+        player.m_customData = new Dictionary<string, string>(m_customData);
+    }
 }
 
 /// <summary>The running game session.</summary>

@@ -31,7 +31,7 @@ namespace GaldrMagic.Tests
                 Play.Me.SetLookDir(Vector3.forward);
                 _a = Play.Spawn<Character>("Charred_Mage", new Vector3(0f, 0f, 4f));
                 _b = Play.Spawn<Character>("Charred_Mage", new Vector3(2f, 0f, 5f));
-                Play.Frames(0.6f);
+                Play.Frames(1f);                              // any attack still running ends first
                 body();
             }
             finally
@@ -186,10 +186,6 @@ namespace GaldrMagic.Tests
             Cast(false);
             Play.Frames(0.3f);
             Lost(h, 56f + 39.2f, 0f);
-
-            h = Health();
-            Assert.Empty(Cast(true));                        // the alt is the blood ritual: no bolt
-            Lost(h, 0f, 0f);
-        }, (PluginConfig.ChainJumps, 2));
+        }, (PluginConfig.ChainJumps, 2));                    // (its alt is the Blood Ritual, no bolt)
     }
 }

@@ -937,14 +937,14 @@ public partial class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static bool IsPaused() => false;
 
-    /// <summary>Stand-in: leaving the world: the profile keeps the local player's data and the player goes.</summary>
+    // Stand-in: leaving the world: the profile keeps the local player's data and the player goes.
     public void Logout()
     {
         m_playerProfile.SavePlayerData(Player.m_localPlayer);
         ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
     }
 
-    /// <summary>The local player comes in: made from the player prefab, loaded from the profile, then spawned.</summary>
+    // The local player comes in: made from the player prefab, loaded from the profile, then spawned.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         var prefab = m_playerPrefab != null ? m_playerPrefab : ZNetScene.instance.GetPrefab("Player");

@@ -22,9 +22,6 @@ public partial class Character : MonoBehaviour, IDestructible
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
-    public string m_defeatSetGlobalKey = "";
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_turnSpeed = 300f;
@@ -32,19 +29,13 @@ public partial class Character : MonoBehaviour, IDestructible
     public float m_runTurnSpeed = 300f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_flyTurnSpeed = 12f;
     public float m_jumpForce = 10f;
     public bool m_flying;
-    public bool m_canSwim = true;
     public Transform m_eye;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
     public EffectList m_jumpEffects = new EffectList();
     public float m_health = 10f;
-    public bool m_staggerWhenBlocked = true;
-    public float m_staggerDamageFactor;
 
     public Action<float, Character> m_onDamaged;
     public Action m_onDeath;
@@ -153,15 +144,12 @@ public partial class Character : MonoBehaviour, IDestructible
     // ------------------------------------------------------------------ identity and state
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public ZNetView GetNView() => m_nview;
     public SEMan GetSEMan() => m_seman;
-    public BaseAI GetBaseAI() => m_baseAI;
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
     public Faction GetFaction() => m_faction;
     public string GetGroup() => m_group;
     public bool IsTamed() => m_tamed;
-    public void SetTamed(bool tamed) => m_tamed = tamed;
     public int GetLevel() => m_level;
     public void SetLevel(int level)
     {
@@ -180,16 +168,10 @@ public partial class Character : MonoBehaviour, IDestructible
     public virtual bool IsDebugFlying() => false;
     public bool IsFlying() => m_flying;
     public bool IsStaggering() => m_staggerTimer > 0f;
-    public bool IsSwimming() => false;
-    public bool InWater() => false;
-    public bool IsAttached() => false;
-    public bool IsSitting() => false;
-    public bool IsEncumbered() => false;
     public float GetRadius() => 0.5f;
     public HitData GetLastHit() => m_lastHit;
 
     public Vector3 GetCenterPoint() => m_collider != null && m_collider.enabled ? m_collider.bounds.center : transform.position + Vector3.up * transform.lossyScale.y;
-    public Vector3 GetTopPoint() => transform.position + Vector3.up * (2f * transform.lossyScale.y);
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * (1.6f * transform.lossyScale.y);
 
     // ------------------------------------------------------------------ health, stamina, Eitr
@@ -367,10 +349,7 @@ public partial class Character : MonoBehaviour, IDestructible
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
-    public bool GetWalk() => m_walk;
     public bool IsRunning() => m_run && m_moveDir.magnitude > 0.1f;
-    public bool IsWalking() => m_walk && m_moveDir.magnitude > 0.1f;
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -527,7 +506,6 @@ public partial class Humanoid : Character
         public GameObject[] m_items = new GameObject[0];
     }
 
-    public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
@@ -535,7 +513,6 @@ public partial class Humanoid : Character
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
-    public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
@@ -619,9 +596,6 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -992,8 +966,6 @@ public partial class Humanoid : Character
 
     public override bool IsBlocking() => m_blocking && !InAttack() && !InDodge() && !IsStaggering() && !IsDead();
 
-    public void SetBlocking(bool blocking) => m_blocking = blocking;
-
     /// <summary>The block: takes up to the blocker's block power off the hit, paying stamina.</summary>
     public bool BlockAttack(HitData hit, Character attacker)
     {
@@ -1045,16 +1017,11 @@ public partial class Player : Humanoid
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 
-    public float m_maxPlaceDistance = 5f;
-    public float m_maxInteractDistance = 5f;
-    public float m_baseHP = 25f;
-    public float m_baseStamina = 75f;
     public float m_staminaRegen = 5f;
     public float m_staminaRegenDelay = 1f;
     public float m_eitrRegenDelay = 2f;
     public float m_dodgeStaminaUsage = 10f;
     public EffectList m_spawnEffects = new EffectList();
-    public EffectList m_skillLevelupEffects = new EffectList();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     // The stand-in player is fed: these are its maximum stamina and Eitr, and its Eitr regenerates
@@ -1134,8 +1101,6 @@ public partial class Player : Humanoid
         }
     }
 
-    public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p != null && p.GetPlayerID() == playerID);
-
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player best = null;
@@ -1181,9 +1146,6 @@ public partial class Player : Humanoid
     public override bool IsPVPEnabled() => m_pvp;
     public void SetPVP(bool enabled) => m_pvp = enabled;
     public override bool IsDebugFlying() => m_debugFly;
-    public bool NoCostCheat() => m_noPlacementCost;
-    public void SetGodMode(bool godMode) => m_godMode = godMode;
-    public bool InGodMode() => m_godMode;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -1196,8 +1158,6 @@ public partial class Player : Humanoid
     // ------------------------------------------------------------------ stats
 
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
-    public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public void SetMaxStamina(float stamina, bool flashBar)
     {
         m_maxStamina = stamina;
@@ -1212,12 +1172,10 @@ public partial class Player : Humanoid
         m_stamina = Mathf.Max(0f, m_stamina - stamina);
         m_staminaRegenTimer = m_staminaRegenDelay;
     }
-    public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
 
     public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
-    public float GetEitrPercentage() => m_maxEitr <= 0f ? 0f : m_eitr / m_maxEitr;
     public void SetMaxEitr(float eitr, bool flashBar)
     {
         m_maxEitr = eitr;
@@ -1234,7 +1192,6 @@ public partial class Player : Humanoid
     }
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
 
-    public Skills GetSkills() => m_skills;
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
@@ -1614,13 +1571,7 @@ public partial class PlayerController : MonoBehaviour
 /// <summary>A creature's mind; here the rule of who is an enemy of whom.</summary>
 public partial class BaseAI : MonoBehaviour
 {
-    public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
-    public bool m_aggravatable;
     protected Character m_character;
-    protected Character m_targetCreature;
-    protected bool m_alerted;
 
     public virtual void Awake()
     {
@@ -1628,10 +1579,6 @@ public partial class BaseAI : MonoBehaviour
     }
 
     public Character GetCharacter() => m_character;
-    public bool IsAlerted() => m_alerted;
-    public void SetAlerted(bool alert) => m_alerted = alert;
-    public Character GetTargetCreature() => m_targetCreature;
-    public void SetTargetCreature(Character target) => m_targetCreature = target;
 
     public static bool IsEnemy(Character a, Character b)
     {
@@ -1704,7 +1651,6 @@ public partial class VisEquipment : MonoBehaviour
     private int m_leftBackItemVariant;
     private string m_trinketItem = "";
 
-    public int GetModelIndex() => m_modelIndex;
     public void SetModel(int index) => m_modelIndex = index;
     public void SetSkinColor(Vector3 color) => m_skinColor = color;
     public void SetHairColor(Vector3 color) => m_hairColor = color;
@@ -1766,10 +1712,8 @@ public partial class VisEquipment : MonoBehaviour
 /// <summary>A body left behind: it lies for its time to live, then goes.</summary>
 public partial class Ragdoll : MonoBehaviour
 {
-    public float m_velMultiplier = 1f;
     public float m_ttl;
     public EffectList m_removeEffect = new EffectList();
-    public bool m_dropItems = true;
 
     public void Start()
     {
@@ -1831,7 +1775,6 @@ public partial class Skills : MonoBehaviour
         }
 
         public float GetNextLevelRequirement() => Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
@@ -1876,7 +1819,6 @@ public partial class Skills : MonoBehaviour
         }
     }
 
-    public void ResetSkill(SkillType type) => m_skillData.Remove(type);
 }
 
 /// <summary>What a creature drops when it dies.</summary>
@@ -1891,7 +1833,6 @@ public partial class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -1907,8 +1848,6 @@ public partial class CharacterDrop : MonoBehaviour
             m_character.m_onDeath += OnDeath;
         }
     }
-
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     private void OnDeath()
     {

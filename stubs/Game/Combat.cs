@@ -41,7 +41,6 @@ public partial class HitData
     public struct DamageModPair
     {
         public DamageType m_type;
-        public DamageModifier m_modifier;
     }
 
     [Serializable]
@@ -50,7 +49,6 @@ public partial class HitData
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public DamageTypes Clone() => this;
-        public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -107,7 +105,6 @@ public partial class HitData
     public float m_skillRaiseAmount = 1f;
     public float m_skillLevel;
     public short m_itemLevel;
-    public byte m_itemWorldLevel;
     public HitType m_hitType;
     public float m_healthReturn;
     public float m_radius;
@@ -126,8 +123,6 @@ public partial class HitData
         m_attackerCharacter = attacker;
         m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     }
-
-    public bool HaveAttacker() => m_attackerCharacter != null || m_attacker != ZDOID.None;
 
     public Character GetAttacker()
     {
@@ -162,8 +157,6 @@ public partial class Attack
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
-    public int m_attackRandomAnimations;
-    public int m_attackChainLevels;
     public bool m_loopingAttack;
     public bool m_consumeItem;
     public bool m_hitTerrain = true;
@@ -173,28 +166,16 @@ public partial class Attack
     public float m_attackHealthPercentage;
     public float m_attackAdrenaline;
     public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
-    public float m_recoilPushback;
-    public int m_selfDamage;
-    public string m_attackOriginJoint = "";
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
-    public float m_attackOffset;
     public GameObject m_spawnOnTrigger;
-    public bool m_toggleFlying;
     public bool m_attach;
     public float m_attackAngle = 90f;
     public float m_attackRayWidth;
-    public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
-    public bool m_hitThroughWalls;
-    public bool m_multiHit = true;
-    public float m_lastChainDamageMultiplier = 2f;
     public float m_spawnOnHitChance;
     public GameObject m_spawnOnHit;
     public float m_raiseSkillAmount = 1f;
@@ -203,11 +184,7 @@ public partial class Attack
     public float m_projectileVelMin = 2f;
     public float m_projectileAccuracy = 10f;
     public float m_projectileAccuracyMin = 20f;
-    public bool m_circularProjectileLaunch;
-    public bool m_distributeProjectilesAroundCircle;
-    public bool m_skillAccuracy;
     public bool m_useCharacterFacing;
-    public bool m_useCharacterFacingYAim;
     public float m_launchAngle;
     public int m_projectiles = 1;
     public int m_projectileBursts = 1;
@@ -215,19 +192,12 @@ public partial class Attack
     public bool m_destroyPreviousProjectile;
     public bool m_perBurstResourceUsage;
     public bool m_bowDraw;
-    public float m_drawDurationMin;
-    public float m_drawStaminaDrain;
-    public float m_drawEitrDrain;
-    public string m_reloadAnimation = "";
-    public float m_reloadTime = 2f;
-    public float m_reloadStaminaDrain;
     public bool m_requiresReload;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_hitTerrainEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
     public EffectList m_trailStartEffect = new EffectList();
-    public EffectList m_burstEffect = new EffectList();
 
     // The animation stand-in: the trigger fires this long after the start, and the attack ends at
     // its duration (a looping attack fires again every duration until it is aborted).
@@ -245,9 +215,6 @@ public partial class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
-    public float GetAttackStamina() => m_attackStamina;
-    public float GetAttackEitr() => m_attackEitr;
     public float GetAttackHealth() =>
         m_character == null ? m_attackHealth : m_attackHealth + m_character.GetHealth() * m_attackHealthPercentage / 100f;
 
@@ -313,7 +280,6 @@ public partial class Attack
     }
 
     public bool IsDone() => m_done;
-    public bool CanStartChainAttack() => false;
 
     /// <summary>Stops the attack where it is.</summary>
     public void Abort()
@@ -497,33 +463,23 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public float m_healthReturn;
-    public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_drag;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_doOwnerRaytest;
     public bool m_stayAfterHitStatic;
     public bool m_stayAfterHitDynamic;
     public float m_stayTTL = 1f;
-    public bool m_attachToClosestBone;
-    public float m_attachPenetration;
-    public float m_attachBoneNearify = 0.25f;
     public GameObject m_hideOnHit;
-    public bool m_stopEmittersOnHit = true;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_hitWaterEffects = new EffectList();
-    public bool m_respawnItemOnHit = true;
     public bool m_spawnOnTtl;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
     public int m_spawnCount = 1;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public int m_randomSpawnOnHitCount = 1;
-    public bool m_randomSpawnSkipLava;
-    public bool m_showBreakMessage;
-    public bool m_staticHitOnly;
     public bool m_groundHitOnly;
     public Vector3 m_spawnOffset = Vector3.zero;
     public bool m_copyProjectileRotation = true;
@@ -535,12 +491,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public float m_spawnProjectileRandomDir;
     public bool m_spawnProjectileHemisphereDir;
     public bool m_projectilesInheritHitData;
-    public bool m_onlySpawnedProjectilesDealDamage;
-    public bool m_divideDamageBetweenProjectiles;
-    public bool m_rotateVisual;
-    public float m_rotateVisualY;
     public GameObject m_visual;
-    public bool m_canChangeVisuals;
 
     public Action<Collider, Vector3, bool> m_onHit;
 
@@ -553,7 +504,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
     private int m_statusEffectHash;
     private short m_toolTier;
     private bool m_didHit;
-    private bool m_didBounce;
     private float m_time;
     private HitData m_originalHitData;
     private bool m_hasSetup;
@@ -873,7 +823,6 @@ public partial class Aoe : MonoBehaviour, IProjectile
     public EffectList m_initiateEffect = new EffectList();
     public bool m_useAttackSettings = true;
     public HitData.DamageTypes m_damage;
-    public bool m_scaleDamageByDistance;
     public bool m_dodgeable;
     public bool m_blockable;
     public int m_toolTier;
@@ -886,30 +835,16 @@ public partial class Aoe : MonoBehaviour, IProjectile
     public HitData.DamageTypes m_damagePerLevel;
     public bool m_attackForceForward;
     public GameObject m_spawnOnHitTerrain;
-    public bool m_hitTerrainOnlyOnce;
-    public float m_groundLavaValue = -1f;
     public float m_hitNoise;
-    public bool m_placeOnGround;
     public bool m_randomRotation;
     public int m_maxTargetsFromCenter;
-    public int m_multiSpawnMin;
-    public int m_multiSpawnMax;
-    public float m_multiSpawnDistanceMin;
-    public float m_multiSpawnDistanceMax;
-    public float m_multiSpawnScaleMin;
-    public float m_multiSpawnScaleMax;
-    public float m_multiSpawnSpringDelayMax;
     public float m_chainStartChance;
-    public float m_chainStartChanceFalloff = 0.8f;
     public float m_chainChancePerTarget;
-    public GameObject m_chainObj;
     public Vector2 m_chainStartDelay;
     public int m_chainMinTargets;
     public int m_chainMaxTargets;
     public EffectList m_chainEffects = new EffectList();
-    public float m_damageSelf;
     public bool m_hitOwner;
-    public bool m_hitParent = true;
     public bool m_hitSame;
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
@@ -919,8 +854,6 @@ public partial class Aoe : MonoBehaviour, IProjectile
     public bool m_ignorePVP;
     public Skills.SkillType m_skill;
     public bool m_canRaiseSkill = true;
-    public bool m_useTriggers;
-    public bool m_triggerEnterOnly;
     public float m_radius = 4f;
     public float m_activationDelay;
     public float m_ttl = 4f;
@@ -1169,7 +1102,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public bool m_noRoofWear;
     public bool m_noSupportWear;
-    public bool m_autoCreateFragments = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     private float m_currentHealth = -1f;

@@ -12,9 +12,6 @@ public partial class SEMan
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
     public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
     public static readonly int s_statusEffectLightning = "Lightning".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
-    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
-    public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
 
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;
@@ -118,7 +115,6 @@ public partial class SEMan
     }
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public bool HaveStatusEffectCategory(string cat) => !string.IsNullOrEmpty(cat) && m_statusEffects.Exists(se => se.m_category == cat);
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public void GetHUDStatusEffects(List<StatusEffect> effects)
@@ -185,10 +181,7 @@ public partial class StatusEffect : ScriptableObject
     public string m_name = "";
     public string m_category = "";
     public Sprite m_icon;
-    public bool m_flashIcon;
-    public bool m_cooldownIcon;
     public string m_tooltip = "";
-    public StatusAttribute m_attributes;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_startMessage = "";
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
@@ -196,8 +189,6 @@ public partial class StatusEffect : ScriptableObject
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
     public EffectList m_stopEffects = new EffectList();
-    public float m_cooldown;
-    public string m_activationAnimation = "gpower";
 
     protected Character m_character;
     protected float m_time;
@@ -283,15 +274,11 @@ public partial class StatusEffect : ScriptableObject
     }
 
     public virtual void ResetTime() => m_time = 0f;
-    public float GetDuration() => m_time;
-    public float GetRemaningTime() => m_ttl - m_time;
     public Character GetCharacter() => m_character;
     public virtual string GetTooltipString() => m_tooltip;
-    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
-    public virtual void OnDamaged(HitData hit, Character attacker) { }
 }
 
 /// <summary>A status effect that changes stats: speed, regeneration, health over time.</summary>
@@ -304,30 +291,10 @@ public partial class SE_Stats : StatusEffect
     public float m_healthOverTime;
     public float m_healthOverTimeDuration;
     public float m_healthOverTimeInterval = 5f;
-    public float m_staminaOverTime;
-    public float m_staminaOverTimeDuration;
-    public float m_staminaDrainPerSec;
-    public float m_eitrOverTime;
-    public float m_eitrOverTimeDuration;
-    public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
-    public float m_armorAdd;
-    public float m_armorMultiplier;
-    public Skills.SkillType m_raiseSkill;
-    public float m_raiseSkillModifier;
     public Skills.SkillType m_skillLevel;
-    public float m_skillLevelModifier;
-    public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
-    public Skills.SkillType m_modifyAttackSkill;
-    public float m_damageModifier = 1f;
-    public float m_noiseModifier;
-    public float m_stealthModifier;
-    public float m_addMaxCarryWeight;
     public float m_speedModifier;
-    public Vector3 m_jumpModifier;
-    public float m_maxMaxFallSpeed;
-    public float m_fallDamageModifier;
 
     private float m_tickTimer;
     private float m_healthOverTimeTimer;
@@ -619,7 +586,6 @@ public partial class EffectList
 /// <summary>An effect that fades in and out: its lights follow its active state.</summary>
 public partial class EffectFade : MonoBehaviour
 {
-    public float m_fadeDuration = 1f;
     private bool m_active = true;
 
     public bool IsActive() => m_active;
@@ -676,9 +642,4 @@ public partial class TimedDestruction : MonoBehaviour
 public partial class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
-    public float m_maxPitch = 1f;
-    public float m_minPitch = 1f;
-    public float m_maxVol = 1f;
-    public float m_minVol = 1f;
-    public bool m_playOnAwake = true;
 }

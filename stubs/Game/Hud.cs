@@ -26,7 +26,6 @@ public partial class Localization
     public static Localization instance => m_instance ??= new Localization();
 
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
     public List<string> GetLanguages() => new List<string> { "English" };
 
     /// <summary>Adds or replaces a translation; the key is given without its "$".</summary>
@@ -288,7 +287,6 @@ public partial class Terminal : MonoBehaviour
             return true;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke() ?? new List<string>();
     }
 
     protected virtual void Awake() => InitTerminal();
@@ -410,7 +408,6 @@ public partial class Console : Terminal
         }
     }
 
-    public void SetVisible(bool visible) => m_visible = visible;
 }
 
 /// <summary>The chat window.</summary>
@@ -473,9 +470,6 @@ public partial class ZInput
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     public static float GetMouseScrollWheel() => Input.GetAxis("Mouse ScrollWheel");
-    public static float GetJoyLeftStickX() => 0f;
-    public static float GetJoyLeftStickY() => 0f;
-    public static bool IsGamepadActive() => false;
 
     /// <summary>The pointer in screen pixels (the engine's mouse position).</summary>
     public static Vector3 pointerPosition
@@ -508,7 +502,6 @@ public partial class ZInput
     }
     public static void Scroll(float y) => Input.Scroll(y);
     public static void Bind(string name, KeyCode key) => s_bindings[name] = key;
-    public static KeyCode GetBinding(string name) => s_bindings.TryGetValue(name, out var k) ? k : KeyCode.None;
 
     /// <summary>What the key bound to a button is called on screen.</summary>
     public string GetBoundKeyString(string name, bool emptyNoKeyCode = false)
@@ -551,7 +544,6 @@ public partial class Hud : MonoBehaviour
     public bool m_radialOpen;
     /// <summary>Stand-in: when the eitr and stamina bars last flashed empty (-1 never).</summary>
     public float m_eitrFlashTime = -1f;
-    public float m_staminaFlashTime = -1f;
 
     private void Awake() => instance = this;
 
@@ -567,7 +559,6 @@ public partial class Hud : MonoBehaviour
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
     public static bool InRadial() => instance != null && instance.m_radialOpen;
     public void EitrBarEmptyFlash() => m_eitrFlashTime = Time.time;
-    public void StaminaBarEmptyFlash() => m_staminaFlashTime = Time.time;
 }
 
 /// <summary>The inventory window, with the item on the cursor while one is dragged.</summary>
@@ -620,8 +611,6 @@ public partial class InventoryGui : MonoBehaviour
         m_currentContainer = null;
         SetupDragItem(null, null, 1);
     }
-
-    public Container GetCurrentContainer() => m_currentContainer;
 
     /// <summary>Puts an item on the cursor (null clears it).</summary>
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
@@ -833,34 +822,8 @@ public partial class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_isFreezingAtNight;
-    public bool m_isCold;
-    public bool m_isColdAtNight = true;
     public bool m_alwaysDark;
-    public Color m_ambColorNight = Color.white;
-    public Color m_ambColorDay = Color.white;
-    public Color m_fogColorDay = Color.white;
-    public Color m_fogColorNight = Color.white;
-    public float m_fogDensityDay = 0.001f;
-    public float m_fogDensityNight = 0.001f;
-    public Color m_sunColorDay = Color.white;
-    public Color m_sunColorNight = Color.white;
-    public float m_lightIntensityDay = 1.2f;
-    public float m_lightIntensityNight;
-    public float m_windMin;
-    public float m_windMax = 1f;
-    public GameObject m_envObject;
     public GameObject[] m_psystems;
-    public bool m_psystemsOutsideOnly;
-    public float m_rainCloudAlpha;
-    public AudioClip m_ambientLoop;
-    public float m_ambientVol = 0.3f;
-    public string m_ambientList = "";
-    public string m_musicMorning = "";
-    public string m_musicEvening = "";
-    public string m_musicDay = "";
-    public string m_musicNight = "";
 
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
@@ -913,11 +876,7 @@ public partial class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetEnv(string name) => m_environments.Find(e => e != null && e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public string GetCurrentEnvironmentName() => m_currentEnv?.m_name ?? "";
-    public bool IsWet() => m_currentEnv != null && m_currentEnv.m_isWet;
-    public bool IsCold() => m_currentEnv != null && m_currentEnv.m_isCold;
-    public bool IsFreezing() => m_currentEnv != null && m_currentEnv.m_isFreezing;
 
     /// <summary>Switches weather: the old one's effect objects off, the new one's on.</summary>
     private void SetEnv(EnvSetup env)
@@ -953,7 +912,6 @@ public partial class EnvMan : MonoBehaviour
 /// <summary>A portal: linked to the other portal with the same tag, it sends a player there.</summary>
 public partial class TeleportWorld : MonoBehaviour
 {
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public Transform m_proximityRoot;
     public bool m_allowAllItems;
@@ -1022,7 +980,6 @@ public partial class TeleportWorld : MonoBehaviour
     }
 
     public bool HaveTarget() => GetTarget() != null;
-    public bool TargetFound() => HaveTarget();
 
     public bool Teleport(Player player)
     {
@@ -1063,11 +1020,7 @@ public partial class TeleportWorldTrigger : MonoBehaviour
 /// <summary>A shield dome generator (the plug-in reads its effects).</summary>
 public partial class ShieldGenerator : MonoBehaviour
 {
-    public float m_minShieldRadius = 10f;
-    public float m_maxShieldRadius = 30f;
-    public EffectList m_shieldStart = new EffectList();
     public EffectList m_shieldStop = new EffectList();
-    public EffectList m_shieldLowLoop = new EffectList();
 }
 
 /// <summary>The escape menu.</summary>

@@ -11,8 +11,6 @@ using UnityEngine;
 /// <summary>An item lying in the world, and the data of every item (ItemData, SharedData).</summary>
 public partial class ItemDrop : MonoBehaviour
 {
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
@@ -29,8 +27,6 @@ public partial class ItemDrop : MonoBehaviour
             m_itemData.m_dropPrefab = prefab;
         }
     }
-
-    public ZNetView GetNetView() => m_nview;
 
     public void SetStack(int stack)
     {
@@ -114,7 +110,6 @@ public partial class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public bool m_equipped;
         public Vector2i m_gridPos;
-        public float m_lastAttackTime;
         public GameObject m_lastProjectile;
         public long m_crafterID;
         public string m_crafterName = "";
@@ -170,9 +165,6 @@ public partial class ItemDrop : MonoBehaviour
         public bool IsTwoHanded() =>
             m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft
             || m_shared.m_itemType == ItemType.Bow;
-
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
 
         public float GetWeight() => GetWeight(-1);
         public float GetWeight(int stackOverride)
@@ -307,54 +299,27 @@ public partial class ItemDrop : MonoBehaviour
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public float m_scaleWeightByQuality;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
-            public Vector2i m_trophyPos;
-            public bool m_centerCamera;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
-            public float m_movementModifier;
-            public float m_eitrRegenModifier;
-            public float m_homeItemsStaminaModifier;
-            public float m_heatResistanceModifier;
-            public float m_jumpStaminaModifier;
-            public float m_attackStaminaModifier;
-            public float m_blockStaminaModifier;
-            public float m_dodgeStaminaModifier;
-            public float m_swimStaminaModifier;
-            public float m_sneakStaminaModifier;
-            public float m_runStaminaModifier;
 
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
-            public float m_foodBurnTime;
-            public float m_foodRegen;
-            public bool m_isDrink;
 
             public float m_armor = 10f;
             public float m_armorPerLevel = 1f;
-            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
 
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
             public float m_deflectionForce;
             public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
-            public float m_perfectBlockStaminaRegen;
 
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType;
@@ -365,44 +330,23 @@ public partial class ItemDrop : MonoBehaviour
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public bool m_tamedOnly;
-            public bool m_alwaysRotate;
             public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
             public GameObject m_spawnOnHit;
             public GameObject m_spawnOnHitTerrain;
-            public bool m_projectileToolTier;
 
             public bool m_useDurability;
             public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
-
-            public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
-            public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiWhenFlying = true;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
-            public AiTarget m_aiTargetType;
 
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public StatusEffect m_consumeStatusEffect;
-            public string m_ammoType = "";
 
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
             public EffectList m_trailStartEffect = new EffectList();
 
@@ -431,9 +375,6 @@ public partial class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public void SetSize(int w, int h)
     {
         m_width = w;
@@ -456,9 +397,7 @@ public partial class Inventory
 
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
 
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool IsTeleportable() => m_inventory.TrueForAll(i => i.m_shared.m_teleportable);
 
@@ -503,8 +442,6 @@ public partial class Inventory
         }
         return n;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Exists(i => i.m_shared.m_name == name);
 
     public Vector2i FindEmptySlot(bool topFirst)
     {
@@ -780,12 +717,9 @@ public partial class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     /// <summary>The station level a quality needs: the recipe's base level, one more per quality above 1.</summary>
@@ -888,25 +822,14 @@ public partial class Piece : MonoBehaviour
     public bool m_enabled = true;
     public PieceCategory m_category;
     public bool m_canBeRemoved = true;
-    public bool m_groundPiece;
-    public bool m_groundOnly;
-    public int m_comfort;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public EffectList m_placeEffect = new EffectList();
-
-    private long m_creator;
-
-    public long GetCreator() => m_creator;
-    public void SetCreator(long uid) => m_creator = uid;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
 
     [Serializable]
     public partial class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -932,14 +855,6 @@ public partial class CraftingStation : MonoBehaviour
     public Sprite m_icon;
     public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
-    public int m_useAnimation;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
 
     /// <summary>Stand-in: the station's level (its upgrades' count plus one).</summary>
     public int m_level = 1;
@@ -956,8 +871,6 @@ public partial class CraftingStation : MonoBehaviour
 
     public int GetLevel(bool checkExtensions = true) => Mathf.Max(1, m_level);
     public string GetHoverName() => m_name;
-
-    public static List<CraftingStation> GetAllStations() => m_allStations.FindAll(s => s != null);
 
     public static CraftingStation GetCraftingStation(Vector3 point)
     {

@@ -59,7 +59,6 @@ public struct Vector2i : IEquatable<Vector2i>
 public static class ZLog
 {
     public static void Log(object o) => System.Console.WriteLine(o);
-    public static void DevLog(object o) => System.Console.WriteLine(o);
     public static void LogWarning(object o) => System.Console.WriteLine("[Warning] " + o);
     public static void LogError(object o) => System.Console.WriteLine("[Error] " + o);
 }
@@ -85,7 +84,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
 
     public long UserID => m_userID;
     public uint ID => m_id;
-    public bool IsNone() => m_userID == 0L && m_id == 0u;
 
     public static bool operator ==(ZDOID a, ZDOID b) => a.m_userID == b.m_userID && a.m_id == b.m_id;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
@@ -199,10 +197,6 @@ public partial class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out var v) ? v : ZDOID.None;
 
-    public bool RemoveInt(string name) => m_ints.Remove(name.GetStableHashCode());
-    public bool RemoveLong(string name) => m_longs.Remove(name.GetStableHashCode());
-    public bool RemoveFloat(string name) => m_floats.Remove(name.GetStableHashCode());
-
     public override string ToString() => "ZDO " + m_uid;
 }
 
@@ -210,17 +204,12 @@ public partial class ZDO
 public static class ZDOVars
 {
     public static readonly int s_tag = "tag".GetStableHashCode();
-    public static readonly int s_tagauthor = "tagauthor".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
-    public static readonly int s_target = "target".GetStableHashCode();
 }
 
 /// <summary>Every network object of this process, by id, with the sector lookups the scene uses.</summary>
@@ -282,10 +271,6 @@ public partial class ZDOMan
         zdo.MarkDestroyed();
     }
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
-
     /// <summary>The ZDOs in the zones within <paramref name="area"/> zones of <paramref name="sector"/>;
     /// distant-flagged ones within twice that go to the second list when one is given.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -305,8 +290,6 @@ public partial class ZDOMan
             }
         }
     }
-
-    public void FindObjects(Vector2i sector, List<ZDO> objects) => FindSectorObjects(sector, 0, objects);
 
     public void ShutDown()
     {
@@ -329,13 +312,10 @@ public partial class ZNet : MonoBehaviour
 
     /// <summary>Stand-in: whether this process is the server (single player is). A test sets it.</summary>
     public bool m_isServer = true;
-    /// <summary>Stand-in: whether the local player is an admin on a server they don't host.</summary>
-    public bool m_localAdmin;
 
     private double m_netTime = 2040.0;
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
-    private Vector3 m_referencePosition;
 
     private void Awake()
     {
@@ -364,20 +344,9 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public static long GetUID() => ZDOMan.GetSessionID();
-    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_localAdmin;
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
-    public void SetNetTime(double time) => m_netTime = time;
 
-    public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-
-    public int GetNrOfPlayers() => 1;
-    public string GetWorldName() => "StandIn";
 }
 
 /// <summary>A call by name with typed arguments, held for a registered name.</summary>
@@ -687,8 +656,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) && p != null ? p : null;
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public List<string> GetPrefabNames()
     {
         var names = new List<string>();
@@ -724,10 +691,6 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-
-    public int NrOfInstances() => m_instances.Count;
 
     /// <summary>Makes the object for a ZDO (one arriving from elsewhere, or one kept while unloaded).</summary>
     public GameObject CreateObject(ZDO zdo)
@@ -769,8 +732,6 @@ public partial class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 point) => true;
-
     internal ZDO TakeInitZDO()
     {
         var z = m_initZDO;
@@ -795,8 +756,6 @@ public partial class ZSyncTransform : MonoBehaviour
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
     public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 
     private ZNetView m_nview;
 
@@ -864,8 +823,6 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-
     public bool GetLocationIcon(string name, out Vector3 pos) => m_locationIcons.TryGetValue(name, out pos);
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
@@ -876,7 +833,6 @@ public partial class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    public bool IsZoneLoaded(Vector3 point) => true;
 }
 
 /// <summary>What the game knows of the local character between sessions: name, id, bed.</summary>
@@ -894,7 +850,6 @@ public partial class PlayerProfile
     }
 
     public string GetName() => m_playerName;
-    public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
@@ -935,7 +890,6 @@ public partial class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public static bool IsPaused() => false;
 
     // Stand-in: leaving the world: the profile keeps the local player's data and the player goes.
     public void Logout()
@@ -999,8 +953,6 @@ public partial struct GameVersion
 public partial class Version
 {
     public static GameVersion CurrentVersion { get; } = new GameVersion(0, 221, 4);
-    public static uint m_networkVersion = 34;
-    public static string GetVersionString(bool includeMercurialHash = false) => CurrentVersion.ToString();
 }
 
 public static partial class Utils
@@ -1038,8 +990,6 @@ public static partial class Utils
         float dz = a.z - b.z;
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
-
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
 
     public static Transform FindChild(Transform parent, string name)
     {

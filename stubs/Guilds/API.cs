@@ -19,8 +19,6 @@ namespace Guilds
             name = player.GetPlayerName(),
         };
 
-        public static PlayerReference fromPlayerId(long playerId, string name = "") => new PlayerReference { id = playerId.ToString(), name = name };
-
         public bool Equals(PlayerReference other) => id == other.id;
         public override bool Equals(object obj) => obj is PlayerReference r && Equals(r);
         public override int GetHashCode() => id?.GetHashCode() ?? 0;
@@ -80,8 +78,6 @@ namespace Guilds
         public static Guild GetGuild(string name) => Guilds.FirstOrDefault(g => g.Name == name);
 
         public static Guild GetGuild(int id) => Guilds.FirstOrDefault(g => g.General.id == id);
-
-        public static List<Guild> GetGuilds() => Guilds.ToList();
 
         /// <summary>A new guild (null when the name is taken), led by the given player if any.</summary>
         public static Guild CreateGuild(string name, PlayerReference? leader = null)

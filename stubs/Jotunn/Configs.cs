@@ -90,25 +90,13 @@ namespace Jotunn.Configs
     /// <summary>What ConfigurationManager shows of a setting; Jotunn's sync reads IsAdminOnly.</summary>
     public class ConfigurationManagerAttributes
     {
-        public bool? ShowRangeAsPercent;
         public Action<ConfigEntryBase> CustomDrawer;
-        public bool? Browsable;
-        public string Category;
         public object DefaultValue;
-        public bool? HideDefaultButton;
-        public bool? HideSettingName;
         public string Description;
-        public string DispName;
         public int? Order;
-        public bool? ReadOnly;
-        public bool? IsAdvanced;
-        public Func<object, string> ObjToStr;
-        public Func<string, object> StrToObj;
 
         /// <summary>Synced from the server, and only admins may change it there.</summary>
         public bool IsAdminOnly { get; set; }
 
-        /// <summary>Whether this player may edit it (admins, or any setting not admin-only).</summary>
-        public bool IsUnlocked { get; internal set; } = true;
     }
 }

@@ -11,8 +11,6 @@ namespace Jotunn.Entities
     /// <summary>Base of everything a mod adds through Jotunn.</summary>
     public abstract class CustomEntity
     {
-        /// <summary>The BepInEx plug-in that added it (null when not known).</summary>
-        public BepInEx.BepInPlugin SourceMod { get; internal set; }
     }
 
     /// <summary>A prefab a mod adds; the game's network scene gets it when prefabs are registered.</summary>

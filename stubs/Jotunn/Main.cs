@@ -32,7 +32,6 @@ namespace Jotunn
             }
         }
 
-        public static GameObject GetRootObject() => RootObject;
     }
 
     /// <summary>Jotunn's log source ("Jotunn"), for the managers' own messages.</summary>

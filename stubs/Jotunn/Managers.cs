@@ -123,8 +123,6 @@ namespace Jotunn.Managers
             }
         }
 
-        public void DestroyPrefab(string name) => RemovePrefab(name);
-
         /// <summary>Raises OnVanillaPrefabsAvailable (each handler on its own).</summary>
         public static void RaiseVanillaPrefabsAvailable() =>
             JotunnLog.SafeInvoke(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
@@ -392,8 +390,6 @@ namespace Jotunn.Managers
 
         public static CommandManager Instance => _instance ??= new CommandManager();
 
-        public IReadOnlyList<ConsoleCommand> CustomCommands => _commands.AsReadOnly();
-
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (cmd == null || string.IsNullOrEmpty(cmd.Name))
@@ -465,8 +461,6 @@ namespace Jotunn.Managers
         {
             if (customLocalization != null && !_localizations.Contains(customLocalization)) Register(customLocalization);
         }
-
-        public IEnumerable<CustomLocalization> Localizations => _localizations.AsReadOnly();
 
         /// <summary>The translation of a token ("$item_x" or "item_x") in a language, falling back to English.</summary>
         public bool TryTranslate(string token, out string translation, string language = DefaultLanguage)

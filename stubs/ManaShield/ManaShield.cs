@@ -15,9 +15,6 @@ namespace ManaShield
 
         private static readonly Dictionary<string, float> ManaItemsByPrefab = new Dictionary<string, float>();
 
-        /// <summary>Mana each registered item gives while carried, by prefab name.</summary>
-        public static IReadOnlyDictionary<string, float> ManaItems => ManaItemsByPrefab;
-
         /// <summary>Registers (or re-rates) an item that gives Mana while carried; 0 or less takes it off.</summary>
         public static void RegisterManaItem(string prefabName, float mana)
         {

@@ -41,7 +41,6 @@ namespace UnityEngine
             return type == null ? null : CreateInstance(type);
         }
 
-        public void SetDirty() { }
     }
 
     public static class Resources
@@ -102,16 +101,12 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object =>
             Loadable.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Value).OfType<T>().ToArray();
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
-        public static void UnloadAsset(Object o) { }
-        public static AsyncOperation UnloadUnusedAssets() => new();
     }
 
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
         public float progress => 1f;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
     }
 }

@@ -23,13 +23,6 @@ namespace UnityEngine
         public int frequency { get; private set; } = 44100;
         /// <summary>Seconds: samples / frequency.</summary>
         public float length => frequency <= 0 ? 0 : (float)samples / frequency;
-        public bool ambisonic => false;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, channels = Math.Max(1, channels), frequency = frequency };
@@ -66,17 +59,11 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public bool mute;
         public int priority = 128;
-        public float panStereo;
         public float spatialBlend;
-        public bool spatialize;
-        public float reverbZoneMix = 1f;
-        public float dopplerLevel = 1f;
         public float spread;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
-        public bool bypassEffects, bypassListenerEffects, bypassReverbZones, ignoreListenerVolume, ignoreListenerPause;
-        public AudioVelocityUpdateMode velocityUpdateMode;
 
         // The playback state belongs to this instance only (a copy made by Instantiate starts afresh).
         private int _stateOwner;
@@ -120,7 +107,6 @@ namespace UnityEngine
                 _startTime = (_paused ? _pausedAt : Time.time) - value / Math.Max(Math.Abs(pitch), 1e-4f);
             }
         }
-        public int timeSamples { get => clip == null ? 0 : (int)(time * clip.frequency); set => time = clip == null ? 0 : (float)value / clip.frequency; }
 
         public bool isPlaying
         {
@@ -144,7 +130,6 @@ namespace UnityEngine
             Play();
             _startTime = Time.time + delay;
         }
-        public void PlayScheduled(double time) => Play();
         public void Stop()
         {
             Own();

@@ -358,13 +358,7 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         /// <summary>This frame's wheel movement (y is the usual wheel); cleared at the end of a frame.</summary>
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool mousePresent => true;
         public static string inputString { get; set; } = "";
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static IMECompositionMode imeCompositionMode { get; set; }
 
         // ---- what the game reads ----
         public static bool GetKey(KeyCode key) => Held.Contains(key) || TapRelease.Contains(key);
@@ -389,8 +383,6 @@ namespace UnityEngine
             }
             return Axes.TryGetValue(name, out var v) ? v : 0f;
         }
-        public static float GetAxisRaw(string name) => GetAxis(name);
-        public static void ResetInputAxes() => Reset();
 
         // ---- what a caller sets (stand-in only) ----
         /// <summary>Holds (true) or releases (false) a key or mouse button; down/up show for one frame.</summary>
@@ -414,9 +406,6 @@ namespace UnityEngine
         }
         public static void SetMouseButton(int button, bool held) => SetKey(KeyCode.Mouse0 + button, held);
         public static void ClickMouseButton(int button) => Press(KeyCode.Mouse0 + button);
-        public static void SetAxis(string name, float value) => Axes[name] = value;
-        /// <summary>Binds a virtual button name (GetButton) to a key.</summary>
-        public static void BindButton(string name, KeyCode key) => Buttons[name] = key;
         /// <summary>Wheel movement for the next frame (Unity's mouseScrollDelta.y, 1 per notch).</summary>
         public static void Scroll(float y) => mouseScrollDelta = new Vector2(0, y);
 

@@ -110,7 +110,6 @@ namespace UnityEngine
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => Lerp(a, b, t);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.magnitude > max ? v.normalized * max : v;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -127,11 +126,7 @@ namespace UnityEngine
         public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
         public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
         public static Vector3 Normalize(Vector3 v) => v.normalized;
-        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * (Dot(axis, Cross(a, b)) < 0 ? -1 : 1);
         public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadians, float maxMagnitude)
         {
             var angle = Angle(current, target) * Mathf.Deg2Rad;
@@ -159,8 +154,6 @@ namespace UnityEngine
             return r;
         }
         public static Vector3 operator *(Vector3 a, Vector3 b) => Scale(a, b);
-        public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
     }
 
     [Serializable]
@@ -319,9 +312,6 @@ namespace UnityEngine
         public void Normalize() => this = normalized;
         public static Quaternion Normalize(Quaternion q) => q.normalized;
         public void Set(float nx, float ny, float nz, float nw) { x = nx; y = ny; z = nz; w = nw; }
-        public void SetLookRotation(Vector3 forward, Vector3 up) => this = LookRotation(forward, up);
-        public void SetFromToRotation(Vector3 from, Vector3 to) => this = FromToRotation(from, to);
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) => Slerp(a, b, Mathf.Clamp01(t));
         public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) => Slerp(a, b, Mathf.Clamp01(t));
         public void ToAngleAxis(out float angle, out Vector3 axis)
         {
@@ -351,10 +341,6 @@ namespace UnityEngine
         public static Color grey => gray;
         public static Color green => new(0, 1, 0);
         public static Color blue => new(0, 0, 1);
-        public static Color cyan => new(0, 1, 1);
-        public static Color magenta => new(1, 0, 1);
-        public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public float this[int i]
         {
             get => i switch { 0 => r, 1 => g, 2 => b, _ => a };
@@ -473,7 +459,6 @@ namespace UnityEngine
             var b = max;
             return new Vector3(Mathf.Clamp(p.x, a.x, b.x), Mathf.Clamp(p.y, a.y, b.y), Mathf.Clamp(p.z, a.z, b.z));
         }
-        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -508,7 +493,6 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
         public Vector3 origin { get; set; }
         public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-        public Vector3 GetPoint(float d) => origin + _direction * d;
         public override string ToString() => $"Origin: {origin}, Dir: {_direction}";
     }
 
@@ -519,9 +503,6 @@ namespace UnityEngine
         public float distance;
         public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
         public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
-        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0;
-        public Vector3 ClosestPointOnPlane(Vector3 p) => p - normal * GetDistanceToPoint(p);
         public bool Raycast(Ray ray, out float enter)
         {
             var vdot = Vector3.Dot(ray.direction, normal);
@@ -551,7 +532,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0, 1);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a == b ? 0 : Clamp01((v - a) / (b - a));
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -572,12 +552,10 @@ namespace UnityEngine
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Exp(float a) => MathF.Exp(a);
         public static float Floor(float a) => MathF.Floor(a);
-        public static float Ceil(float a) => MathF.Ceiling(a);
         public static int FloorToInt(float a) => (int)MathF.Floor(a);
         public static int CeilToInt(float a) => (int)MathF.Ceiling(a);
         public static int RoundToInt(float a) => (int)MathF.Round(a, MidpointRounding.ToEven);
         public static float Round(float a) => MathF.Round(a, MidpointRounding.ToEven);
-        public static float DeltaAngle(float a, float b) { var d = Repeat(b - a, 360); return d > 180 ? d - 360 : d; }
         public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public static float Min(params float[] v) { var m = v[0]; foreach (var x in v) m = MathF.Min(m, x); return m; }
@@ -587,10 +565,6 @@ namespace UnityEngine
         public static float Log(float a) => MathF.Log(a);
         public static float Log(float a, float b) => MathF.Log(a, b);
         public static float Log10(float a) => MathF.Log10(a);
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float MoveTowardsAngle(float a, float b, float d) { var delta = DeltaAngle(a, b); return -d < delta && delta < d ? b : MoveTowards(a, a + delta, d); }
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-        public static int NextPowerOfTwo(int v) { var p = 1; while (p < v) p <<= 1; return p; }
         public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime) =>
             SmoothDamp(current, target, ref velocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
         public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime)
@@ -634,7 +608,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random _rng = new(12345);
-        public static void InitState(int seed) => _rng = new System.Random(seed);
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);

@@ -297,7 +297,6 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine c) => _routines.RemoveAll(r => r.it == c?.Routine);
         public void StopCoroutine(IEnumerator c) => _routines.RemoveAll(r => r.it == c);
-        public void StopAllCoroutines() => _routines.Clear();
         public void Invoke(string method, float time) => Engine.Later(time, this, () => Engine.Call(this, method));
         public void InvokeRepeating(string method, float time, float rate) => Engine.Repeat(time, rate, this, () => Engine.Call(this, method));
         public void CancelInvoke() => Engine.CancelFor(this);
@@ -332,10 +331,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static double timeAsDouble => time;
     }
 
     public static class Debug
@@ -343,12 +339,10 @@ namespace UnityEngine
         public static void Log(object m) => Console.WriteLine(m);
         public static void LogWarning(object m) => Console.WriteLine("[Warning] " + m);
         public static void LogError(object m) => Console.WriteLine("[Error] " + m);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 
     public static class Application
     {
-        public static bool isBatchMode => true;
         public static bool isPlaying => true;
         public static string version => "0.221.4";
         public static bool isFocused => true;

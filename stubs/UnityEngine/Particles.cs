@@ -87,12 +87,8 @@ namespace UnityEngine
 
             public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
             public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
 
             public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor) => m_Mode switch
@@ -125,8 +121,6 @@ namespace UnityEngine
             public Burst(float time, short count) : this(time, (float)count) { }
             public Burst(float time, float count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
             public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-            public short minCount { get => (short)count.constantMin; set => count.constantMin = value; }
-            public short maxCount { get => (short)count.constantMax; set => count.constantMax = value; }
         }
 
         public struct Particle
@@ -142,7 +136,6 @@ namespace UnityEngine
             public Vector3 position, velocity;
             public float startSize, startLifetime, rotation;
             public Color32 startColor;
-            public bool applyShapeToPosition;
         }
 
         // ---- the settings, kept as data that Instantiate copies ----
@@ -225,22 +218,11 @@ namespace UnityEngine
         [SerializeField] private ShapeData m_Shape = new();
         [SerializeField] private ColorData m_ColorOverLifetime = new();
         [SerializeField] private ColorData m_ColorBySpeed = new();
-        [SerializeField] private CurveData m_SizeOverLifetime = new();
-        [SerializeField] private CurveData m_SizeBySpeed = new();
-        [SerializeField] private CurveData m_VelocityOverLifetime = new();
-        [SerializeField] private CurveData m_LimitVelocity = new();
-        [SerializeField] private CurveData m_ForceOverLifetime = new();
-        [SerializeField] private CurveData m_RotationOverLifetime = new();
-        [SerializeField] private CurveData m_InheritVelocity = new();
         [SerializeField] private NoiseData m_Noise = new();
         [SerializeField] private TrailData m_Trails = new();
         [SerializeField] private LightsData m_Lights = new();
         [SerializeField] private EnabledData m_Collision = new();
         [SerializeField] private EnabledData m_Trigger = new();
-        [SerializeField] private EnabledData m_SubEmitters = new();
-        [SerializeField] private EnabledData m_TextureSheet = new();
-        [SerializeField] private EnabledData m_ExternalForces = new();
-        [SerializeField] private EnabledData m_CustomData = new();
 
         // ---- the modules: handles onto the data ----
         public struct MainModule
@@ -254,12 +236,9 @@ namespace UnityEngine
             public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
             public float startDelayMultiplier { get => d.startDelayMultiplier; set => d.startDelayMultiplier = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-            public float startLifetimeMultiplier { get => d.startLifetime.constantMax; set { var c = d.startLifetime; c.constantMax = value; d.startLifetime = c; } }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
-            public float startSpeedMultiplier { get => d.startSpeed.constantMax; set { var c = d.startSpeed; c.constantMax = value; d.startSpeed = c; } }
             public bool startSize3D { get => d.startSize3D; set => d.startSize3D = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-            public float startSizeMultiplier { get => d.startSize.constantMax; set { var c = d.startSize; c.constantMax = value; d.startSize = c; } }
             public MinMaxCurve startSizeX { get => d.startSizeX; set => d.startSizeX = value; }
             public MinMaxCurve startSizeY { get => d.startSizeY; set => d.startSizeY = value; }
             public MinMaxCurve startSizeZ { get => d.startSizeZ; set => d.startSizeZ = value; }
@@ -290,15 +269,9 @@ namespace UnityEngine
             internal EmissionModule(EmissionData data) { d = data; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => d.rateOverTime.constantMax; set { var c = d.rateOverTime; c.constantMax = value; d.rateOverTime = c; } }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
-            public float rateOverDistanceMultiplier { get => d.rateOverDistance.constantMax; set { var c = d.rateOverDistance; c.constantMax = value; d.rateOverDistance = c; } }
-            public int burstCount { get => d.bursts.Length; set { var b = d.bursts; Array.Resize(ref b, value); d.bursts = b; } }
             public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
             public void SetBursts(Burst[] bursts, int size) => d.bursts = bursts.Take(size).ToArray();
-            public int GetBursts(Burst[] bursts) { var n = Math.Min(bursts.Length, d.bursts.Length); Array.Copy(d.bursts, bursts, n); return n; }
-            public Burst GetBurst(int i) => d.bursts[i];
-            public void SetBurst(int i, Burst b) => d.bursts[i] = b;
         }
 
         public struct ShapeModule
@@ -373,8 +346,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => d.x; set => d.x = value; }
             public MinMaxCurve y { get => d.y; set => d.y = value; }
             public MinMaxCurve z { get => d.z; set => d.z = value; }
-            public MinMaxCurve speedModifier { get => d.value; set => d.value = value; }
-            public float speedModifierMultiplier { get => d.multiplier; set => d.multiplier = value; }
             public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
         }
 
@@ -384,8 +355,6 @@ namespace UnityEngine
             internal LimitVelocityOverLifetimeModule(CurveData data) { d = data; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve limit { get => d.value; set => d.value = value; }
-            public float limitMultiplier { get => d.multiplier; set => d.multiplier = value; }
-            public float dampen { get => d.x.constant; set => d.x = value; }
             public float drag { get => d.y.constant; set => d.y = value; }
         }
 
@@ -406,7 +375,6 @@ namespace UnityEngine
             internal RotationOverLifetimeModule(CurveData data) { d = data; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve z { get => d.z; set => d.z = value; }
-            public float zMultiplier { get => d.multiplier; set => d.multiplier = value; }
         }
 
         public struct InheritVelocityModule
@@ -424,7 +392,6 @@ namespace UnityEngine
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
             public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
-            public float strengthMultiplier { get => d.strength.constantMax; set { var c = d.strength; c.constantMax = value; d.strength = c; } }
             public float frequency { get => d.frequency; set => d.frequency = value; }
             public MinMaxCurve scrollSpeed { get => d.scrollSpeed; set => d.scrollSpeed = value; }
             public bool damping { get => d.damping; set => d.damping = value; }
@@ -440,7 +407,6 @@ namespace UnityEngine
             public ParticleSystemTrailTextureMode textureMode { get => d.textureMode; set => d.textureMode = value; }
             public float ratio { get => d.ratio; set => d.ratio = value; }
             public MinMaxCurve lifetime { get => d.lifetime; set => d.lifetime = value; }
-            public float lifetimeMultiplier { get => d.lifetime.constantMax; set { var c = d.lifetime; c.constantMax = value; d.lifetime = c; } }
             public float minVertexDistance { get => d.minVertexDistance; set => d.minVertexDistance = value; }
             public bool worldSpace { get => d.worldSpace; set => d.worldSpace = value; }
             public bool dieWithParticles { get => d.dieWithParticles; set => d.dieWithParticles = value; }
@@ -462,9 +428,7 @@ namespace UnityEngine
             public bool sizeAffectsRange { get => d.sizeAffectsRange; set => d.sizeAffectsRange = value; }
             public bool alphaAffectsIntensity { get => d.alphaAffectsIntensity; set => d.alphaAffectsIntensity = value; }
             public MinMaxCurve range { get => d.range; set => d.range = value; }
-            public float rangeMultiplier { get => d.range.constantMax; set { var c = d.range; c.constantMax = value; d.range = c; } }
             public MinMaxCurve intensity { get => d.intensity; set => d.intensity = value; }
-            public float intensityMultiplier { get => d.intensity.constantMax; set { var c = d.intensity; c.constantMax = value; d.intensity = c; } }
             public int maxLights { get => d.maxLights; set => d.maxLights = value; }
         }
 
@@ -481,25 +445,13 @@ namespace UnityEngine
         public ShapeModule shape => new(m_Shape);
         public ColorOverLifetimeModule colorOverLifetime => new(m_ColorOverLifetime);
         public ColorBySpeedModule colorBySpeed => new(m_ColorBySpeed);
-        public SizeOverLifetimeModule sizeOverLifetime => new(m_SizeOverLifetime);
-        public SizeBySpeedModule sizeBySpeed => new(m_SizeBySpeed);
-        public VelocityOverLifetimeModule velocityOverLifetime => new(m_VelocityOverLifetime);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new(m_LimitVelocity);
-        public ForceOverLifetimeModule forceOverLifetime => new(m_ForceOverLifetime);
-        public RotationOverLifetimeModule rotationOverLifetime => new(m_RotationOverLifetime);
-        public InheritVelocityModule inheritVelocity => new(m_InheritVelocity);
         public NoiseModule noise => new(m_Noise);
         public TrailModule trails => new(m_Trails);
         public LightsModule lights => new(m_Lights);
         public CollisionModule collision => new(m_Collision);
         public TriggerModule trigger => new(m_Trigger);
-        public SubEmittersModule subEmitters => new(m_SubEmitters);
-        public TextureSheetAnimationModule textureSheetAnimation => new(m_TextureSheet);
-        public ExternalForcesModule externalForces => new(m_ExternalForces);
-        public CustomDataModule customData => new(m_CustomData);
 
         public uint randomSeed;
-        public bool useAutoRandomSeed = true;
 
         // ---- playback ----
         // The state belongs to this instance only (a copy made by Instantiate starts afresh).
@@ -621,9 +573,6 @@ namespace UnityEngine
             }
         }
         public void Emit(EmitParams p, int count) => Emit(count);
-        public void TriggerSubEmitter(int index) { }
-        public int GetParticles(Particle[] particles) => 0;
-        public void SetParticles(Particle[] particles, int size) { }
 
         private float Elapsed => (_paused ? _pausedAt : Time.time) - _startTime;
         private float Lifetime => m_Main.startLifetime.Max;
@@ -700,30 +649,14 @@ namespace UnityEngine
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => Targets(withChildren).Any(ps => ps.isPlaying || ps.isPaused);
 
-        public float totalTime => Elapsed;
-        public bool proceduralSimulationSupported => true;
     }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public Mesh mesh;
-        public Material trailMaterial;
-        public float minParticleSize;
-        public float maxParticleSize = 0.5f;
-        public float lengthScale = 2f;
-        public float velocityScale;
-        public float cameraVelocityScale;
-        public float normalDirection = 1f;
-        public float sortingFudge;
-        public float shadowBias;
         public Vector3 pivot;
-        public Vector3 flip;
         public ParticleSystemRenderSpace alignment;
-        public ParticleSystemSortMode sortMode;
-        public bool allowRoll = true;
-        public bool enableGPUInstancing = true;
-        public int meshCount => mesh != null ? 1 : 0;
         public int GetMeshes(Mesh[] meshes)
         {
             if (mesh == null || meshes.Length == 0) return 0;

@@ -64,7 +64,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new() { m_Mask = v };
 
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] names)
         {
             var mask = 0;
@@ -90,14 +89,10 @@ namespace UnityEngine
         public Collider collider => _collider;
         public Transform transform => _collider != null ? _collider.transform : null;
         public Rigidbody rigidbody => _collider != null ? _collider.attachedRigidbody : null;
-        public Vector3 barycentricCoordinate { get; set; }
-        public Vector2 textureCoord => Vector2.zero;
-        public int triangleIndex => -1;
     }
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
@@ -108,21 +103,17 @@ namespace UnityEngine
         [SerializeField] private bool m_Enabled = true;
         [SerializeField] private bool m_IsTrigger;
         public PhysicsMaterial sharedMaterial;
-        public float contactOffset = 0.01f;
-        public bool providesContacts;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
         public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>() : null;
-        public bool hasModifiableContacts { get; set; }
 
         /// <summary>The world-space box around the shape.</summary>
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
 
         /// <summary>The point of the shape nearest to p; p itself when p is inside.</summary>
         public Vector3 ClosestPoint(Vector3 p) => Closest(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
 
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
@@ -535,33 +526,18 @@ namespace UnityEngine
         [SerializeField] private bool m_UseGravity = true;
         public float mass = 1f;
         public float linearDamping;
-        public float angularDamping = 0.05f;
         public RigidbodyConstraints constraints;
-        public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
-        public bool detectCollisions = true;
-        public float maxAngularVelocity = 7f;
-        public float sleepThreshold = 0.005f;
-        public Vector3 centerOfMass;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
 
         public Vector3 linearVelocity { get => m_Velocity; set => m_Velocity = value; }
         [Obsolete("Use linearVelocity")] public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         /// <summary>The body's position, which is its transform's.</summary>
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public bool IsSleeping() => false;
         public void Sleep() => m_Velocity = m_AngularVelocity = Vector3.zero;
-        public void WakeUp() { }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public Vector3 GetPointVelocity(Vector3 p) => m_Velocity + Vector3.Cross(m_AngularVelocity, p - worldCenterOfMass);
 
         public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
@@ -580,8 +556,6 @@ namespace UnityEngine
                 _ => f,
             };
         }
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force) { }
         public void AddExplosionForce(float force, Vector3 at, float radius, float upwards = 0, ForceMode mode = ForceMode.Force)
         {
             var d = position - at;
@@ -649,10 +623,8 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
         /// <summary>False: Engine.Step moves no bodies and sends no trigger messages (Simulate still does).</summary>
         public static bool autoSimulation { get; set; } = true;
-        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
         /// <summary>Stand-in: whether the ground plane at y = 0 exists.</summary>
         public static bool groundEnabled { get; set; } = true;
 
@@ -818,9 +790,6 @@ namespace UnityEngine
             OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.ClosestPoint(point);
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { }
-        public static void SyncTransforms() { }
 
         private static float SegmentDistance(Collider c, Vector3 a, Vector3 b)
         {

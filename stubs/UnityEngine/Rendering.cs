@@ -37,11 +37,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get; set; } = 2000;
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
-        public int GetPropertyCount() => Properties.Count;
-        public string GetPropertyName(int i) => Properties.OrderBy(p => p, StringComparer.Ordinal).ElementAt(i);
-        public int FindPropertyIndex(string n) => Properties.OrderBy(p => p, StringComparer.Ordinal).ToList().IndexOf(n);
 
         /// <summary>A registered shader by name, or null.</summary>
         public static Shader Find(string name)
@@ -78,12 +73,6 @@ namespace UnityEngine
         internal static string NameOf(int id) => id > 0 && id <= IdNames.Count ? IdNames[id - 1] : "";
 
         private static readonly Dictionary<string, object> Globals = new(StringComparer.Ordinal);
-        public static void SetGlobalColor(string n, Color c) => Globals[n] = c;
-        public static void SetGlobalFloat(string n, float f) => Globals[n] = f;
-        public static void SetGlobalVector(string n, Vector4 v) => Globals[n] = v;
-        public static void SetGlobalTexture(string n, Texture t) => Globals[n] = t;
-        public static Color GetGlobalColor(string n) => Globals.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public static float GetGlobalFloat(string n) => Globals.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public static void EnableKeyword(string k) => Globals["kw:" + k] = true;
         public static void DisableKeyword(string k) => Globals.Remove("kw:" + k);
         public static bool IsKeywordEnabled(string k) => Globals.ContainsKey("kw:" + k);
@@ -162,12 +151,8 @@ namespace UnityEngine
         public Shader shader { get => _shader; set => _shader = value; }
         /// <summary>The queue set on the material, else the shader's.</summary>
         public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : _shader?.renderQueue ?? 2000; set => _renderQueue = value; }
-        public int rawRenderQueue => _renderQueue;
-        public int passCount => 1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public string[] shaderKeywords
         {
             get => Keywords.OrderBy(k => k, StringComparer.Ordinal).ToArray();
@@ -177,11 +162,6 @@ namespace UnityEngine
         /// <summary>True when the shader declares the property.</summary>
         public bool HasProperty(string n) => n != null && _shader != null && _shader.Properties.Contains(n);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
-        public bool HasColor(string n) => HasProperty(n);
-        public bool HasFloat(string n) => HasProperty(n);
-        public bool HasTexture(string n) => HasProperty(n);
-        public bool HasVector(string n) => HasProperty(n);
-        public bool HasInt(string n) => HasProperty(n);
 
         private T Get<T>(string n, T fallback)
         {
@@ -201,9 +181,7 @@ namespace UnityEngine
         public void SetFloat(string n, float f) => Values[n] = f;
         public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
         public int GetInt(string n) => (int)GetFloat(n);
-        public int GetInteger(string n) => GetInt(n);
         public void SetInt(string n, int i) => Values[n] = (float)i;
-        public void SetInteger(string n, int i) => SetInt(n, i);
         public void SetInt(int id, int i) => SetInt(Shader.NameOf(id), i);
         public Vector4 GetVector(string n) => Values.TryGetValue(n, out var v) ? v switch { Vector4 x => x, Color c => c, _ => default } : default;
         public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
@@ -213,24 +191,12 @@ namespace UnityEngine
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void SetTexture(string n, Texture t) => Values[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
-        public Vector2 GetTextureOffset(string n) => Values.TryGetValue(n + "_ST_offset", out var v) && v is Vector2 x ? x : Vector2.zero;
-        public void SetTextureOffset(string n, Vector2 v) => Values[n + "_ST_offset"] = v;
-        public Vector2 GetTextureScale(string n) => Values.TryGetValue(n + "_ST_scale", out var v) && v is Vector2 x ? x : Vector2.one;
-        public void SetTextureScale(string n, Vector2 v) => Values[n + "_ST_scale"] = v;
-        public float[] GetFloatArray(string n) => Values.TryGetValue(n, out var v) ? v as float[] : null;
-        public void SetFloatArray(string n, float[] v) => Values[n] = v;
-        public void SetColorArray(string n, Color[] v) => Values[n] = v;
-        public void SetVectorArray(string n, Vector4[] v) => Values[n] = v;
         public string[] GetTexturePropertyNames() => _shader == null ? Array.Empty<string>() :
             _shader.Properties.Where(p => p.EndsWith("Tex") || p.EndsWith("Map") || Values.TryGetValue(p, out var v) && v is Texture).ToArray();
 
         public void EnableKeyword(string k) => Keywords.Add(k);
         public void DisableKeyword(string k) => Keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => Keywords.Contains(k);
-        public void SetKeyword(string k, bool on) { if (on) Keywords.Add(k); else Keywords.Remove(k); }
-        public void SetOverrideTag(string tag, string value) => Tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void SetShaderPassEnabled(string pass, bool enabled) { }
         public void Lerp(Material a, Material b, float t)
         {
             foreach (var k in a.Values.Keys.Union(b.Values.Keys).ToArray())
@@ -240,8 +206,6 @@ namespace UnityEngine
                 Values[k] = x is Color c1 && y is Color c2 ? Color.Lerp(c1, c2, t) : x is float f1 && y is float f2 ? Mathf.Lerp(f1, f2, t) : y ?? x;
             }
         }
-
-        public void CopyPropertiesFromMaterial(Material m) => CopyFrom(m, false);
 
         private void CopyFrom(Material m, bool all)
         {
@@ -274,7 +238,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> _values = new(StringComparer.Ordinal);
-        public bool isEmpty => _values.Count == 0;
         public void Clear() => _values.Clear();
         public void SetColor(string n, Color c) => _values[n] = c;
         public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
@@ -328,14 +291,12 @@ namespace UnityEngine
                 while (_submeshes.Count > Math.Max(1, value)) _submeshes.RemoveAt(_submeshes.Count - 1);
             }
         }
-        public IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => Read(_vertices); set => _vertices = Copy(value); }
         public Vector3[] normals { get => Read(_normals); set => _normals = Copy(value); }
         public Vector4[] tangents { get => Read(_tangents); set => _tangents = Copy(value); }
         public Vector2[] uv { get => Read(_uv); set => _uv = Copy(value); }
         public Vector2[] uv2 { get => Read(_uv2); set => _uv2 = Copy(value); }
         public Color[] colors { get => Read(_colors); set => _colors = Copy(value); }
-        public Color32[] colors32 { get => Read(_colors).Select(c => (Color32)c).ToArray(); set => _colors = value?.Select(c => (Color)c).ToArray() ?? Array.Empty<Color>(); }
         public int[] triangles
         {
             get => Read(_submeshes.SelectMany(s => s).ToArray());
@@ -357,8 +318,6 @@ namespace UnityEngine
         }
         private static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
 
-        public int[] GetTriangles(int submesh) => Read(_submeshes[submesh]);
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true)
         {
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
@@ -366,22 +325,10 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetTriangles(indices, submesh, calculateBounds);
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetNormals(List<Vector3> v) => normals = v.ToArray();
-        public void SetColors(List<Color> v) => colors = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else uv2 = v.ToArray(); }
         public void SetUVs(int channel, Vector2[] v) { if (channel == 0) uv = v; else uv2 = v; }
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(vertices); }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(normals); }
-        public void GetUVs(int channel, List<Vector2> list) { list.Clear(); list.AddRange(channel == 0 ? uv : uv2); }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) _readable = false; }
-        /// <summary>Stand-in: marks the mesh as imported without Read/Write (vertex reads then throw).</summary>
-        public void SetReadable(bool readable) => _readable = readable;
 
         public void Clear() => Clear(false);
         public void Clear(bool keepVertexLayout)
@@ -434,7 +381,6 @@ namespace UnityEngine
             }
             _normals = n;
         }
-        public void RecalculateTangents() => _tangents = new Vector4[_vertices.Length];
 
         internal override Object CloneAsset()
         {
@@ -488,15 +434,6 @@ namespace UnityEngine
         public int sortingOrder;
         public string sortingLayerName = "Default";
         public int sortingLayerID;
-        public uint renderingLayerMask = 1;
-        public int lightmapIndex = -1;
-        public bool forceRenderingOff;
-        public bool allowOcclusionWhenDynamic = true;
-        public bool staticShadowCaster;
-        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode;
-        public Transform probeAnchor;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         /// <summary>Whether it would be drawn: enabled on an active object (no culling here).</summary>
@@ -574,12 +511,6 @@ namespace UnityEngine
             _instancedBy = GetInstanceID();
         }
 
-        public void GetSharedMaterials(List<Material> list) { list.Clear(); list.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> list) { list.Clear(); list.AddRange(materials); }
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
-        public void GetPropertyBlock(MaterialPropertyBlock dst) => (_block ?? new MaterialPropertyBlock()).CopyInto(dst);
-        public void SetPropertyBlock(MaterialPropertyBlock src) => _block = src?.Copy();
-
         /// <summary>World box: the mesh's bounds through the transform, or a point at the object.</summary>
         public virtual Bounds bounds
         {
@@ -600,22 +531,17 @@ namespace UnityEngine
                 return b;
             }
         }
-        public Bounds localBounds { get => LocalMesh()?.bounds ?? default; set { } }
 
         internal virtual Mesh LocalMesh() => GetComponent<MeshFilter>()?.sharedMesh;
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;
-        public Transform[] bones = Array.Empty<Transform>();
-        public Transform rootBone;
-        public bool updateWhenOffscreen;
         public SkinQuality quality;
         internal override Mesh LocalMesh() => sharedMesh;
         public void BakeMesh(Mesh into)
@@ -628,8 +554,6 @@ namespace UnityEngine
                 into.RecalculateBounds();
             }
         }
-        public float GetBlendShapeWeight(int i) => 0f;
-        public void SetBlendShapeWeight(int i, float w) { }
     }
 
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
@@ -645,13 +569,9 @@ namespace UnityEngine
         public float widthMultiplier = 1f;
         public bool useWorldSpace = true;
         public bool loop;
-        public int numCapVertices;
-        public int numCornerVertices;
         public Gradient colorGradient = new();
-        public AnimationCurve widthCurve = AnimationCurve.Constant(0, 1, 1);
         public LineAlignment alignment;
         public LineTextureMode textureMode;
-        public bool generateLightingData;
 
         public int positionCount
         {
@@ -703,7 +623,6 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public bool emitting = true;
         public float minVertexDistance = 0.1f;
-        public bool autodestruct;
         public Gradient colorGradient = new();
         public void Clear() { }
     }
@@ -712,7 +631,6 @@ namespace UnityEngine
     {
         public Sprite sprite;
         public Color color = Color.white;
-        public bool flipX, flipY;
         public Vector2 size = Vector2.one;
     }
 
@@ -726,17 +644,9 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
         public LightShadows shadows;
-        public float shadowStrength = 1f;
-        public float bounceIntensity = 1f;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
         public LightRenderMode renderMode;
         public int cullingMask = -1;
-        public Texture cookie;
-        public LightmapBakeType lightmapBakeType = LightmapBakeType.Realtime;
     }
 
     public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
@@ -756,11 +666,6 @@ namespace UnityEngine
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new(0.19f, 0.3f, 0.47f, 0);
         public RenderTexture targetTexture;
-        public bool allowHDR = true;
-        public bool allowMSAA = true;
-        public bool useOcclusionCulling = true;
-        public float stereoSeparation;
-        public DepthTextureMode depthTextureMode;
         public Rect rect = new(0, 0, 1, 1);
         private float _aspect = -1f;
 
@@ -768,13 +673,11 @@ namespace UnityEngine
         public static Camera main => allCameras.FirstOrDefault(c => c.CompareTag("MainCamera"));
         public static Camera current => main;
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
         public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
         public Rect pixelRect => new(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight);
         public float aspect { get => _aspect > 0 ? _aspect : pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; set => _aspect = value; }
-        public void ResetAspect() => _aspect = -1f;
         public Vector3 velocity => Vector3.zero;
 
         private Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
@@ -811,7 +714,6 @@ namespace UnityEngine
             var far = ViewportToWorldPoint(new Vector3(v.x, v.y, 1f));
             return new Ray(transform.position, far - transform.position);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
         public void Render() { }
         public void CopyFrom(Camera other)
         {
@@ -850,7 +752,6 @@ namespace UnityEngine
         private GradientColorKey[] m_ColorKeys = { new(Color.white, 0f), new(Color.white, 1f) };
         private GradientAlphaKey[] m_AlphaKeys = { new(1f, 0f), new(1f, 1f) };
         public GradientMode mode;
-        public ColorSpace colorSpace;
 
         /// <summary>A copy of the colour keys (assign to change).</summary>
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = Sorted(value, k => k.time); }
@@ -919,7 +820,6 @@ namespace UnityEngine
     public class AnimationCurve
     {
         private Keyframe[] m_Keys;
-        public WrapMode preWrapMode, postWrapMode;
         public AnimationCurve(params Keyframe[] keys) { m_Keys = (keys ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToArray(); }
         public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToArray(); }
         public int length => m_Keys.Length;
@@ -930,14 +830,12 @@ namespace UnityEngine
             m_Keys = m_Keys.Append(k).OrderBy(x => x.time).ToArray();
             return Array.IndexOf(m_Keys, k);
         }
-        public void RemoveKey(int i) => m_Keys = m_Keys.Where((_, j) => j != i).ToArray();
         public static AnimationCurve Constant(float t0, float t1, float v) => new(new Keyframe(t0, v), new Keyframe(t1, v));
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             var s = t1 == t0 ? 0 : (v1 - v0) / (t1 - t0);
             return new AnimationCurve(new Keyframe(t0, v0, 0, s), new Keyframe(t1, v1, s, 0));
         }
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new(new Keyframe(t0, v0), new Keyframe(t1, v1));
         public float Evaluate(float t)
         {
             if (m_Keys.Length == 0) return 0;

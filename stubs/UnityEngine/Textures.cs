@@ -50,14 +50,10 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
         public TextureDimension dimension => TextureDimension.Tex2D;
-        public Vector2 texelSize => new(width == 0 ? 0 : 1f / width, height == 0 ? 0 : 1f / height);
         public uint updateCount { get; protected set; }
-        public void IncrementUpdateCount() => updateCount++;
 
         /// <summary>The pixels, row 0 at the bottom (null for a texture without any).</summary>
         internal abstract Color[] Data { get; }
@@ -135,7 +131,6 @@ namespace UnityEngine
         public override int height { get => base.height; set => throw new UnityException("Can't set the height of a Texture2D; use Reinitialize"); }
         public override bool isReadable => _readable;
         public override int mipmapCount => _mipCount;
-        public bool alphaIsTransparency { get; set; }
         internal override Color[] Data => _pixels;
 
         private bool EightBit => format is TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.RGB24 or TextureFormat.BGRA32
@@ -267,8 +262,6 @@ namespace UnityEngine
             return true;
         }
         public bool Resize(int w, int h) => Reinitialize(w, h);
-        public void Compress(bool highQuality) { }
-        public byte[] GetRawTextureData() => GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
         public void LoadRawTextureData(byte[] data)
         {
             var px = new Color32[width * height];
@@ -292,10 +285,6 @@ namespace UnityEngine
             return t;
         }
         public static Texture2D whiteTexture => PlainTexture("UnityWhite", Color.white);
-        public static Texture2D blackTexture => PlainTexture("UnityBlack", new Color(0, 0, 0, 0));
-        public static Texture2D grayTexture => PlainTexture("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D redTexture => PlainTexture("UnityRed", Color.red);
-        public static Texture2D normalTexture => PlainTexture("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
 
         internal override Object CloneAsset()
         {
@@ -331,9 +320,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB => true;
         public override int width
         {
@@ -350,9 +336,6 @@ namespace UnityEngine
 
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
@@ -372,8 +355,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Stand-in: how many temporary targets are handed out and not released.</summary>
-        public static int TemporaryCount => Pool.Count;
     }
 
     /// <summary>Drawing into render textures (see the top of this file).</summary>
@@ -468,7 +449,6 @@ namespace UnityEngine
 
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
     }
 
     /// <summary>The low-level drawing state: the active target's clear and the pixel matrix.</summary>
@@ -478,17 +458,10 @@ namespace UnityEngine
         private static Ortho _current;
         private static readonly Stack<Ortho> Stack = new();
 
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
-        public static bool invertCulling { get; set; }
-        public static bool sRGBWrite { get; set; }
-        public static bool wireframe { get; set; }
-
         internal static Ortho Matrix(RenderTexture rt) => _current.set ? _current : new Ortho { left = 0, right = rt.width, bottom = 0, top = rt.height, set = true };
 
         public static void PushMatrix() => Stack.Push(_current);
         public static void PopMatrix() => _current = Stack.Count > 0 ? Stack.Pop() : default;
-        public static void LoadIdentity() => _current = default;
-        public static void LoadOrtho() => _current = new Ortho { left = 0, right = 1, bottom = 0, top = 1, set = true };
         /// <summary>The active target's pixels: (0,0) bottom left, (width, height) top right.</summary>
         public static void LoadPixelMatrix() => _current = default;
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) =>
@@ -506,12 +479,9 @@ namespace UnityEngine
 
         public static void Begin(int mode) { }
         public static void End() { }
-        public static void Vertex(Vector3 v) { }
-        public static void Vertex3(float x, float y, float z) { }
         public static void Color(Color c) { }
         public static void TexCoord2(float x, float y) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventId) { }
     }
 
     /// <summary>A 4x4 matrix (column-major as Unity): translation, rotation and scale.</summary>
@@ -533,9 +503,6 @@ namespace UnityEngine
         public static Matrix4x4 Translate(Vector3 p) => TRS(p, Quaternion.identity, Vector3.one);
         public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
         public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-        public Vector3 MultiplyPoint3x4(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z + m03, m10 * v.x + m11 * v.y + m12 * v.z + m13, m20 * v.x + m21 * v.y + m22 * v.z + m23);
-        public Vector3 MultiplyPoint(Vector3 v) => MultiplyPoint3x4(v);
-        public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         public Vector3 GetPosition() => new(m03, m13, m23);
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -562,14 +529,10 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public bool packed => false;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public Bounds bounds => new(new Vector3((rect.width / 2 - pivot.x) / pixelsPerUnit, (rect.height / 2 - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-        public Texture2D associatedAlphaSplitTexture => null;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default, bool generateFallbackPhysicsShape = false)

@@ -28,10 +28,6 @@ namespace UnityEngine
         public static float dpi => 96f;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new() { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static Rect safeArea => new(0, 0, width, height);
-        public static int sleepTimeout { get; set; }
         public static void SetResolution(int w, int h, bool fullscreen)
         {
             width = w;
@@ -57,9 +53,7 @@ namespace UnityEngine
 
     public static class Cursor
     {
-        public static CursorLockMode lockState { get; set; }
         public static bool visible { get; set; } = true;
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode mode) { }
     }
 
     public enum CursorMode { Auto, ForceSoftware }
@@ -79,7 +73,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D { get => new(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z); set { m_AnchoredPosition = value; var p = localPosition; p.z = value.z; localPosition = p; } }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
 
@@ -216,8 +209,6 @@ namespace UnityEngine
             m_AnchoredPosition = ap;
         }
 
-        public void ForceUpdateRectTransforms() { }
-
         internal void CopyLayout(RectTransform from)
         {
             m_AnchorMin = from.m_AnchorMin;
@@ -256,7 +247,6 @@ namespace UnityEngine
             return true;
         }
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
-        public static Rect PixelAdjustRect(RectTransform rect, Canvas canvas) => rect.rect;
     }
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
@@ -271,12 +261,7 @@ namespace UnityEngine
         public bool overrideSorting;
         public string sortingLayerName = "Default";
         public int sortingLayerID;
-        public bool pixelPerfect;
         public float referencePixelsPerUnit = 100f;
-        public float planeDistance = 100f;
-        public Camera worldCamera;
-        public int targetDisplay;
-        public AdditionalCanvasShaderChannels additionalShaderChannels;
         private float _scaleFactor = 1f;
 
         /// <summary>The UI scale: its CanvasScaler's, else the one set (1 by default).</summary>
@@ -289,7 +274,6 @@ namespace UnityEngine
             }
             set => _scaleFactor = value;
         }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
             get
@@ -304,26 +288,20 @@ namespace UnityEngine
             }
         }
         public Rect pixelRect => new(0, 0, Screen.width, Screen.height);
-        public static void ForceUpdateCanvases() { }
     }
 
     public class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
     }
 
     public sealed class CanvasRenderer : Component
     {
         private Color _color = Color.white;
-        private float _alpha = 1f;
         public bool cull;
         public void SetColor(Color c) => _color = c;
         public Color GetColor() => _color;
-        public void SetAlpha(float a) => _alpha = a;
-        public float GetAlpha() => _alpha;
         public void Clear() { }
     }
 
@@ -333,9 +311,6 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public Material material;
         public int fontSize = 16;
-        public bool dynamic = true;
-        public static Font CreateDynamicFontFromOSFont(string name, int size) => new(name) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
@@ -394,7 +369,6 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => _destroyed;
     }
 
     public abstract class BaseRaycaster : UIBehaviour { }
@@ -403,7 +377,6 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool sendNavigationEvents = true;
         public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
         /// <summary>Whether the pointer is over an active raycast-target graphic of an overlay canvas.</summary>
         public bool IsPointerOverGameObject() => UI.GraphicRaycaster.TopAt(Input.mousePosition) != null;
@@ -426,10 +399,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution = new(800, 600);
         public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
-        public Unit physicalUnit = Unit.Points;
-        public float fallbackScreenDPI = 96f;
-        public float defaultSpriteDPI = 96f;
-        public float dynamicPixelsPerUnit = 1f;
 
         /// <summary>Unity's scale factor for the current Screen size.</summary>
         internal float Factor()
@@ -462,8 +431,6 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : BaseRaycaster
     {
         public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics = true;
-        public BlockingObjects blockingObjects;
 
         /// <summary>Stand-in: the raycast-target graphics of this canvas under the point, topmost first.</summary>
         public List<Graphic> RaycastAll(Vector2 screenPoint)
@@ -497,30 +464,17 @@ namespace UnityEngine.UI
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
         [SerializeField] private Material m_Material;
-        public Vector4 raycastPadding;
-        private float _fadeAlpha = 1f;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public virtual Material material { get => m_Material; set => m_Material = value; }
-        public virtual Material materialForRendering => m_Material;
-        public virtual Material defaultMaterial => null;
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public int depth => transform.GetSiblingIndex();
-        /// <summary>Stand-in: the alpha a CrossFadeAlpha was heading to.</summary>
-        public float CrossFadeTarget => _fadeAlpha;
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
         public virtual void SetNativeSize() { }
         public virtual void Rebuild(CanvasUpdate update) { }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => _fadeAlpha = alpha;
-        public virtual void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => m_Color = useAlpha ? target : new Color(target.r, target.g, target.b, m_Color.a);
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
     }
 
@@ -528,8 +482,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
-        public bool isMaskingGraphic;
     }
 
     public class Image : MaskableGraphic
@@ -549,15 +501,10 @@ namespace UnityEngine.UI
         public FillMethod fillMethod = FillMethod.Radial360;
         public bool fillClockwise = true;
         public int fillOrigin;
-        public bool fillCenter = true;
         public bool preserveAspect;
-        public bool useSpriteMesh;
-        public float pixelsPerUnitMultiplier = 1f;
-        public float alphaHitTestMinimumThreshold;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude() > 0;
         public Sprite activeSprite => overrideSprite != null ? overrideSprite : m_Sprite;
         public override Texture mainTexture => activeSprite?.texture;
         public float preferredWidth => activeSprite?.rect.width ?? 0f;
@@ -581,7 +528,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
-        public Rect uvRect = new(0, 0, 1, 1);
         public override Texture mainTexture => texture;
     }
 
@@ -592,12 +538,6 @@ namespace UnityEngine.UI
         public int fontSize = 14;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool supportRichText = true;
-        public bool resizeTextForBestFit;
-        public int resizeTextMinSize = 10, resizeTextMaxSize = 40;
-        public float lineSpacing = 1f;
-        public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
         public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f;
     }
@@ -628,10 +568,7 @@ namespace UnityEngine.UI
     public class Toggle : Selectable
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-        private bool _isOn;
         public ToggleEvent onValueChanged = new();
-        public bool isOn { get => _isOn; set { if (_isOn != value) { _isOn = value; onValueChanged.Invoke(value); } } }
-        public void SetIsOnWithoutNotify(bool v) => _isOn = v;
     }
 
     public class Slider : Selectable
@@ -650,15 +587,10 @@ namespace UnityEngine.UI
                 if (v != _value) { _value = v; onValueChanged.Invoke(v); }
             }
         }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, _value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
-        public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
     }
 
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout;
-        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public int layoutPriority = 1;
     }
 
     public class Mask : UIBehaviour { public bool showMaskGraphic = true; }
@@ -694,15 +626,10 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         public Material material;
-        public int atlasWidth = 1024, atlasHeight = 1024;
-        public FaceInfo faceInfo;
-        public static TMP_FontAsset CreateFontAsset(Font font) => new() { name = font?.name ?? "", material = font?.material };
     }
 
     public struct FaceInfo
     {
-        public string familyName;
-        public float pointSize, lineHeight, ascentLine, descentLine;
     }
 
     /// <summary>TextMeshPro's text: the string and how it is set (nothing is laid out).</summary>
@@ -712,35 +639,18 @@ namespace TMPro
         [SerializeField] private TMP_FontAsset m_fontAsset;
         [SerializeField] private Material m_sharedMaterial;
         public float fontSize = 36f;
-        public float fontSizeMin = 18f, fontSizeMax = 72f;
-        public bool enableAutoSizing;
         public FontStyles fontStyle;
-        public FontWeight fontWeight = FontWeight.Regular;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode;
         public bool richText = true;
-        public bool isRightToLeftText;
-        public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing;
         public Vector4 margin;
-        public Color32 faceColor = new(255, 255, 255, 255);
         public Color32 outlineColor = new(0, 0, 0, 255);
         public float outlineWidth;
-        public bool autoSizeTextContainer;
-        public int maxVisibleCharacters = 99999, maxVisibleLines = 99999;
-        public bool parseCtrlCharacters = true;
-        public bool extraPadding;
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
         public TMP_FontAsset font { get => m_fontAsset; set { m_fontAsset = value; if (value != null && value.material != null) m_sharedMaterial = value.material; } }
         public Material fontSharedMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
-        public Material fontMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
-        public Material[] fontSharedMaterials { get => m_sharedMaterial == null ? Array.Empty<Material>() : new[] { m_sharedMaterial }; set => m_sharedMaterial = value?.FirstOrDefault(); }
         public override Material material { get => m_sharedMaterial; set => m_sharedMaterial = value; }
-        [Obsolete("Use textWrappingMode")]
-        public bool enableWordWrapping { get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
-        public HorizontalAlignmentOptions horizontalAlignment { get => (HorizontalAlignmentOptions)((int)alignment & 0xFF); set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF00) | (int)value); }
-        public VerticalAlignmentOptions verticalAlignment { get => (VerticalAlignmentOptions)((int)alignment & 0xFF00); set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF) | (int)value); }
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         /// <summary>A rough size: half the font size per visible character, one line high per line.</summary>
@@ -748,16 +658,10 @@ namespace TMPro
         public float preferredHeight => GetParsedText().Split('\n').Length * fontSize * 1.2f;
         public Vector2 GetPreferredValues() => new(preferredWidth, preferredHeight);
         public Vector2 GetPreferredValues(string t) => new((t ?? "").Length * fontSize * 0.5f, fontSize * 1.2f);
-        public float renderedWidth => preferredWidth;
-        public float renderedHeight => preferredHeight;
-        public bool isTextOverflowing => false;
-        public int textLength => GetParsedText().Length;
 
         public void SetText(string t) => text = t;
         public void SetText(string format, float a) => text = format.Replace("{0}", a.ToString(System.Globalization.CultureInfo.InvariantCulture));
         public void SetText(System.Text.StringBuilder sb) => text = sb?.ToString();
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-        public void UpdateMeshPadding() { }
         /// <summary>The text without its rich-text tags.</summary>
         public string GetParsedText() => richText ? Regex.Replace(m_text ?? "", "<[^<>]*>", "") : m_text ?? "";
     }
@@ -775,19 +679,12 @@ namespace TMPro
         [Serializable] public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
         private string _text = "";
-        public TMP_Text textComponent;
         public Graphic placeholder;
-        public int characterLimit;
-        public bool readOnly;
         public SubmitEvent onEndEdit = new();
         public SubmitEvent onSubmit = new();
         public OnChangeEvent onValueChanged = new();
         public string text { get => _text; set { var v = value ?? ""; if (v != _text) { _text = v; onValueChanged.Invoke(v); } } }
         public bool isFocused { get; private set; }
-        public int caretPosition { get; set; }
-        public void SetTextWithoutNotify(string v) => _text = v ?? "";
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
         public override void Select() { base.Select(); isFocused = true; }
         /// <summary>Stand-in: the user types the text and presses Enter.</summary>
         public void Submit(string typed)

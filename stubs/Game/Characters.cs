@@ -129,18 +129,6 @@ public partial class Character : MonoBehaviour, IDestructible
         }
     }
 
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in s_characters)
-        {
-            if (c != null && Vector3.Distance(c.transform.position, point) < range)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     // ------------------------------------------------------------------ identity and state
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
@@ -179,14 +167,6 @@ public partial class Character : MonoBehaviour, IDestructible
     public float GetHealth() => m_currentHealth < 0f ? GetMaxHealth() : m_currentHealth;
     public virtual float GetMaxHealth() => m_maxHealth < 0f ? m_health : m_maxHealth;
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
-    public void SetMaxHealth(float health)
-    {
-        m_maxHealth = health;
-        if (GetHealth() > health)
-        {
-            StoreHealth(health);
-        }
-    }
     public void SetHealth(float health)
     {
         StoreHealth(Mathf.Clamp(health, 0f, GetMaxHealth()));
@@ -780,40 +760,6 @@ public partial class Humanoid : Character
         return true;
     }
 
-    public void HideHandItems()
-    {
-        if (m_leftItem == null && m_rightItem == null)
-        {
-            return;
-        }
-        var left = m_leftItem;
-        var right = m_rightItem;
-        UnequipItem(m_leftItem);
-        UnequipItem(m_rightItem);
-        m_hiddenLeftItem = left;
-        m_hiddenRightItem = right;
-    }
-
-    public void ShowHandItems()
-    {
-        var left = m_hiddenLeftItem;
-        var right = m_hiddenRightItem;
-        if (left == null && right == null)
-        {
-            return;
-        }
-        m_hiddenLeftItem = null;
-        m_hiddenRightItem = null;
-        if (left != null)
-        {
-            EquipItem(left);
-        }
-        if (right != null)
-        {
-            EquipItem(right);
-        }
-    }
-
     private void SetupVisEquipment()
     {
         if (m_visEquipment == null)
@@ -949,11 +895,6 @@ public partial class Humanoid : Character
     public void OnAttackTrigger()
     {
         m_currentAttack?.OnAttackTrigger();
-    }
-
-    public void AbortAttack()
-    {
-        m_currentAttack?.Abort();
     }
 
     public override void Stagger(Vector3 forceDirection)
@@ -1101,22 +1042,6 @@ public partial class Player : Humanoid
         }
     }
 
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDist = maxRange;
-        foreach (var p in s_players)
-        {
-            float d = p != null ? Vector3.Distance(p.transform.position, point) : float.MaxValue;
-            if (d < bestDist)
-            {
-                best = p;
-                bestDist = d;
-            }
-        }
-        return best;
-    }
-
     public void SetLocalPlayer() => m_localPlayer = this;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -1158,11 +1083,6 @@ public partial class Player : Humanoid
     // ------------------------------------------------------------------ stats
 
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
-    public void SetMaxStamina(float stamina, bool flashBar)
-    {
-        m_maxStamina = stamina;
-        m_stamina = Mathf.Min(m_stamina, stamina);
-    }
     public override void UseStamina(float stamina)
     {
         if (stamina <= 0f || m_godMode)
@@ -1176,11 +1096,6 @@ public partial class Player : Humanoid
     public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
-    public void SetMaxEitr(float eitr, bool flashBar)
-    {
-        m_maxEitr = eitr;
-        m_eitr = Mathf.Min(m_eitr, eitr);
-    }
     public override void UseEitr(float eitr)
     {
         if (eitr <= 0f || m_godMode)
@@ -1313,23 +1228,6 @@ public partial class Player : Humanoid
         if (dodge)
         {
             Dodge(m_moveDir.sqrMagnitude > 1e-4f ? m_moveDir : transform.forward);
-        }
-    }
-
-    public void SetMouseLook(Vector2 mouseLook)
-    {
-        var look = GetLookDir();
-        var yaw = Quaternion.AngleAxis(mouseLook.x, Vector3.up);
-        var right = Vector3.Cross(Vector3.up, look);
-        var pitch = right.sqrMagnitude > 1e-6f ? Quaternion.AngleAxis(-mouseLook.y, right.normalized) : Quaternion.identity;
-        var next = yaw * pitch * look;
-        if (Mathf.Abs(next.normalized.y) < 0.99f)
-        {
-            SetLookDir(next);
-        }
-        else
-        {
-            SetLookDir(yaw * look);
         }
     }
 
@@ -1805,18 +1703,6 @@ public partial class Skills : MonoBehaviour
             return;
         }
         GetSkill(type).Raise(factor);
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
-        {
-            if (type != SkillType.None && type != SkillType.All && string.Equals(type.ToString(), name, StringComparison.OrdinalIgnoreCase))
-            {
-                var skill = GetSkill(type);
-                skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
-            }
-        }
     }
 
 }

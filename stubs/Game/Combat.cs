@@ -35,8 +35,6 @@ public partial class HitData
         Lightning = 256, Poison = 512, Spirit = 1024, Physical = 31, Elemental = 448
     }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
     [Serializable]
     public struct DamageModPair
     {
@@ -1123,16 +1121,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         {
             Destroy();
         }
-    }
-
-    public bool Repair()
-    {
-        if (GetHealth() >= m_health)
-        {
-            return false;
-        }
-        m_currentHealth = m_health;
-        return true;
     }
 
     public void Destroy()

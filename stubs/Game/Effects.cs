@@ -117,17 +117,6 @@ public partial class SEMan
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
-    public void GetHUDStatusEffects(List<StatusEffect> effects)
-    {
-        foreach (var se in m_statusEffects)
-        {
-            if (se.m_icon != null)
-            {
-                effects.Add(se);
-            }
-        }
-    }
-
     /// <summary>One step of every effect; the ones whose time is up are removed.</summary>
     public void Update(float dt)
     {
@@ -176,7 +165,6 @@ public partial class SEMan
 /// <summary>A status effect: a named asset, copied onto a character, where it lives its time to live.</summary>
 public partial class StatusEffect : ScriptableObject
 {
-    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
 
     public string m_name = "";
     public string m_category = "";
@@ -547,22 +535,6 @@ public partial class EffectList
             list.Add(go);
         }
         return list.ToArray();
-    }
-
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null)
-        {
-            return false;
-        }
-        foreach (var effect in m_effectPrefabs)
-        {
-            if (effect != null && effect.m_enabled)
-            {
-                return true;
-            }
-        }
-        return false;
     }
 
     private static Transform FindChild(Transform parent, string name)

@@ -28,30 +28,6 @@ public partial class ItemDrop : MonoBehaviour
         }
     }
 
-    public void SetStack(int stack)
-    {
-        m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
-        m_nview?.GetZDO()?.Set(ZDOVars.s_stack, m_itemData.m_stack);
-    }
-
-    public bool RemoveOne()
-    {
-        if (m_itemData.m_stack <= 1)
-        {
-            if (ZNetScene.instance != null)
-            {
-                ZNetScene.instance.Destroy(gameObject);
-            }
-            else
-            {
-                Destroy(gameObject);
-            }
-            return true;
-        }
-        SetStack(m_itemData.m_stack - 1);
-        return false;
-    }
-
     /// <summary>Spawns an item into the world from its drop prefab, with a copy of its data.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -97,8 +73,6 @@ public partial class ItemDrop : MonoBehaviour
             Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe,
             FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes
         }
-
-        public enum AiTarget { Enemy, FriendHurt, Friend }
 
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -182,11 +156,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetDurabilityPercentage()
-        {
-            float max = GetMaxDurability();
-            return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max);
-        }
 
         public float GetArmor() => GetArmor(m_quality, m_worldLevel);
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
@@ -202,16 +171,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public float GetDeflectionForce() => GetDeflectionForce(m_quality);
         public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
-
-        public Sprite GetIcon()
-        {
-            var icons = m_shared.m_icons;
-            if (icons == null || icons.Length == 0)
-            {
-                return null;
-            }
-            return icons[Mathf.Clamp(m_variant, 0, icons.Length - 1)];
-        }
 
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
 
@@ -400,16 +359,6 @@ public partial class Inventory
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool IsTeleportable() => m_inventory.TrueForAll(i => i.m_shared.m_teleportable);
-
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (var item in m_inventory)
-        {
-            w += item.GetWeight();
-        }
-        return w;
-    }
 
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
@@ -853,8 +802,6 @@ public partial class CraftingStation : MonoBehaviour
 
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
 
     /// <summary>Stand-in: the station's level (its upgrades' count plus one).</summary>
     public int m_level = 1;
@@ -872,29 +819,6 @@ public partial class CraftingStation : MonoBehaviour
     public int GetLevel(bool checkExtensions = true) => Mathf.Max(1, m_level);
     public string GetHoverName() => m_name;
 
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (var s in m_allStations)
-        {
-            if (s != null && s.isActiveAndEnabled && Vector3.Distance(s.transform.position, point) <= s.m_discoverRange)
-            {
-                return s;
-            }
-        }
-        return null;
-    }
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (var s in m_allStations)
-        {
-            if (s != null && s.isActiveAndEnabled && s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild)
-            {
-                return s;
-            }
-        }
-        return null;
-    }
 }
 
 /// <summary>The game's item, recipe and status-effect registry.</summary>
@@ -937,15 +861,6 @@ public partial class ObjectDB : MonoBehaviour
         }
     }
 
-    /// <summary>Copies another database's contents (the game does this from the start scene's).</summary>
-    public void CopyOtherDB(ObjectDB other)
-    {
-        m_items = new List<GameObject>(other.m_items);
-        m_recipes = new List<Recipe>(other.m_recipes);
-        m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
-        UpdateRegisters();
-    }
-
     public GameObject GetItemPrefab(string name)
     {
         if (string.IsNullOrEmpty(name))
@@ -969,22 +884,6 @@ public partial class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var item) && item != null ? item : null;
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        if (item == null)
-        {
-            return null;
-        }
-        foreach (var recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
 
     /// <summary>The status effect whose name hashes to <paramref name="nameHash"/>.</summary>
     public StatusEffect GetStatusEffect(int nameHash)

@@ -521,28 +521,8 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership()
-    {
-        if (IsValid() && !IsOwner())
-        {
-            m_zdo.SetOwner(ZDOMan.GetSessionID());
-        }
-    }
     public void ResetZDO() => m_zdo = null;
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null)
-        {
-            m_zdo.Persistent = persistent;
-        }
-    }
-    public void SetLocalScale(Vector3 scale)
-    {
-        transform.localScale = scale;
-        m_zdo?.Set("scale", scale);
-    }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcHandler(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcHandler(f);
@@ -655,19 +635,6 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) && p != null ? p : null;
-
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (var p in m_namedPrefabs.Values)
-        {
-            if (p != null)
-            {
-                names.Add(p.name);
-            }
-        }
-        return names;
-    }
 
     /// <summary>Registers a prefab by its name (stand-in convenience; Jotunn adds to the lists).</summary>
     public void AddPrefab(GameObject prefab)
@@ -982,13 +949,6 @@ public static partial class Utils
         }
         int i = name.IndexOfAny(new[] { '(', ' ' });
         return i >= 0 ? name.Substring(0, i) : name;
-    }
-
-    public static float DistanceXZ(Vector3 a, Vector3 b)
-    {
-        float dx = a.x - b.x;
-        float dz = a.z - b.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
     public static Transform FindChild(Transform parent, string name)

@@ -71,14 +71,6 @@ namespace Jotunn.Managers
             return CreateClonedPrefab(name, source);
         }
 
-        /// <summary>An empty prefab with a name (and a network view in the game).</summary>
-        public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(PrefabContainer.transform);
-            return go;
-        }
-
         public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
 
         public void AddPrefab(CustomPrefab customPrefab)
@@ -112,15 +104,6 @@ namespace Jotunn.Managers
             if (string.IsNullOrEmpty(name)) return null;
             if (Prefabs.TryGetValue(name, out var custom)) return custom.Prefab;
             return Cache.GetPrefab<GameObject>(name);
-        }
-
-        public void RemovePrefab(string name)
-        {
-            if (Prefabs.TryGetValue(name, out var custom))
-            {
-                Prefabs.Remove(name);
-                if (custom.Prefab != null) UnityEngine.Object.Destroy(custom.Prefab);
-            }
         }
 
         /// <summary>Raises OnVanillaPrefabsAvailable (each handler on its own).</summary>
@@ -200,9 +183,6 @@ namespace Jotunn.Managers
 
         /// <summary>Raised after the added items, recipes and status effects went into the game's item database.</summary>
         public static event Action OnItemsRegistered;
-
-        /// <summary>Raised after the main menu's item database was filled (no main menu here: not raised by the example).</summary>
-        public static event Action OnItemsRegisteredFejd;
 
         public List<CustomItem> Items { get; } = new List<CustomItem>();
         public List<CustomRecipe> Recipes { get; } = new List<CustomRecipe>();
@@ -369,9 +349,6 @@ namespace Jotunn.Managers
             return station;
         }
 
-        public static void RaiseItemsRegisteredFejd() =>
-            JotunnLog.SafeInvoke(OnItemsRegisteredFejd, nameof(OnItemsRegisteredFejd));
-
         public void Clear()
         {
             Items.Clear();
@@ -409,15 +386,6 @@ namespace Jotunn.Managers
             }
             _commands.Add(cmd);
             AddToTerminal(cmd);
-        }
-
-        public ConsoleCommand GetCommand(string name) =>
-            _commands.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        /// <summary>Puts every added command (back) into the game's console, e.g. after the host cleared it.</summary>
-        public void RegisterCommands()
-        {
-            foreach (var cmd in _commands) AddToTerminal(cmd);
         }
 
         // As Jotunn does: a game console command whose action runs ours with the words after its name.

@@ -9,9 +9,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
 
     public sealed class AudioClip : Object
     {
@@ -125,11 +122,6 @@ namespace UnityEngine
             _startTime = Time.time;
         }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            _startTime = Time.time + delay;
-        }
         public void Stop()
         {
             Own();
@@ -143,15 +135,6 @@ namespace UnityEngine
             {
                 _paused = true;
                 _pausedAt = Time.time;
-            }
-        }
-        public void UnPause()
-        {
-            Own();
-            if (_paused)
-            {
-                _startTime += Time.time - _pausedAt;
-                _paused = false;
             }
         }
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);

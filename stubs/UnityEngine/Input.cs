@@ -458,5 +458,4 @@ namespace UnityEngine
         }
     }
 
-    public enum IMECompositionMode { Auto, On, Off }
 }

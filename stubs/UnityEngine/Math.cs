@@ -313,13 +313,6 @@ namespace UnityEngine
         public static Quaternion Normalize(Quaternion q) => q.normalized;
         public void Set(float nx, float ny, float nz, float nw) { x = nx; y = ny; z = nz; w = nw; }
         public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) => Slerp(a, b, Mathf.Clamp01(t));
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            var q = normalized;
-            angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1, 1)) * Mathf.Rad2Deg;
-            var s = MathF.Sqrt(MathF.Max(0, 1 - q.w * q.w));
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-        }
         /// <summary>Unity's equality: the rotations are (almost) the same.</summary>
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
@@ -355,25 +348,6 @@ namespace UnityEngine
             (byte)Math.Round(Mathf.Clamp01(c.r) * 255f), (byte)Math.Round(Mathf.Clamp01(c.g) * 255f),
             (byte)Math.Round(Mathf.Clamp01(c.b) * 255f), (byte)Math.Round(Mathf.Clamp01(c.a) * 255f));
         public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f;
-            var i = (int)MathF.Floor(h) % 6;
-            var f = h - MathF.Floor(h);
-            float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            return i switch { 0 => new Color(v, t, p), 1 => new Color(q, v, p), 2 => new Color(p, v, t), 3 => new Color(p, q, v), 4 => new Color(t, p, v), _ => new Color(v, p, q) };
-        }
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            var max = MathF.Max(c.r, MathF.Max(c.g, c.b));
-            var min = MathF.Min(c.r, MathF.Min(c.g, c.b));
-            var d = max - min;
-            v = max;
-            s = max <= 0 ? 0 : d / max;
-            if (d <= 0) { h = 0; return; }
-            h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2 + (c.b - c.r) / d : 4 + (c.r - c.g) / d;
-            h = Mathf.Repeat(h / 6f, 1f);
-        }
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -540,7 +514,6 @@ namespace UnityEngine
         }
         public static float MoveTowards(float a, float b, float d) => MathF.Abs(b - a) <= d ? b : a + MathF.Sign(b - a) * d;
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2); return length - MathF.Abs(t - length); }
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1.1e-44f);
         public static float Sin(float a) => MathF.Sin(a);
         public static float Cos(float a) => MathF.Cos(a);
@@ -588,20 +561,6 @@ namespace UnityEngine
                 velocity = (output - original) / deltaTime;
             }
             return output;
-        }
-        public static float PerlinNoise(float x, float y)
-        {
-            static float Fade(float t) => t * t * t * (t * (t * 6 - 15) + 10);
-            static float Grad(int h, float dx, float dy) => (h & 3) switch { 0 => dx + dy, 1 => -dx + dy, 2 => dx - dy, _ => -dx - dy };
-            static int Hash(int i, int j) { unchecked { var h = i * 374761393 + j * 668265263; h = (h ^ (h >> 13)) * 1274126177; return h ^ (h >> 16); } }
-            int xi = (int)MathF.Floor(x), yi = (int)MathF.Floor(y);
-            float xf = x - xi, yf = y - yi, u = Fade(xf), v = Fade(yf);
-            var n00 = Grad(Hash(xi, yi), xf, yf);
-            var n10 = Grad(Hash(xi + 1, yi), xf - 1, yf);
-            var n01 = Grad(Hash(xi, yi + 1), xf, yf - 1);
-            var n11 = Grad(Hash(xi + 1, yi + 1), xf - 1, yf - 1);
-            var n = LerpUnclamped(LerpUnclamped(n00, n10, u), LerpUnclamped(n01, n11, u), v);
-            return Clamp01(n * 0.5f + 0.5f);
         }
     }
 

@@ -209,14 +209,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
-            Collider col = type == PrimitiveType.Sphere ? go.AddComponent<SphereCollider>() : type == PrimitiveType.Capsule ? go.AddComponent<CapsuleCollider>() : go.AddComponent<BoxCollider>();
-            return go;
-        }
 
         public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
@@ -228,7 +220,6 @@ namespace UnityEngine
     }
 
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public struct Scene { public string name => "main"; public bool IsValid() => true; }
 
     public class Component : Object

@@ -28,7 +28,6 @@ namespace UnityEngine
     }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
     public enum ParticleSystemTrailMode { PerParticle, Ribbon }
     public enum ParticleSystemTrailTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
 
@@ -631,21 +630,6 @@ namespace UnityEngine
 
         public bool isStopped => !isPlaying && !isPaused;
 
-        /// <summary>Roughly how many particles would be alive (rate times lifetime, plus emitted ones).</summary>
-        public int particleCount
-        {
-            get
-            {
-                if (!isPlaying && !isPaused)
-                {
-                    return 0;
-                }
-                var rate = m_Emission.enabled ? m_Emission.rateOverTime.Max : 0f;
-                var n = _emitting ? (int)(rate * MathF.Min(Elapsed, Lifetime)) : 0;
-                return Math.Min(m_Main.maxParticles, n + _emitted);
-            }
-        }
-
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => Targets(withChildren).Any(ps => ps.isPlaying || ps.isPaused);
 
@@ -657,12 +641,6 @@ namespace UnityEngine
         public Mesh mesh;
         public Vector3 pivot;
         public ParticleSystemRenderSpace alignment;
-        public int GetMeshes(Mesh[] meshes)
-        {
-            if (mesh == null || meshes.Length == 0) return 0;
-            meshes[0] = mesh;
-            return 1;
-        }
         public void SetMeshes(Mesh[] meshes) => mesh = meshes != null && meshes.Length > 0 ? meshes[0] : null;
         public void SetMeshes(Mesh[] meshes, int size) => SetMeshes(meshes);
         internal override Mesh LocalMesh() => null;

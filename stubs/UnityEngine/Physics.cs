@@ -30,8 +30,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -556,15 +554,6 @@ namespace UnityEngine
                 _ => f,
             };
         }
-        public void AddExplosionForce(float force, Vector3 at, float radius, float upwards = 0, ForceMode mode = ForceMode.Force)
-        {
-            var d = position - at;
-            if (d.magnitude > radius)
-            {
-                return;
-            }
-            AddForce(d.normalized * force * (1 - d.magnitude / radius), mode);
-        }
 
         /// <summary>One physics step: gravity, damping, motion, and standing on the ground.</summary>
         internal void Integrate(float dt)
@@ -745,8 +734,6 @@ namespace UnityEngine
             CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
 
         // ---- Linecast ----
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -762,32 +749,8 @@ namespace UnityEngine
         /// <summary>Every collider within radius of the position (touching the sphere).</summary>
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Colliders().Where(c => Passes(c, layerMask, queryTriggerInteraction) && (c.Closest(position) - position).magnitude <= radius).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction).ToList(), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Colliders().Where(c => Passes(c, layerMask, queryTriggerInteraction) && SegmentDistance(c, point0, point1) <= radius).ToArray();
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var probe = new GameObject("overlap box probe");
-            try
-            {
-                probe.transform.SetPositionAndRotation(center, orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation);
-                var box = probe.AddComponent<BoxCollider>();
-                box.size = halfExtents * 2f;
-                return Colliders().Where(c => c != box && Passes(c, layerMask, queryTriggerInteraction) && box.Overlaps(c)).ToArray();
-            }
-            finally
-            {
-                Engine.Objects.Remove(probe);
-                probe._destroyed = true;
-            }
-        }
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.ClosestPoint(point);
 
@@ -926,5 +889,4 @@ namespace UnityEngine
         }
     }
 
-    public enum SimulationMode { FixedUpdate, Update, Script }
 }

@@ -59,17 +59,6 @@ namespace UnityEngine
             return s;
         }
 
-        public static int PropertyToID(string name)
-        {
-            if (!Ids.TryGetValue(name, out var id))
-            {
-                id = IdNames.Count + 1;
-                Ids[name] = id;
-                IdNames.Add(name);
-            }
-            return id;
-        }
-
         internal static string NameOf(int id) => id > 0 && id <= IdNames.Count ? IdNames[id - 1] : "";
 
         private static readonly Dictionary<string, object> Globals = new(StringComparer.Ordinal);
@@ -153,11 +142,6 @@ namespace UnityEngine
         public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : _shader?.renderQueue ?? 2000; set => _renderQueue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords
-        {
-            get => Keywords.OrderBy(k => k, StringComparer.Ordinal).ToArray();
-            set { Keywords.Clear(); Keywords.UnionWith(value ?? Array.Empty<string>()); }
-        }
 
         /// <summary>True when the shader declares the property.</summary>
         public bool HasProperty(string n) => n != null && _shader != null && _shader.Properties.Contains(n);
@@ -191,8 +175,6 @@ namespace UnityEngine
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void SetTexture(string n, Texture t) => Values[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
-        public string[] GetTexturePropertyNames() => _shader == null ? Array.Empty<string>() :
-            _shader.Properties.Where(p => p.EndsWith("Tex") || p.EndsWith("Map") || Values.TryGetValue(p, out var v) && v is Texture).ToArray();
 
         public void EnableKeyword(string k) => Keywords.Add(k);
         public void DisableKeyword(string k) => Keywords.Remove(k);
@@ -257,11 +239,6 @@ namespace UnityEngine
             var b = new MaterialPropertyBlock();
             foreach (var kv in _values) b._values[kv.Key] = kv.Value;
             return b;
-        }
-        internal void CopyInto(MaterialPropertyBlock dst)
-        {
-            dst._values.Clear();
-            foreach (var kv in _values) dst._values[kv.Key] = kv.Value;
         }
     }
 
@@ -394,8 +371,6 @@ namespace UnityEngine
             return m;
         }
     }
-
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public class MeshFilter : Component
     {
@@ -544,16 +519,6 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public SkinQuality quality;
         internal override Mesh LocalMesh() => sharedMesh;
-        public void BakeMesh(Mesh into)
-        {
-            if (sharedMesh != null && into != null)
-            {
-                into.vertices = sharedMesh.vertices;
-                into.triangles = sharedMesh.triangles;
-                into.uv = sharedMesh.uv;
-                into.RecalculateBounds();
-            }
-        }
     }
 
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
@@ -589,12 +554,6 @@ namespace UnityEngine
         {
             var n = Math.Min(ps.Length, m_Positions.Length);
             Array.Copy(ps, m_Positions, n);
-        }
-        public int GetPositions(Vector3[] ps)
-        {
-            var n = Math.Min(ps.Length, m_Positions.Length);
-            Array.Copy(m_Positions, ps, n);
-            return n;
         }
 
         public override Bounds bounds
@@ -649,8 +608,6 @@ namespace UnityEngine
         public int cullingMask = -1;
     }
 
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
-
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     /// <summary>A camera: perspective (or orthographic) projection against Screen's size.</summary>
@@ -704,16 +661,6 @@ namespace UnityEngine
         public Vector3 ViewportToScreenPoint(Vector3 v) => new(v.x * pixelWidth + pixelRect.x, v.y * pixelHeight + pixelRect.y, v.z);
         public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
         public Vector3 WorldToScreenPoint(Vector3 w) => ViewportToScreenPoint(WorldToViewportPoint(w));
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            if (orthographic)
-            {
-                var o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
-                return new Ray(o, transform.forward);
-            }
-            var far = ViewportToWorldPoint(new Vector3(v.x, v.y, 1f));
-            return new Ray(transform.position, far - transform.position);
-        }
         public void Render() { }
         public void CopyFrom(Camera other)
         {
@@ -722,9 +669,6 @@ namespace UnityEngine
             cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; rect = other.rect;
         }
     }
-
-    [Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     // ---- gradients and curves ----
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
@@ -804,9 +748,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(mode, m_ColorKeys.Length, m_AlphaKeys.Length);
     }
 
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
     [Serializable]
     public struct Keyframe
     {
@@ -863,16 +804,8 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum BlendOp { Add = 0, Subtract = 1, ReverseSubtract = 2, Min = 3, Max = 4 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 }

@@ -36,7 +36,6 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum SpritePackingMode { Tight, Rectangle }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 
     /// <summary>Base of the textures: size, sampling settings and the pixels drawing reads.</summary>
@@ -163,11 +162,6 @@ namespace UnityEngine
             return _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         }
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            return Sample(u, v);
-        }
         public void SetPixel(int x, int y, Color c)
         {
             CheckReadable();
@@ -262,15 +256,6 @@ namespace UnityEngine
             return true;
         }
         public bool Resize(int w, int h) => Reinitialize(w, h);
-        public void LoadRawTextureData(byte[] data)
-        {
-            var px = new Color32[width * height];
-            for (var i = 0; i < px.Length && i * 4 + 3 < data.Length; i++)
-            {
-                px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-            }
-            SetPixels32(px);
-        }
 
         private static readonly Dictionary<string, Texture2D> Plain = new();
         private static Texture2D PlainTexture(string n, Color c)
@@ -388,13 +373,6 @@ namespace UnityEngine
                     d[y * dest.width + x] = source.Sample((x + 0.5f) / dest.width * scale.x + offset.x, (y + 0.5f) / dest.height * scale.y + offset.y);
             RenderTexture.active = dest;
         }
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src?.Data != null && dst?.Data != null && src.Data.Length == dst.Data.Length)
-            {
-                Array.Copy(src.Data, dst.Data, src.Data.Length);
-            }
-        }
 
         private static readonly Color Neutral = new(0.5f, 0.5f, 0.5f, 0.5f);
 
@@ -480,7 +458,6 @@ namespace UnityEngine
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }
-        public static void TexCoord2(float x, float y) { }
         public static void Flush() { }
     }
 

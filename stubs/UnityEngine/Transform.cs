@@ -24,14 +24,6 @@ namespace UnityEngine
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
-        public void SetSiblingIndex(int i)
-        {
-            if (_parent != null)
-            {
-                _parent.Children.Remove(this);
-                _parent.Children.Insert(Mathf.Clamp(i, 0, _parent.Children.Count), this);
-            }
-        }
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -120,12 +112,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            position = p;
-            rotation = r;
-        }
-
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 up)
         {
@@ -153,12 +139,6 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self) =>
             Rotate(Vector3.zero + (Quaternion.AngleAxis(angle, axis)).eulerAngles, space);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void Translate(Vector3 d) => localPosition += localRotation * d;
 
         public Transform Find(string path)
@@ -185,14 +165,6 @@ namespace UnityEngine
         }
 
         public Transform FindChild(string n) => Find(n);
-
-        public void DetachChildren()
-        {
-            foreach (var c in Children.ToArray())
-            {
-                c.SetParent(null);
-            }
-        }
 
         public bool IsChildOf(Transform p)
         {

@@ -49,14 +49,11 @@ namespace UnityEngine
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
     }
-
-    public enum CursorMode { Auto, ForceSoftware }
 
     /// <summary>A transform for UI: a rectangle placed by anchors, pivot, position and size in its parent's.</summary>
     public class RectTransform : Transform
@@ -67,7 +64,6 @@ namespace UnityEngine
         [SerializeField] private Vector2 m_SizeDelta = new(100, 100);
         [SerializeField] private Vector2 m_Pivot = new(0.5f, 0.5f);
 
-        public enum Edge { Left, Right, Top, Bottom }
         public enum Axis { Horizontal, Vertical }
 
         public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
@@ -178,37 +174,6 @@ namespace UnityEngine
             corners[3] = new Vector3(r.xMax, r.yMin);
         }
 
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin);
-            corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax);
-            corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var i = (int)axis;
-            var parentSize = ParentRect().size;
-            var sd = m_SizeDelta;
-            sd[i] = size - parentSize[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            var axis = edge is Edge.Top or Edge.Bottom ? 1 : 0;
-            var end = edge is Edge.Top or Edge.Right;
-            var anchor = end ? 1f : 0f;
-            var aMin = m_AnchorMin; aMin[axis] = anchor; m_AnchorMin = aMin;
-            var aMax = m_AnchorMax; aMax[axis] = anchor; m_AnchorMax = aMax;
-            var sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            var ap = m_AnchoredPosition;
-            ap[axis] = end ? -inset - size * (1 - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchoredPosition = ap;
-        }
-
         internal void CopyLayout(RectTransform from)
         {
             m_AnchorMin = from.m_AnchorMin;
@@ -234,24 +199,10 @@ namespace UnityEngine
         }
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset) => RectangleContainsScreenPoint(rect, screenPoint, cam);
 
-        /// <summary>The screen point in the element's local space (its pivot at 0,0).</summary>
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            rect.ScreenFrame(out var o, out var s, out _);
-            localPoint = new Vector2(s.x == 0 ? 0 : (screenPoint.x - o.x) / s.x, s.y == 0 ? 0 : (screenPoint.y - o.y) / s.y);
-            return true;
-        }
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = screenPoint;
-            return true;
-        }
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -273,19 +224,6 @@ namespace UnityEngine
                 return scaler != null && scaler.enabled ? scaler.Factor() : _scaleFactor;
             }
             set => _scaleFactor = value;
-        }
-        public Canvas rootCanvas
-        {
-            get
-            {
-                var c = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                {
-                    var o = t.GetComponent<Canvas>();
-                    if (o != null) c = o;
-                }
-                return c;
-            }
         }
         public Rect pixelRect => new(0, 0, Screen.width, Screen.height);
     }
@@ -315,8 +253,6 @@ namespace UnityEngine
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 }
 
 namespace UnityEngine.Events
@@ -391,7 +327,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
 
         public ScaleMode uiScaleMode;
         public float scaleFactor = 1f;
@@ -430,7 +365,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
 
         /// <summary>Stand-in: the raycast-target graphics of this canvas under the point, topmost first.</summary>
         public List<Graphic> RaycastAll(Vector2 screenPoint)
@@ -488,11 +422,6 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private float m_FillAmount = 1f;
@@ -606,7 +535,6 @@ namespace TMPro
 
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
     public enum TextAlignmentOptions
     {
         TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
@@ -617,10 +545,7 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
         Converted = 65535,
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
 
     /// <summary>A TextMeshPro font: a name and its material.</summary>
     public class TMP_FontAsset : ScriptableObject

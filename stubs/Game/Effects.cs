@@ -502,7 +502,7 @@ public partial class EffectList
             var rot = baseRot;
             if (parent != null && !string.IsNullOrEmpty(effect.m_childTransform))
             {
-                var child = FindChild(parent, effect.m_childTransform);
+                var child = Utils.FindChild(parent, effect.m_childTransform);
                 if (child != null)
                 {
                     parent = child;
@@ -535,23 +535,6 @@ public partial class EffectList
             list.Add(go);
         }
         return list.ToArray();
-    }
-
-    private static Transform FindChild(Transform parent, string name)
-    {
-        foreach (Transform child in parent)
-        {
-            if (child.name == name)
-            {
-                return child;
-            }
-            var found = FindChild(child, name);
-            if (found != null)
-            {
-                return found;
-            }
-        }
-        return null;
     }
 }
 

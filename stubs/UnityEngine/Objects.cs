@@ -452,18 +452,12 @@ namespace UnityEngine
 
         internal static void Awake(Component c)
         {
-            if (c is Behaviour b && (!b.enabled || c._destroyed) && !(c is MonoBehaviour && !b.enabled && Awoken.Contains(c)))
+            // Awake once, disabled or not; OnEnable only for one enabled before and after its Awake.
+            if (c is MonoBehaviour b && Awoken.Add(c))
             {
-                if (c is MonoBehaviour && Awoken.Add(c))
-                {
-                    Call(c, "Awake");
-                }
-                return;
-            }
-            if (c is MonoBehaviour && Awoken.Add(c))
-            {
+                var enabled = b.enabled && !c._destroyed;
                 Call(c, "Awake");
-                if (!c._destroyed && ((Behaviour)c).enabled)
+                if (enabled && b.enabled && !c._destroyed)
                 {
                     Call(c, "OnEnable");
                 }

@@ -607,8 +607,10 @@ namespace GaldrMagic.Magic
 
         private static void UpdateReturning(Player player)
         {
-            // Waits for the teleport to finish and another 0.5 s before showing the body.
-            if (player.IsTeleporting() || _stateTime < 0.5f) return;
+            // Waits for the teleport to finish and another 0.5 s, counted from the arrival, so the
+            // body has landed before it is shown.
+            if (player.IsTeleporting()) _stateTime = 0f;
+            if (_stateTime < 0.5f) return;
             player.m_customData.Remove(ReturnKey);
             HideLook(player, false);
             Reset();

@@ -95,9 +95,11 @@ namespace GaldrMagic.Tests
                 Assert.True(ghost == null && copy == null && GameObject.Find("GaldrAstralHint") == null);
                 Assert.True(Shown(Me) && !Flagged(Me) && !Me.m_customData.ContainsKey(ReturnKey));
                 Near(Top, Me.transform.position);
+                Assert.False(Minimap.IsOpen() || AstralProjection.Active);
 
                 eitr = Me.GetEitr();
                 StepOnTable();
+                Assert.True(Minimap.IsOpen());
                 Click(Far);
                 Assert.Matches(@"^Astral Projection is ready in [1-5] s$", LastMessage);
                 Assert.True(Me.GetEitr() >= eitr && Find(AstralProjection.ShadowName) == null && Minimap.IsOpen());

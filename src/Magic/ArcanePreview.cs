@@ -116,8 +116,7 @@ namespace GaldrMagic.Magic
             // All glyphs share one rotation derived from the camera each frame, so they stay
             // turned toward the view as it moves. The fallback is the identity rotation when there
             // is no camera.
-            Quaternion face = (cam != null ? cam.transform.rotation : Quaternion.identity)
-                * Quaternion.Euler(0f, 180f, 0f);
+            Quaternion face = cam != null ? cam.transform.rotation : Quaternion.identity;
             for (int i = 0; i < Runes.Count; i++)
             {
                 Transform rune = Runes[i];

@@ -535,6 +535,7 @@ namespace GaldrMagic.Magic
             if (_ghost == null)
             {
                 // End removes the shadow copy too and sends the player back to the table.
+                ZNetScene.instance.Destroy(ghostGo);
                 End(player, "no ghost");
                 return;
             }
@@ -689,7 +690,7 @@ namespace GaldrMagic.Magic
                 // Velocity is zeroed so no leftover motion carries the body away before Carry pins
                 // it.
                 if (rb.isKinematic) rb.isKinematic = false;
-                rb.useGravity = false;
+                rb.useGravity = !hide;
                 rb.linearVelocity = Vector3.zero;
             }
             ShowVisual(player, !hide);

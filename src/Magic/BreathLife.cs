@@ -111,7 +111,7 @@ public class BreathLife : MonoBehaviour
         foreach (var c in Physics.OverlapSphere(origin, _range, HitMask))
         {
             var target = c.GetComponentInParent<IDestructible>();
-            if (target == null || !hit.Add(target)) continue;
+            if (target == null || hit.Contains(target)) continue;
             var p = c.bounds.center;
             // The point on the cone's axis nearest the collider's centre, kept between the origin
             // and the full range.
@@ -135,6 +135,8 @@ public class BreathLife : MonoBehaviour
                 if (Physics.Linecast(origin, closest, Blockers)) continue;
             }
             else if (target is WearNTear && !PluginConfig.DragonBuildings.Value) continue;
+            // Marked only once it is hit, so a collider outside the cone doesn't shield its owner's others.
+            hit.Add(target);
 
             // Each target gets its own copy of the damage values, so _damage stays as it was armed
             // for later bursts.

@@ -283,9 +283,9 @@ namespace GaldrMagic.Magic
             if (!_ring.activeSelf) _ring.SetActive(true);
 
             var cam = Utils.GetMainCamera();
-            // Every card copies the camera's rotation plus a half turn about Y, so all cards stay
-            // parallel to the view.
-            var face = (cam != null ? cam.transform.rotation : Quaternion.identity) * Quaternion.Euler(0f, 180f, 0f);
+            // Every card copies the camera's rotation, so all cards stay parallel to the view with
+            // the quad's front (its -Z side) toward it.
+            var face = cam != null ? cam.transform.rotation : Quaternion.identity;
 
             var head = transform.position + Vector3.up * 1.1f;
             // The count rounds up: a lift of 0.25 lights ceil(2.5) = 3 of the 10 cards. A lift of

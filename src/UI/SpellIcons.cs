@@ -356,6 +356,12 @@ internal static class SpellIcons
 			result.ReadPixels(new Rect(0f, 0f, 128f, 128f), 0, 0);
 			result.Apply(updateMipmaps: true, makeNoLongerReadable: false);
 		}
+		catch
+		{
+			// The half-made result goes too; For falls back to the glyph.
+			UnityEngine.Object.Destroy(result);
+			throw;
+		}
 		finally
 		{
 			// Restoring the active target and releasing the temporary texture happen whether or

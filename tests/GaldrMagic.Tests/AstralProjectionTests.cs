@@ -91,6 +91,8 @@ namespace GaldrMagic.Tests
                 Assert.Contains(table.GetZDO(), sector);
 
                 Input.Press(KeyCode.Z);
+                Engine.Step();
+                Assert.True(Me.GetComponent<Rigidbody>().useGravity); // the body falls again from the moment the trip ends
                 Frames(2f);
                 Assert.True(ghost == null && copy == null && GameObject.Find("GaldrAstralHint") == null);
                 Assert.True(Shown(Me) && !Flagged(Me) && !Me.m_customData.ContainsKey(ReturnKey));

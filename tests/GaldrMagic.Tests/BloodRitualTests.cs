@@ -156,6 +156,7 @@ namespace GaldrMagic.Tests
                 Near(new Vector3(0f, 2.5f * up, 0f), Me.transform.position, 0.15f);
                 var ring = GameObject.Find("dgm_ritual_runes");
                 Assert.Equal(Mathf.CeilToInt(up * 10), ring.GetComponentsInChildren<MeshRenderer>().Length); // runes lit of ten
+                Assert.All(ring.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(Vector3.Dot(r.transform.forward, Utils.GetMainCamera().transform.forward) > 0.999f)); // each card's front faces the camera
 
                 Run(1.1f);
                 Assert.Equal(2, Z(Me).GetInt(StateKey));

@@ -42,6 +42,11 @@ namespace GaldrMagic.Tests
         {
             var front = Play.Spawn<Character>("Charred_Mage", new Vector3(0, 0, 12));
             var behind = Play.Spawn<Character>("Charred_Mage", new Vector3(0, 0, -6));
+            // Off to the side with its body, but a second collider of its own reaches into the cone.
+            var wide = Play.Spawn<Character>("Charred_Mage", new Vector3(15, 0, 12));
+            var reach = new GameObject("reach", typeof(CapsuleCollider)) { layer = wide.gameObject.layer };
+            reach.transform.SetParent(wide.transform, false);
+            reach.transform.localPosition = new Vector3(-15, 0, 0);
             try
             {
                 var staff = Ready("dragon", 2);
@@ -67,6 +72,7 @@ namespace GaldrMagic.Tests
                 // Moder's 100 frost, once each HitInterval while the breath lasts; nothing behind the caster.
                 int hits = Mathf.RoundToInt(PluginConfig.DragonBreathSeconds.Value / PluginConfig.DragonHitInterval.Value);
                 Assert.Equal(front.GetMaxHealth() - hits * 100f, front.GetHealth());
+                Assert.Equal(wide.GetMaxHealth() - hits * 100f, wide.GetHealth());
                 Assert.Equal(behind.GetMaxHealth(), behind.GetHealth());
                 Run(3.2f);
                 Assert.Empty(Live(DragonCast.BreathName));

@@ -223,6 +223,8 @@ namespace GaldrMagic.Tests
                 {
                     Assert.Equal(radius, Flat(g.position, aim), 2);
                     Assert.Equal(0.26f, g.position.y, 3);
+                    // The quad's front (its -Z side) turns to the camera, so the glyph reads the right way round.
+                    Assert.True(Vector3.Dot(g.forward, Utils.GetMainCamera().transform.forward) > 0.999f);
                 });
 
                 show.Value = false;

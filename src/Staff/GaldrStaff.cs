@@ -329,7 +329,7 @@ namespace GaldrMagic.Staff
 
         // --- staff level and rune slots (the item's level is its quality) --------------------
 
-        public static int LevelOf(ItemDrop.ItemData item) => item == null ? 1 : Mathf.Clamp(item.m_quality, 1, 7);
+        public static int LevelOf(ItemDrop.ItemData item) => item == null ? 1 : Mathf.Clamp(item.m_quality, 1, PluginConfig.MaxLevels);
 
         /// <summary>
         /// A null item counts as level 1 and a quality above 7 counts as 7; for example, quality 9

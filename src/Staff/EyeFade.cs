@@ -119,7 +119,7 @@ namespace GaldrMagic.Staff
                 }
             }
             // transform.Find with a plain name looks only among direct children.
-            var light = transform.Find("dgm_eyelight");
+            var light = transform.Find(StaffVisuals.EyeLightName);
             _light = light != null ? light.GetComponent<Light>() : null;
             _lightOriginal = _light != null ? _light.color : StaffVisuals.DefaultEyeColour;
         }

@@ -301,8 +301,7 @@ namespace GaldrMagic.Staff
             var item = Prefabs.Find(staff);
             if (item == null) return null;
             var drop = item.GetComponent<ItemDrop>();
-            var proj = drop?.m_itemData?.m_shared?.m_attack?.m_attackProjectile;
-            return proj;
+            return drop?.m_itemData?.m_shared?.m_attack?.m_attackProjectile;
         }
 
         /// <summary>

@@ -160,11 +160,11 @@ namespace GaldrMagic.Staff
                         var spellName = child.name.Substring(AccentPrefix.Length);
                         size = Vector3.one * PluginConfig.OrbSize(spellName) / PluginConfig.OrbSizeDefault(spellName);
                     }
-                    var hide = child.GetComponent<AccentFade>();
-                    if (hide == null) hide = child.gameObject.AddComponent<AccentFade>();
-                    hide.SetSize(size); // applied on hide OR show, so the tuner shows the new size
-                    if (show) hide.Show();
-                    else hide.Hide();
+                    var accentFade = child.GetComponent<AccentFade>();
+                    if (accentFade == null) accentFade = child.gameObject.AddComponent<AccentFade>();
+                    accentFade.SetSize(size); // applied on hide OR show, so the tuner shows the new size
+                    if (show) accentFade.Show();
+                    else accentFade.Hide();
                 }
             }
         }
@@ -235,11 +235,11 @@ namespace GaldrMagic.Staff
             // ApplyLayout sets its range and can disable it.
             var light = new GameObject(EyeLightName);
             light.transform.SetParent(root.transform, false);
-            var l = light.AddComponent<Light>();
-            l.type = LightType.Point;
-            l.color = DefaultEyeColour;
-            l.intensity = 1.5f;
-            l.shadows = LightShadows.None;
+            var pointLight = light.AddComponent<Light>();
+            pointLight.type = LightType.Point;
+            pointLight.color = DefaultEyeColour;
+            pointLight.intensity = 1.5f;
+            pointLight.shadows = LightShadows.None;
 
             Log.Debug($"Galdr Staff eye: copied {(copied.Count > 0 ? string.Join(", ", copied) : "nothing")} from piece_magetable/Effects (no drips), plus a purple point light");
         }
@@ -410,11 +410,11 @@ namespace GaldrMagic.Staff
             // sit at −0.1 and +0.1 around the eye.
             centre /= pieces.Count;
 
-            var orb = new GameObject($"{AccentPrefix}{spell}");
-            orb.transform.SetParent(root, false);
+            var accent = new GameObject($"{AccentPrefix}{spell}");
+            accent.transform.SetParent(root, false);
             foreach (var piece in pieces)
             {
-                var copy = Object.Instantiate(piece.gameObject, orb.transform, false);
+                var copy = Object.Instantiate(piece.gameObject, accent.transform, false);
                 copy.name = piece.name;
                 copy.SetActive(true); // copies of an inactive piece arrive inactive
 
@@ -431,11 +431,11 @@ namespace GaldrMagic.Staff
                     Object.DestroyImmediate(light);
             }
 
-            if (tint != null && whiten) ArcaneNova.TintFully(orb, tint.Value);
-            else if (tint != null) ArcaneNova.Tint(orb, tint.Value);
+            if (tint != null && whiten) ArcaneNova.TintFully(accent, tint.Value);
+            else if (tint != null) ArcaneNova.Tint(accent, tint.Value);
 
             // Accents also start hidden until ApplyEye shows the one for the current spell.
-            orb.SetActive(false);
+            accent.SetActive(false);
             made.Add($"{spell} from {prefab} ({pieces.Count} part(s))");
         }
 

@@ -363,8 +363,8 @@ namespace GaldrMagic.Magic
             if (_state != State.Choosing || ScreenToWorld == null) return true;
             Log.Guard("AstralProjection.MapClick", () =>
             {
-                // Same mouse-position source as the map itself (pointerPosition).
-                var world = (Vector3)ScreenToWorld.Invoke(__instance, new object[] { ZInput.pointerPosition });
+                // Same mouse-position source as the map itself (mousePosition).
+                var world = (Vector3)ScreenToWorld.Invoke(__instance, new object[] { ZInput.mousePosition });
                 Choose(Player.m_localPlayer, world);
             });
             // False skips the minimap's own handler for this click, even when Choose turned the

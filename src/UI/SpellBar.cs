@@ -167,7 +167,7 @@ namespace GaldrMagic.UI
         private static Slot SlotUnderPointer()
         {
             if (_canvas == null || !_canvas.activeSelf) { return null; }
-            Vector2 p = ZInput.pointerPosition;
+            Vector2 p = ZInput.mousePosition;
             foreach (Slot slot in Slots)
             {
                 // The null camera is what RectangleContainsScreenPoint expects for a

@@ -472,11 +472,6 @@ public partial class ZInput
     public static float GetMouseScrollWheel() => Input.GetAxis("Mouse ScrollWheel");
 
     /// <summary>The pointer in screen pixels (the engine's mouse position).</summary>
-    public static Vector3 pointerPosition
-    {
-        get => Input.mousePosition;
-        set => Input.mousePosition = value;
-    }
     public static Vector3 mousePosition
     {
         get => Input.mousePosition;
@@ -701,7 +696,7 @@ public partial class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMapLeftClick()
     {
-        m_clicks.Add(ScreenToWorldPoint(ZInput.pointerPosition));
+        m_clicks.Add(ScreenToWorldPoint(ZInput.mousePosition));
     }
 
     /// <summary>The world point under a screen point on the large map (at height 0).</summary>

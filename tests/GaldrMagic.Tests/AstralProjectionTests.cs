@@ -32,7 +32,7 @@ namespace GaldrMagic.Tests
 
         static void Click(Vector3 world)
         {
-            ZInput.pointerPosition = Minimap.instance.WorldToScreenPoint(world);
+            ZInput.mousePosition = Minimap.instance.WorldToScreenPoint(world);
             Minimap.instance.OnMapLeftClick();
         }
 

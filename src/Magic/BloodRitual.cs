@@ -390,11 +390,11 @@ namespace GaldrMagic.Magic
                 /* Still channeling only as long as the target lives and stays in range of the
                    ritual's centre, or of himself before the lift begins. */
                 Player t = Find(_target) as Player;
-                var go = t != null ? Zdo(t) : null;
+                var zdo = t != null ? Zdo(t) : null;
                 // Once the target is being lifted or flying, distance is measured to the centre he
                 // shared; before that, to his body.
-                Vector3 centre = go != null && go.GetInt(StateKey) > 0
-                    ? go.GetVec3(CentreKey, t.transform.position) : (t != null ? t.transform.position : Vector3.zero);
+                Vector3 centre = zdo != null && zdo.GetInt(StateKey) > 0
+                    ? zdo.GetVec3(CentreKey, t.transform.position) : (t != null ? t.transform.position : Vector3.zero);
                 // The same margin `Casters` allows: with a range of 20 the channel holds up to 35
                 // m away.
                 if (t == null || t.IsDead() || Vector3.Distance(centre, player.transform.position) > PluginConfig.RitualRange.Value + 15f)
@@ -518,10 +518,10 @@ namespace GaldrMagic.Magic
             // Reads the target's shared state; if he is flying and his copy is loaded, the copy is
             // faced, otherwise the target himself.
             Character o = Find(_target);
-            var go = o != null ? o.GetComponent<ZNetView>()?.GetZDO() : null;
-            if (go != null && go.GetInt(StateKey) == 2)
+            var zdo = o != null ? o.GetComponent<ZNetView>()?.GetZDO() : null;
+            if (zdo != null && zdo.GetInt(StateKey) == 2)
             {
-                Character copy = Find(go.GetZDOID(CopyKey));
+                Character copy = Find(zdo.GetZDOID(CopyKey));
                 if (copy != null) return copy;
             }
             return o;
@@ -539,8 +539,8 @@ namespace GaldrMagic.Magic
             foreach (Player o in Player.GetAllPlayers())
             {
                 if (o == null || o == me) continue;
-                var go = Zdo(o);
-                if (go == null || go.GetInt(PhaseKey) != 2 || go.GetZDOID(TargetKey) != myId) continue;
+                var zdo = Zdo(o);
+                if (zdo == null || zdo.GetInt(PhaseKey) != 2 || zdo.GetZDOID(TargetKey) != myId) continue;
                 if (Vector3.Distance(o.transform.position, centre) <= PluginConfig.RitualRange.Value + 15f) n++;
             }
             return n;
@@ -818,10 +818,10 @@ namespace GaldrMagic.Magic
             if (!__result) return;
             if (__0 is Player player)
             {
-                var go = Zdo(player);
+                var zdo = Zdo(player);
                 // Reads the shared state, so any flying player this client has loaded has his bar
                 // hidden.
-                if (go != null && go.GetInt(StateKey) == 2) __result = false;
+                if (zdo != null && zdo.GetInt(StateKey) == 2) __result = false;
             }
         }
 

@@ -887,10 +887,10 @@ namespace GaldrMagic.Magic
         private static void StormOverride(EnvMan __instance, ref string __result)
         {
             // Not during the intro.
-            bool motion = Player.m_localPlayer != null && Player.m_localPlayer.InIntro();
+            bool intro = Player.m_localPlayer != null && Player.m_localPlayer.InIntro();
             // Applied only when `_forced` is on, no debug environment is set and the player isn't
             // in the intro.
-            if (_forced && string.IsNullOrEmpty(__instance.m_debugEnv) && !motion) __result = EnvName;
+            if (_forced && string.IsNullOrEmpty(__instance.m_debugEnv) && !intro) __result = EnvName;
         }
 
         /// <summary>A copy of Mistlands_thunder with its particle effects copied and tinted

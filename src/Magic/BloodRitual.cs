@@ -1000,7 +1000,7 @@ namespace GaldrMagic.Magic
                 // The font is borrowed from the centre message text, or the piece description if
                 // that is missing.
                 TMP_Text donor = MessageHud.instance != null && MessageHud.instance.m_messageCenterText != null
-                    ? MessageHud.instance.m_messageCenterText : (TMP_Text)Hud.instance.m_pieceDescription;
+                    ? MessageHud.instance.m_messageCenterText : Hud.instance.m_pieceDescription;
                 if (donor != null && donor.font != null)
                 {
                     _hint.font = donor.font;

@@ -101,9 +101,9 @@ namespace GaldrMagic.Magic
                 ? hit.point
                 : eye + dir * range;
 
-            int wield = GaldrStaff.LevelOf(weapon);
+            int level = GaldrStaff.LevelOf(weapon);
             float radius = Mathf.Max(0.5f, PluginConfig.ArcaneRadius.Value
-                * PluginConfig.Spell["light"].SizeAt(false, wield));
+                * PluginConfig.Spell["light"].SizeAt(false, level));
             // This is the circumference divided by the spacing, clamped to 6–96. A 5 m radius
             // gives 31.4/1.1 ≈ 28.6, rounded to 29 glyphs. A 0.5 m ring still gets 6.
             int count = Mathf.Clamp(Mathf.RoundToInt((2f * Mathf.PI * radius) / Spacing), 6, 96);

@@ -46,8 +46,8 @@ namespace GaldrMagic.Magic
         /// </summary>
         private static void CreateBolt()
         {
-            var fe = Prefabs.Find("StaffFireball");
-            var fb = fe != null ? fe.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile : null;
+            var staff = Prefabs.Find("StaffFireball");
+            var fb = staff != null ? staff.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile : null;
             if (fb == null)
             {
                 Log.Warning("Recall: the Staff of Embers' fireball wasn't found; Recall has no bolt.");
@@ -175,12 +175,12 @@ namespace GaldrMagic.Magic
         [HarmonyPostfix]
         private static void Landed(Projectile __instance, Collider collider, Vector3 hitPoint)
         {
-            var b = __instance.GetComponent<RecallBolt>();
-            if (b == null || b.Done || !DidHit(__instance))
+            var bolt = __instance.GetComponent<RecallBolt>();
+            if (bolt == null || bolt.Done || !DidHit(__instance))
             {
                 return;
             }
-            b.Done = true;
+            bolt.Done = true;
             var owner = Owner(__instance);
             if (owner == null || owner != Player.m_localPlayer)
             {

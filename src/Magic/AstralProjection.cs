@@ -741,13 +741,13 @@ namespace GaldrMagic.Magic
             // Only the trip's own player, only while Projecting and only with a live ghost
             // reference.
             if (_state != State.Projecting || _ghost == null || player != _player) return;
-            var b = player.GetComponent<Rigidbody>();
-            if (b != null)
+            var rb = player.GetComponent<Rigidbody>();
+            if (rb != null)
             {
-                b.linearVelocity = Vector3.zero;
+                rb.linearVelocity = Vector3.zero;
                 // The rigidbody and the transform are both set, so neither physics nor rendering
                 // keeps the old place.
-                b.position = _ghost.transform.position;
+                rb.position = _ghost.transform.position;
             }
             player.transform.position = _ghost.transform.position;
         }

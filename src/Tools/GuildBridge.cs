@@ -145,7 +145,7 @@ internal static class GuildBridge
 		float time = UnityEngine.Time.time;
 		// A read is reused for 2 seconds; a value read at time 10 is served until just before time
 		// 12.
-		if (Cache.TryGetValue(playerID, out var cached) && time - cached.Value < 2f)
+		if (Cache.TryGetValue(playerID, out var cached) && time - cached.Value < CacheSeconds)
 		{
 			return cached.Key;
 		}

@@ -192,33 +192,33 @@ internal static class SpellIcons
 		Color color = ColourOf(id);
 		// Read as one blend weight per pixel in row-major order, with 128 × 128 = 16384 entries to
 		// match the pixel array.
-		float[] ink = Glyphs.Rasterize(glyph, 128, 0.05f, 0.14f);
-		Color32[] pixels = new Color32[16384];
-		for (int row = 0; row < 128; row++)
+		float[] ink = Glyphs.Rasterize(glyph, Size, 0.05f, 0.14f);
+		Color32[] pixels = new Color32[Size * Size];
+		for (int row = 0; row < Size; row++)
 		{
-			for (int col = 0; col < 128; col++)
+			for (int col = 0; col < Size; col++)
 			{
 				// Pixel centres are mapped to -0.5..0.5 and then doubled, so dist is 0 at the
 				// centre and 1 at the edge of the inscribed circle; for col 0 and row 64 that
 				// gives dx ≈ -0.496, dy ≈ 0.004 and dist ≈ 0.992.
-				float dx = ((float)col + 0.5f) / 128f - 0.5f;
-				float dy = ((float)row + 0.5f) / 128f - 0.5f;
+				float dx = ((float)col + 0.5f) / Size - 0.5f;
+				float dy = ((float)row + 0.5f) / Size - 0.5f;
 				float dist = Mathf.Sqrt(dx * dx + dy * dy) * 2f;
 				// (0.98 - dist) × 64 gives full opacity up to dist ≈ 0.964 and none from 0.98, a
 				// soft edge about one pixel wide; the corners (dist ≈ 1.41) stay transparent.
-				float alpha = Mathf.Clamp01((0.98f - dist) * 128f * 0.5f);
+				float alpha = Mathf.Clamp01((0.98f - dist) * Size * 0.5f);
 				// The rim highlight peaks at dist 0.9 and fades to zero 1/14 ≈ 0.071 either side,
 				// covering a band from about 0.83 to 0.97.
 				float rim = Mathf.Clamp01(1f - Mathf.Abs(dist - 0.9f) * 14f);
 				Color disc = Color.Lerp(color * 0.55f, color * 0.12f, Mathf.Clamp01(dist)) + color * rim * 0.6f;
-				float t = ink[row * 128 + col];
+				float t = ink[row * Size + col];
 				// Ink pulls the disc toward a pale tint, the spell colour mixed 75% toward white.
 				Color pixel = Color.Lerp(disc, Color.Lerp(color, Color.white, 0.75f), t);
 				pixel.a = alpha;
-				pixels[row * 128 + col] = pixel;
+				pixels[row * Size + col] = pixel;
 			}
 		}
-		Texture2D texture = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: true)
+		Texture2D texture = new Texture2D(Size, Size, TextureFormat.RGBA32, mipChain: true)
 		{
 			name = "dgm_icon_" + id,
 			wrapMode = TextureWrapMode.Clamp,
@@ -228,7 +228,7 @@ internal static class SpellIcons
 		// Apply keeps the texture readable and builds mipmaps so the icon stays smooth when shown
 		// small.
 		texture.Apply(updateMipmaps: true, makeNoLongerReadable: false);
-		Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f), 100f);
+		Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, Size, Size), new Vector2(0.5f, 0.5f), 100f);
 		sprite.name = texture.name;
 		Cache[id] = sprite;
 		return sprite;
@@ -297,34 +297,34 @@ internal static class SpellIcons
 	{
 		Color color = ColourOf(id);
 		// A throwaway disc texture that is only drawn from and is destroyed in the finally block.
-		Texture2D disc = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: false)
+		Texture2D disc = new Texture2D(Size, Size, TextureFormat.RGBA32, mipChain: false)
 		{
 			wrapMode = TextureWrapMode.Clamp
 		};
-		Color32[] pixels = new Color32[16384];
-		for (int row = 0; row < 128; row++)
+		Color32[] pixels = new Color32[Size * Size];
+		for (int row = 0; row < Size; row++)
 		{
-			for (int col = 0; col < 128; col++)
+			for (int col = 0; col < Size; col++)
 			{
-				float dx = ((float)col + 0.5f) / 128f - 0.5f;
-				float dy = ((float)row + 0.5f) / 128f - 0.5f;
+				float dx = ((float)col + 0.5f) / Size - 0.5f;
+				float dy = ((float)row + 0.5f) / Size - 0.5f;
 				float dist = Mathf.Sqrt(dx * dx + dy * dy) * 2f;
-				float alpha = Mathf.Clamp01((0.98f - dist) * 128f * 0.5f);
+				float alpha = Mathf.Clamp01((0.98f - dist) * Size * 0.5f);
 				float rim = Mathf.Clamp01(1f - Mathf.Abs(dist - 0.9f) * 14f);
 				// Compared with the glyph disc in For, this disc has a darker centre (0.45 against
 				// 0.55) and a stronger rim (0.7 against 0.6).
 				Color pixel = Color.Lerp(color * 0.45f, color * 0.1f, Mathf.Clamp01(dist)) + color * rim * 0.7f;
 				pixel.a = alpha;
-				pixels[row * 128 + col] = pixel;
+				pixels[row * Size + col] = pixel;
 			}
 		}
 		disc.SetPixels32(pixels);
 		disc.Apply(updateMipmaps: false, makeNoLongerReadable: false);
-		RenderTexture temporary = RenderTexture.GetTemporary(128, 128, 0, RenderTextureFormat.ARGB32);
+		RenderTexture temporary = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32);
 		// The previously active render target is saved so the finally block can restore it, even
 		// if drawing throws.
 		RenderTexture active = RenderTexture.active;
-		Texture2D result = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: true)
+		Texture2D result = new Texture2D(Size, Size, TextureFormat.RGBA32, mipChain: true)
 		{
 			name = "dgm_icon_" + id,
 			wrapMode = TextureWrapMode.Clamp,
@@ -338,8 +338,8 @@ internal static class SpellIcons
 			GL.Clear(clearDepth: true, clearColor: true, new Color(0f, 0f, 0f, 0f));
 			GL.PushMatrix();
 			// With top = 0, drawing rects are measured from the top-left corner in pixels.
-			GL.LoadPixelMatrix(0f, 128f, 128f, 0f);
-			Graphics.DrawTexture(new Rect(0f, 0f, 128f, 128f), disc);
+			GL.LoadPixelMatrix(0f, Size, Size, 0f);
+			Graphics.DrawTexture(new Rect(0f, 0f, Size, Size), disc);
 			Texture texture = art.texture;
 			Rect textureRect = art.textureRect;
 			// Converts the sprite's rect inside a possibly larger atlas into 0..1 UVs; for
@@ -351,9 +351,9 @@ internal static class SpellIcons
 			// Every spell's art is drawn with a half-grey tint except "light", which gets its own
 			// tint.
 			Color tint = ((id == "light") ? new Color(0.42f, 0.18f, 0.75f, 0.5f) : new Color(0.5f, 0.5f, 0.5f, 0.5f));
-			Graphics.DrawTexture(new Rect(inset, inset, 128f - 2f * inset, 128f - 2f * inset), texture, sourceRect, 0, 0, 0, 0, tint);
+			Graphics.DrawTexture(new Rect(inset, inset, Size - 2f * inset, Size - 2f * inset), texture, sourceRect, 0, 0, 0, 0, tint);
 			GL.PopMatrix();
-			result.ReadPixels(new Rect(0f, 0f, 128f, 128f), 0, 0);
+			result.ReadPixels(new Rect(0f, 0f, Size, Size), 0, 0);
 			result.Apply(updateMipmaps: true, makeNoLongerReadable: false);
 		}
 		catch
@@ -370,7 +370,7 @@ internal static class SpellIcons
 			RenderTexture.ReleaseTemporary(temporary);
 			UnityEngine.Object.Destroy(disc);
 		}
-		Sprite sprite = Sprite.Create(result, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f), 100f);
+		Sprite sprite = Sprite.Create(result, new Rect(0f, 0f, Size, Size), new Vector2(0.5f, 0.5f), 100f);
 		sprite.name = result.name;
 		return sprite;
 	}

@@ -266,7 +266,7 @@ namespace GaldrMagic
       // Enabled takes order 20 and AdminOnlyRune order 0, so within a section the switches frame
       // the numeric entries.
       s.Enabled = config.BindConfig(section, "Enabled", true, name + " can be cast (its rune can still be slotted when off).", order: 20);
-      s.MinStaffLevel = config.BindConfig(section, "MinStaffLevel", minLevel, "Staff level needed to cast it (its rune can be slotted earlier).", acceptableValues: new AcceptableValueRange<int>(1, 7), order: 19);
+      s.MinStaffLevel = config.BindConfig(section, "MinStaffLevel", minLevel, "Staff level needed to cast it (its rune can be slotted earlier).", acceptableValues: new AcceptableValueRange<int>(1, MaxLevels), order: 19);
       s.EitrCost = config.BindConfig(section, "EitrPerLevel", eitr, "Eitr per cast. Per staff level, comma-separated (1, 2, 3...); past the end, the last value is used.", order: 18);
       s.Cooldown = config.BindConfig(section, "CooldownPerLevel", cooldown, "Seconds before it can be cast again (0 = none). Per staff level, comma-separated (1, 2, 3...); past the end, the last value is used.", order: 17);
       // The help text is the caller's description followed by the shared per-level sentence, so
@@ -381,7 +381,7 @@ namespace GaldrMagic
     {
       var s = new SpellSettings { Id = "shield" };
       s.Enabled = config.BindConfig("6 - Spell: Shield", "Enabled", true, "Blocking with the Shield rune in the block slot raises a Mana Shield bubble.", order: 9);
-      s.MinStaffLevel = config.BindConfig("6 - Spell: Shield", "MinStaffLevel", 2, "Staff level needed (it can be learned earlier).", acceptableValues: new AcceptableValueRange<int>(1, 7), order: 8);
+      s.MinStaffLevel = config.BindConfig("6 - Spell: Shield", "MinStaffLevel", 2, "Staff level needed (it can be learned earlier).", acceptableValues: new AcceptableValueRange<int>(1, MaxLevels), order: 8);
       // The diameter range of 1 to 50 metres is clamped by BepInEx when the entry is set, so
       // readers never see a bubble smaller than 1 m.
       ShieldDiameter = config.BindConfig("6 - Spell: Shield", "ShieldDiameter", 5f, "Diameter of the bubble in metres (Mana Shield's own size settings don't apply).", acceptableValues: new AcceptableValueRange<float>(1f, 50f), order: 7);
@@ -462,7 +462,7 @@ namespace GaldrMagic
       // server synchronization, so in multiplayer the server's values replace local ones.
       CraftingStation = config.BindConfig(StaffSection, "CraftingStation", "WizardTable_TW", "Station that crafts, upgrades and repairs the Galdr Staff (a station prefab name; Wizardry's Wizard Table by default).", order: 20);
       // The range 1..7 matches MaxLevels and the seven LevelCost entries.
-      MaxStaffLevel = config.BindConfig(StaffSection, "MaxStaffLevel", 7, "Highest staff level (1-7).", acceptableValues: new AcceptableValueRange<int>(1, 7), order: 19);
+      MaxStaffLevel = config.BindConfig(StaffSection, "MaxStaffLevel", 7, "Highest staff level (1-7).", acceptableValues: new AcceptableValueRange<int>(1, MaxLevels), order: 19);
       // One entry per level, Level1Cost to Level7Cost. DefaultLevelCosts and TierNames are indexed
       // by the same counter, so both need MaxLevels items or the loop throws.
       for (int level = 0; level < MaxLevels; level++)

@@ -34,7 +34,7 @@ namespace GaldrMagic.Patches
             {
                 // The quality is clamped to 1–7 before it is used for power, unlocking and slot
                 // counts.
-                int level = UnityEngine.Mathf.Clamp(qualityLevel, 1, 7);
+                int level = UnityEngine.Mathf.Clamp(qualityLevel, 1, PluginConfig.MaxLevels);
                 var sb = new StringBuilder(text);
                 sb.Append('\n');
                 if (PluginConfig.StaffMana.Value > 0f)

@@ -181,7 +181,7 @@ namespace GaldrMagic
     {
       // Clamping keeps the top between 1 and 16 whatever the entry holds, which matches the 16
       // items of SlotKeys.
-      int max = Mathf.Clamp(SpellSlots.Value, 1, 16);
+      int max = Mathf.Clamp(SpellSlots.Value, 1, Spells.MaxSpellSlots);
       // Levels below 1 count as level 1, so level 0 still yields StartingSlots. With the defaults
       // (StartingSlots 2, SlotsPerLevel 2, SpellSlots 16), level 1 gives 2, level 4 gives 2 + 3 ×
       // 2 = 8 and level 7 gives 14. With SpellSlots at 10, level 7's 14 would be clamped to 10.
@@ -196,7 +196,7 @@ namespace GaldrMagic
     public static ConfigEntry<float> BlockSlotGap { get; private set; }
     public static ConfigEntry<bool> ShowKeyHints { get; private set; }
     /// Keys that select the spell slots directly.
-    public readonly static ConfigEntry<KeyboardShortcut>[] SlotKeys = new ConfigEntry<KeyboardShortcut>[16];
+    public readonly static ConfigEntry<KeyboardShortcut>[] SlotKeys = new ConfigEntry<KeyboardShortcut>[Spells.MaxSpellSlots];
     public static ConfigEntry<bool> ScrollSelects { get; private set; }
     public static ConfigEntry<bool> InvertScroll { get; private set; }
     public static ConfigEntry<bool> DebugLogging { get; private set; }
@@ -691,10 +691,10 @@ namespace GaldrMagic
         "ShardBonemass_TW:3,GreydwarfEye:10,SurtlingCore:2", null, null, null, order: 46);
       // These four slot entries go to StaffSection although they are bound late, and all share
       // order 3. SlotsAt reads them together.
-      SpellSlots = config.BindConfig(StaffSection, "SpellSlots", 16, "Most spell slots a staff can have (1-16). With SlotsGrowWithLevel off, every staff has this many. Spell Runes go in the slots; only spells in a slot can be cast.", acceptableValues: new AcceptableValueRange<int>(1, 16), order: 3);
+      SpellSlots = config.BindConfig(StaffSection, "SpellSlots", 16, "Most spell slots a staff can have (1-16). With SlotsGrowWithLevel off, every staff has this many. Spell Runes go in the slots; only spells in a slot can be cast.", acceptableValues: new AcceptableValueRange<int>(1, Spells.MaxSpellSlots), order: 3);
       SlotsGrowWithLevel = config.BindConfig(StaffSection, "SlotsGrowWithLevel", true, "Does the staff gain spell slots per level? On: StartingSlots at level 1, plus SlotsPerLevel each level, up to SpellSlots. Off: always SpellSlots.", order: 3);
-      StartingSlots = config.BindConfig(StaffSection, "StartingSlots", 2, "Spell slots of a level 1 staff (when SlotsGrowWithLevel is on).", acceptableValues: new AcceptableValueRange<int>(1, 16), order: 3);
-      SlotsPerLevel = config.BindConfig(StaffSection, "SlotsPerLevel", 2, "Spell slots gained per staff level (when SlotsGrowWithLevel is on).", acceptableValues: new AcceptableValueRange<int>(0, 16), order: 3);
+      StartingSlots = config.BindConfig(StaffSection, "StartingSlots", 2, "Spell slots of a level 1 staff (when SlotsGrowWithLevel is on).", acceptableValues: new AcceptableValueRange<int>(1, Spells.MaxSpellSlots), order: 3);
+      SlotsPerLevel = config.BindConfig(StaffSection, "SlotsPerLevel", 2, "Spell slots gained per staff level (when SlotsGrowWithLevel is on).", acceptableValues: new AcceptableValueRange<int>(0, Spells.MaxSpellSlots), order: 3);
       // One key entry per slot, matching the array's 16 items and the top of SpellSlots. Order -1
       // - slot lists SlotKey1 (-1) down to SlotKey16 (-16), below the bar's other entries.
       for (int slot = 0; slot < SlotKeys.Length; slot++)

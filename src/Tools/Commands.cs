@@ -43,7 +43,7 @@ internal sealed class RunesCommand : ConsoleCommand
 	public override void Run(string[] args)
 	{
 		Player localPlayer = Player.m_localPlayer;
-		ItemDrop.ItemData currentWeapon = (((UnityEngine.Object)localPlayer != (UnityEngine.Object)null) ? localPlayer.GetCurrentWeapon() : null);
+		ItemDrop.ItemData currentWeapon = ((localPlayer != null) ? localPlayer.GetCurrentWeapon() : null);
 		// With no local player there is no weapon, and the command stops here too.
 		if (!GaldrStaff.Is(currentWeapon))
 		{

@@ -33,7 +33,7 @@ internal static class Foes
 	// enemy, or another player while both flipped PVP (minus guild mates).
 	public static bool IsFoe(Character attacker, Character victim)
 	{
-		if (((UnityEngine.Object)attacker == (UnityEngine.Object)null) || ((UnityEngine.Object)victim == (UnityEngine.Object)null) || ((UnityEngine.Object)attacker == (UnityEngine.Object)victim))
+		if ((attacker == null) || (victim == null) || (attacker == victim))
 		{
 			return false;
 		}
@@ -53,7 +53,7 @@ internal static class Foes
 	public static bool AtWar(Player a, Player b)
 	{
 		// Only the victim's death is checked; a dead caster can still be at war.
-		if ((UnityEngine.Object)a == (UnityEngine.Object)null || (UnityEngine.Object)b == (UnityEngine.Object)null || (UnityEngine.Object)a == (UnityEngine.Object)b || b.IsDead() || !a.IsPVPEnabled() || !b.IsPVPEnabled())
+		if (a == null || b == null || a == b || b.IsDead() || !a.IsPVPEnabled() || !b.IsPVPEnabled())
 		{
 			return false;
 		}
@@ -77,17 +77,17 @@ internal static class Foes
 	[HarmonyPostfix]
 	private static void PlayerTargets(Aoe __instance, Collider __0, ref bool __result)
 	{
-		Marker marker = ((Component)__instance).GetComponent<Marker>();
+		Marker marker = __instance.GetComponent<Marker>();
 		// The postfix only ever turns a miss into a hit; it ignores unmarked blasts, blasts that
 		// don't hit characters and blasts whose owner is not a player.
-		if (__result || (UnityEngine.Object)__0 == (UnityEngine.Object)null || !__instance.m_hitCharacters || (UnityEngine.Object)marker == (UnityEngine.Object)null || !(AoeOwner(__instance) is Player owner))
+		if (__result || __0 == null || !__instance.m_hitCharacters || marker == null || !(AoeOwner(__instance) is Player owner))
 		{
 			return;
 		}
 		GameObject hit = Projectile.FindHitObject(__0);
 		// The caster is hit only when All is set, and a dodge-invincible victim is spared when the
 		// blast is dodgeable.
-		if (!((UnityEngine.Object)hit != (UnityEngine.Object)null) || !(hit.GetComponent<Character>() is Player victim) || ((UnityEngine.Object)victim == (UnityEngine.Object)owner && !marker.All) || (__instance.m_dodgeable && victim.IsDodgeInvincible()))
+		if (!(hit != null) || !(hit.GetComponent<Character>() is Player victim) || (victim == owner && !marker.All) || (__instance.m_dodgeable && victim.IsDodgeInvincible()))
 		{
 			return;
 		}
@@ -97,7 +97,7 @@ internal static class Foes
 
 	public static GameObject Mark(GameObject blast, bool all = false)
 	{
-		if ((UnityEngine.Object)blast != (UnityEngine.Object)null)
+		if (blast != null)
 		{
 			Marker marker = blast.GetComponent<Marker>() ?? blast.AddComponent<Marker>();
 			// Marking twice reuses the existing Marker, and All stays set once set. The blast is

@@ -116,7 +116,7 @@ internal static class GuildBridge
 	{
 		id = 0;
 		color = null;
-		if ((UnityEngine.Object)player == (UnityEngine.Object)null || !Available)
+		if (player == null || !Available)
 		{
 			return false;
 		}
@@ -137,7 +137,7 @@ internal static class GuildBridge
 	// deciding who heals reach.
 	public static int? GuildIdOf(Player player)
 	{
-		if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+		if (player == null)
 		{
 			return null;
 		}

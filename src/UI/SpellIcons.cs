@@ -160,13 +160,13 @@ internal static class SpellIcons
 		}
 		// Unity's overloaded == treats a destroyed sprite as null, so a cached sprite that was
 		// destroyed is rebuilt rather than returned.
-		if (Cache.TryGetValue(id, out var cached) && (UnityEngine.Object)cached != (UnityEngine.Object)null)
+		if (Cache.TryGetValue(id, out var cached) && cached != null)
 		{
 			return cached;
 		}
 		string from;
 		Sprite art = FindArt(id, out from);
-		if ((UnityEngine.Object)art != (UnityEngine.Object)null)
+		if (art != null)
 		{
 			Sprite composed = null;
 			// A failure while composing is only logged, and control falls through to the rune
@@ -179,7 +179,7 @@ internal static class SpellIcons
 			{
 				Log.Warning($"Icon for {id}: drawing {from} over the disc failed ({ex.Message}); using the rune glyph");
 			}
-			if ((UnityEngine.Object)composed != (UnityEngine.Object)null)
+			if (composed != null)
 			{
 				Log.Debug("Icon for " + id + ": " + from);
 				Cache[id] = composed;
@@ -254,37 +254,37 @@ internal static class SpellIcons
 				// The lookup tries ObjectDB by the name's stable hash first, then scans every
 				// loaded StatusEffect asset for an exact name match.
 				StatusEffect statusEffect = ((ObjectDB.instance != null) ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null);
-				if ((UnityEngine.Object)statusEffect == (UnityEngine.Object)null)
+				if (statusEffect == null)
 				{
 					StatusEffect[] effects = Resources.FindObjectsOfTypeAll<StatusEffect>();
 					foreach (StatusEffect effect in effects)
 					{
-						if (((UnityEngine.Object)effect).name == name)
+						if (effect.name == name)
 						{
 							statusEffect = effect;
 							break;
 						}
 					}
 				}
-				sprite = ((!((UnityEngine.Object)statusEffect != (UnityEngine.Object)null)) ? null : statusEffect.m_icon);
+				sprite = ((!(statusEffect != null)) ? null : statusEffect.m_icon);
 			}
 			else
 			{
 				GameObject gameObject = GaldrMagic.Tools.Prefabs.Find(name);
 				if (kind == "item")
 				{
-					ItemDrop itemDrop = (((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<ItemDrop>() : null);
+					ItemDrop itemDrop = ((gameObject != null) ? gameObject.GetComponent<ItemDrop>() : null);
 					// Uses the item's first icon and only if the icon array is non-empty.
-					sprite = (((UnityEngine.Object)itemDrop != (UnityEngine.Object)null && itemDrop.m_itemData.m_shared.m_icons != null && itemDrop.m_itemData.m_shared.m_icons.Length != 0) ? itemDrop.m_itemData.m_shared.m_icons[0] : null);
+					sprite = ((itemDrop != null && itemDrop.m_itemData.m_shared.m_icons != null && itemDrop.m_itemData.m_shared.m_icons.Length != 0) ? itemDrop.m_itemData.m_shared.m_icons[0] : null);
 				}
 				else
 				{
-					Piece piece = (((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<Piece>() : null);
-					sprite = (((UnityEngine.Object)piece != (UnityEngine.Object)null) ? piece.m_icon : null);
+					Piece piece = ((gameObject != null) ? gameObject.GetComponent<Piece>() : null);
+					sprite = ((piece != null) ? piece.m_icon : null);
 				}
 			}
 			// A sprite is accepted only with a texture, because Compose draws from art.texture.
-			if ((UnityEngine.Object)sprite != (UnityEngine.Object)null && (UnityEngine.Object)sprite.texture != (UnityEngine.Object)null)
+			if (sprite != null && sprite.texture != null)
 			{
 				from = source;
 				return sprite;
@@ -377,7 +377,7 @@ internal static class SpellIcons
 
 	public static Sprite Square()
 	{
-		if ((UnityEngine.Object)_square != (UnityEngine.Object)null)
+		if (_square != null)
 		{
 			return _square;
 		}

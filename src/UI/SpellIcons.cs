@@ -201,8 +201,8 @@ internal static class SpellIcons
 				// Pixel centres are mapped to -0.5..0.5 and then doubled, so dist is 0 at the
 				// centre and 1 at the edge of the inscribed circle; for col 0 and row 64 that
 				// gives dx ≈ -0.496, dy ≈ 0.004 and dist ≈ 0.992.
-				float dx = ((float)col + 0.5f) / Size - 0.5f;
-				float dy = ((float)row + 0.5f) / Size - 0.5f;
+				float dx = (col + 0.5f) / Size - 0.5f;
+				float dy = (row + 0.5f) / Size - 0.5f;
 				float dist = Mathf.Sqrt(dx * dx + dy * dy) * 2f;
 				// (0.98 - dist) × 64 gives full opacity up to dist ≈ 0.964 and none from 0.98, a
 				// soft edge about one pixel wide; the corners (dist ≈ 1.41) stay transparent.
@@ -242,8 +242,7 @@ internal static class SpellIcons
 		{
 			return null;
 		}
-		string[] array = sources;
-		foreach (string source in array)
+		foreach (string source in sources)
 		{
 			int colon = source.IndexOf(':');
 			string kind = source.Substring(0, colon);
@@ -306,8 +305,8 @@ internal static class SpellIcons
 		{
 			for (int col = 0; col < Size; col++)
 			{
-				float dx = ((float)col + 0.5f) / Size - 0.5f;
-				float dy = ((float)row + 0.5f) / Size - 0.5f;
+				float dx = (col + 0.5f) / Size - 0.5f;
+				float dy = (row + 0.5f) / Size - 0.5f;
 				float dist = Mathf.Sqrt(dx * dx + dy * dy) * 2f;
 				float alpha = Mathf.Clamp01((0.98f - dist) * Size * 0.5f);
 				float rim = Mathf.Clamp01(1f - Mathf.Abs(dist - 0.9f) * 14f);
@@ -344,7 +343,7 @@ internal static class SpellIcons
 			Rect textureRect = art.textureRect;
 			// Converts the sprite's rect inside a possibly larger atlas into 0..1 UVs; for
 			// example, x = 64 on a 256-wide texture gives 0.25.
-			Rect sourceRect = new Rect(textureRect.x / (float)texture.width, textureRect.y / (float)texture.height, textureRect.width / (float)texture.width, textureRect.height / (float)texture.height);
+			Rect sourceRect = new Rect(textureRect.x / texture.width, textureRect.y / texture.height, textureRect.width / texture.width, textureRect.height / texture.height);
 			// 16.64 is 13% of 128, so the art is drawn as a 94.72-pixel square centred on the
 			// disc.
 			float inset = 16.64f;
@@ -390,8 +389,8 @@ internal static class SpellIcons
 				// The distance is measured from the central 44-pixel core, so alpha = 10 - dist
 				// makes the corner radius about 10 pixels; col 63 gives dx = 31.5 - 22 = 9.5 and
 				// an alpha of about half.
-				float dx = Mathf.Max(0f, Mathf.Abs((float)col + 0.5f - 32f) - 22f);
-				float dy = Mathf.Max(0f, Mathf.Abs((float)row + 0.5f - 32f) - 22f);
+				float dx = Mathf.Max(0f, Mathf.Abs(col + 0.5f - 32f) - 22f);
+				float dy = Mathf.Max(0f, Mathf.Abs(row + 0.5f - 32f) - 22f);
 				float dist = Mathf.Sqrt(dx * dx + dy * dy);
 				pixels[row * 64 + col] = new Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)Mathf.RoundToInt(Mathf.Clamp01(10f - dist) * 255f));
 			}

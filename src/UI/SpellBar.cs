@@ -236,7 +236,7 @@ namespace GaldrMagic.UI
                     {
                         // After a successful insert, the cursor is cleared through vanilla's own
                         // SetupDragItem, and the lift record is dropped.
-                        SetupDragItem?.Invoke(gui, new object[] { (ItemDrop.ItemData)null, (Inventory)null, 1 });
+                        SetupDragItem?.Invoke(gui, new object[] { null, null, 1 });
                         _liftedItem = null;
                     }
                     return;

@@ -24,13 +24,13 @@ namespace GaldrMagic.Tools
             // the names is their priority.
             foreach (var name in names)
             {
-                var owner = Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
+                var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
                 // ZNetScene.instance is null before the game scene exists, so this lookup is
                 // skipped at that point.
-                if (owner == null && ZNetScene.instance != null)
-                    owner = ZNetScene.instance.GetPrefab(name);
-                if (owner != null)
-                    return owner;
+                if (prefab == null && ZNetScene.instance != null)
+                    prefab = ZNetScene.instance.GetPrefab(name);
+                if (prefab != null)
+                    return prefab;
             }
             // This fallback scans every loaded GameObject, including assets that are not in a
             // scene. It returns the first root that matches any name in the engine's enumeration

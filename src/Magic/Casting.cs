@@ -111,18 +111,18 @@ namespace GaldrMagic.Magic
             {
                 // Only a projectile that already carries FrostBurst.Marker gets the staff level
                 // and size copied in, so the shards it spawns match the cast.
-                FrostBurst.Marker field = __instance.GetComponent<FrostBurst.Marker>();
-                field.Level = GaldrStaff.LevelOf(item);
-                field.Size = scale;
+                FrostBurst.Marker frostMarker = __instance.GetComponent<FrostBurst.Marker>();
+                frostMarker.Level = GaldrStaff.LevelOf(item);
+                frostMarker.Size = scale;
             }
             if (_spell == "root")
             {
                 // The root marker is added at launch and records alt, level and size for Entangle
                 // to read on impact.
-                Entangle.Marker marker2 = __instance.gameObject.AddComponent<Entangle.Marker>();
-                marker2.Alt = _alt;
-                marker2.Level = GaldrStaff.LevelOf(item);
-                marker2.Size = scale;
+                Entangle.Marker rootMarker = __instance.gameObject.AddComponent<Entangle.Marker>();
+                rootMarker.Alt = _alt;
+                rootMarker.Level = GaldrStaff.LevelOf(item);
+                rootMarker.Size = scale;
             }
             // The fireball's blast comes from the configured radius, not its prefab, and the hit
             // effects scale by that radius relative to the vanilla blast. Example: radius 3, size

@@ -285,7 +285,7 @@ namespace GaldrMagic.Magic
                 {
                     // The fireball's attack is the base when present, so the bolt is thrown like
                     // the fireball; the lightning staff's attack is only the fallback.
-                    Attack bolt = Free((fire != null ? fire.Clone() : lightning.Clone()));
+                    Attack bolt = Free(fire != null ? fire.Clone() : lightning.Clone());
                     bolt.m_attackProjectile = ChainBolt.Bolt;
                     bolt.m_projectiles = 1;
                     bolt.m_projectileBursts = 1;

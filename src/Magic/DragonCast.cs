@@ -681,9 +681,9 @@ namespace GaldrMagic.Magic {
             _breathing = true;
             _time = 0f;
             _nextShot = 0f;     // the first bolt goes off at once
-            ZDO zdoray = player.GetComponent<ZNetView>()?.GetZDO();
-            if (zdoray != null) {
-                zdoray.Set(PhaseKey, 2);
+            ZDO zdo = player.GetComponent<ZNetView>()?.GetZDO();
+            if (zdo != null) {
+                zdo.Set(PhaseKey, 2);
             }
             Log.Debug(string.Format("Mana Ray: firing for {0:0.#} s, {1:0} damage per bolt",
                 PluginConfig.ManaBeamSeconds.Value, _rayDamage.GetTotalDamage()));

@@ -426,7 +426,7 @@ namespace GaldrMagic.Magic
         internal static void Tint(GameObject go) { Tint(go, Purple); }
 
         /// <summary>Particles, material colours and lights all in one colour, alpha kept.</summary>
-        internal static void Tint(GameObject go, Color Purple)
+        internal static void Tint(GameObject go, Color colour)
         {
             foreach (ParticleSystem system in go.GetComponentsInChildren<ParticleSystem>(true))
             {
@@ -434,16 +434,16 @@ namespace GaldrMagic.Magic
                 // Alpha is kept only when the start colour is a single colour. Gradient or random
                 // modes restart at full opacity.
                 float alpha = main.startColor.mode == ParticleSystemGradientMode.Color ? main.startColor.color.a : 1f;
-                main.startColor = new Color(Purple.r, Purple.g, Purple.b, alpha);
+                main.startColor = new Color(colour.r, colour.g, colour.b, alpha);
                 ParticleSystem.ColorOverLifetimeModule overLifetime = system.colorOverLifetime;
                 if (overLifetime.enabled)
                 {
-                    overLifetime.color = Retint(overLifetime.color, Purple);
+                    overLifetime.color = Retint(overLifetime.color, colour);
                 }
                 ParticleSystem.ColorBySpeedModule bySpeed = system.colorBySpeed;
                 if (bySpeed.enabled)
                 {
-                    bySpeed.color = Retint(bySpeed.color, Purple);
+                    bySpeed.color = Retint(bySpeed.color, colour);
                 }
             }
             foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
@@ -465,7 +465,7 @@ namespace GaldrMagic.Magic
                             Color old = copy.GetColor(property);
                             // Emission is set to 1.5 times the colour, so glowing parts stay
                             // brighter than the base tint.
-                            Color tinted = property == "_EmissionColor" ? Purple * 1.5f : Purple;
+                            Color tinted = property == "_EmissionColor" ? colour * 1.5f : colour;
                             tinted.a = old.a;
                             copy.SetColor(property, tinted);
                         }
@@ -478,7 +478,7 @@ namespace GaldrMagic.Magic
             }
             foreach (Light light in go.GetComponentsInChildren<Light>(true))
             {
-                light.color = Purple;
+                light.color = colour;
             }
         }
 

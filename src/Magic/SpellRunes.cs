@@ -200,9 +200,9 @@ internal static class SpellRunes
         // A rune is recognised by its shared-name prefix, and the rest of the name is the spell
         // id: "$item_dgm_rune_shield" gives "shield". The exact "…desc" key is excluded, so it is
         // never read as a spell called desc.
-        return name != null && name.StartsWith(PrefabName) && name != RuneDescription ? name[PrefabName.Length..] : null;
+        return name != null && name.StartsWith(NamePrefix) && name != RuneDescription ? name[NamePrefix.Length..] : null;
     }
-    private const string PrefabName = "$item_dgm_rune_", RuneDescription = PrefabName + "desc";
+    private const string NamePrefix = "$item_dgm_rune_", RuneDescription = NamePrefix + "desc";
 
     /// <summary>Hides, from players who are not admins, the recipes of runes that are set admin-only.</summary>
     [HarmonyLib.HarmonyPatch(typeof(Player), nameof(Player.GetAvailableRecipes))]
@@ -392,7 +392,7 @@ internal static class SpellRunes
         // returned stack.
         var id = slot == BlockSlot ? GaldrStaff.BlockRune(staff) : SlotList.At(GaldrStaff.Slots(staff), slot);
         if (id.Length == 0 || !TakeOut(player, staff, slot, out count)) return null;
-        var name = PrefabName + id;
+        var name = NamePrefix + id;
         ItemDrop.ItemData? best = null;
         // Picks the fullest stack with the rune's name: with stacks of 3 and 10 it returns the 10.
         // That stack may have been in the inventory before.

@@ -143,11 +143,11 @@ internal static class VenomBolts
             // scales by 4.5 / 3 = 1.5.
             var blastRadius = (PluginConfig.VenomBlastRadius.Value > 0 ? PluginConfig.VenomBlastRadius.Value : _blastRadius) * size;
             Scaling.Apply(blast, blastRadius / _blastRadius);
-            var damage = blast.GetComponentInChildren<Aoe>();
-            if (damage != null)
+            var blastAoe = blast.GetComponentInChildren<Aoe>();
+            if (blastAoe != null)
             {
                 var power = PluginConfig.Spell["poison"].PowerAt(false, GaldrStaff.LevelOf(staff)) * SpellBook.ArmourBonus(caster);
-                var types = damage.m_damage;
+                var types = blastAoe.m_damage;
                 var total = types.m_damage + types.m_blunt + types.m_slash + types.m_pierce + types.m_fire + types.m_frost + types.m_lightning + types.m_poison + types.m_spirit;
                 // Every damage kind is scaled by one factor so the sum equals power. A blast of 20
                 // blunt and 30 poison with power 25 gets factor 0.5, giving 10 blunt and 15
@@ -164,13 +164,13 @@ internal static class VenomBolts
                 types.m_spirit *= factor;
                 // A source with no damage gets all of the power as poison.
                 if (total <= 0f) types.m_poison = power;
-                damage.m_damage = types;
+                blastAoe.m_damage = types;
                 // Per-level damage is cleared, and the radius set to the scaled one, before Setup.
-                damage.m_damagePerLevel = default;
-                damage.m_radius = blastRadius;
+                blastAoe.m_damagePerLevel = default;
+                blastAoe.m_radius = blastRadius;
                 // The caster is passed as owner, so the m_hitOwner and m_hitFriendly settings from
                 // Create apply relative to them.
-                damage.Setup(caster, Vector3.zero, 0f, null, staff, null);
+                blastAoe.Setup(caster, Vector3.zero, 0f, null, staff, null);
             }
         }
 

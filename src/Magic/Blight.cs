@@ -206,15 +206,15 @@ internal static class Blight
         if (_cloud != null) UnityEngine.Object.Instantiate(_cloud, point, Quaternion.identity);
 
         // Blobs scattered around the point of impact.
-        var mushroom = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Blob") : null;
+        var blob = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Blob") : null;
         // A negative blob count from the config is clamped to zero.
         var blobs = Mathf.Max(0, PluginConfig.BlightBlobs.Value);
-        for (var i = 0; mushroom != null && i < blobs; i++)
+        for (var i = 0; blob != null && i < blobs; i++)
         {
             // Each blob lands within 1.5 m of the impact and 0.5 m above it, turned to a random
             // yaw. A unit-circle sample of (0.4, -0.6) places it at point + (0.6, 0.5, -0.9).
             var offset = Random.insideUnitCircle * 1.5f;
-            UnityEngine.Object.Instantiate(mushroom,
+            UnityEngine.Object.Instantiate(blob,
                 point + new Vector3(offset.x, 0.5f, offset.y), Quaternion.Euler(0, Random.Range(0f, 360f), 0));
         }
     }

@@ -81,16 +81,16 @@ namespace GaldrMagic.Magic
                 _chillMade = true; // already there, from a rebuild
                 return;
             }
-            var g = __instance.m_StatusEffects.Find(s => s != null && s.name == "Frost");
-            if (g == null)
+            var frost = __instance.m_StatusEffects.Find(s => s != null && s.name == "Frost");
+            if (frost == null)
             {
                 return;
             }
-            var c = Object.Instantiate(g);
-            c.name = ChillName;
-            c.m_ttl = 5f;
-            AccessTools.Field(typeof(StatusEffect), "m_nameHash")?.SetValue(c, 0);
-            __instance.m_StatusEffects.Add(c);
+            var chill = Object.Instantiate(frost);
+            chill.name = ChillName;
+            chill.m_ttl = 5f;
+            AccessTools.Field(typeof(StatusEffect), "m_nameHash")?.SetValue(chill, 0);
+            __instance.m_StatusEffects.Add(chill);
             _chillMade = true;
             Log.Debug($"{ChillName}: the game's Frost, 5 s");
         });
@@ -99,17 +99,17 @@ namespace GaldrMagic.Magic
         [HarmonyPostfix]
         private static void Landed(Projectile __instance, Vector3 hitPoint)
         {
-            var m = __instance.GetComponent<Marker>();
-            if (m == null || m.Done || !DidHit(__instance))
+            var marker = __instance.GetComponent<Marker>();
+            if (marker == null || marker.Done || !DidHit(__instance))
             {
                 return;
             }
-            m.Done = true;
+            marker.Done = true;
             var owner = Owner(__instance);
             if (owner is Player caster && caster == Player.m_localPlayer)
             {
                 var staff = Weapon(__instance);
-                Log.Guard("FrostBurst.Landed", () => Burst(caster, staff, m.Level, m.Size, hitPoint));
+                Log.Guard("FrostBurst.Landed", () => Burst(caster, staff, marker.Level, marker.Size, hitPoint));
             }
         }
 

@@ -147,7 +147,7 @@ namespace GaldrMagic.Staff
 
             // Slot names must run from 0 without gaps; the first missing index ends the search,
             // and at most ten slots are taken.
-            for (int index = 0; index < 10; index++)
+            for (int index = 0; index < Spells.MaxRuneSlots; index++)
             {
                 Transform slot = root.Find(StaffVisuals.SlotPrefix + index);
                 if (slot == null)

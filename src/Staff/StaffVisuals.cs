@@ -447,7 +447,7 @@ namespace GaldrMagic.Staff
             root.transform.SetParent(attach, false);
 
             // One rune holder per slot, dgm_rune_0 the topmost, each with three quads around the shaft
-            for (var slot = 0; slot < 10; slot++)
+            for (var slot = 0; slot < Spells.MaxRuneSlots; slot++)
             {
                 var holder = new GameObject(SlotPrefix + slot);
                 holder.transform.SetParent(root.transform, false);
@@ -497,7 +497,7 @@ namespace GaldrMagic.Staff
 
             // Distances from the tip for each of the ten rows, from the start, spacing and
             // hand-gap settings; only as many holders as there are rows get placed.
-            var rows = Layout.RuneRowsFromTop(10, PluginConfig.RuneStart.Value,
+            var rows = Layout.RuneRowsFromTop(Spells.MaxRuneSlots, PluginConfig.RuneStart.Value,
                 PluginConfig.RuneSpacing.Value, PluginConfig.HandGapFrom.Value, PluginConfig.HandGapTo.Value);
 
             // A direction across the shaft: world right flattened onto the plane square to Up, or

@@ -87,7 +87,7 @@ internal static class Foes
 		GameObject hit = Projectile.FindHitObject(__0);
 		// The caster is hit only when All is set, and a dodge-invincible victim is spared when the
 		// blast is dodgeable.
-		if (!(hit != null) || !(hit.GetComponent<Character>() is Player victim) || (victim == owner && !marker.All) || (__instance.m_dodgeable && victim.IsDodgeInvincible()))
+		if (hit == null || !(hit.GetComponent<Character>() is Player victim) || (victim == owner && !marker.All) || (__instance.m_dodgeable && victim.IsDodgeInvincible()))
 		{
 			return;
 		}

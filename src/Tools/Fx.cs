@@ -12,12 +12,12 @@ internal static class Fx
 	public static void Play(string prefab, Vector3 pos)
 	{
 		GameObject gameObject = Prefabs.Find(prefab);
-		if (!(gameObject == null))
+		if (gameObject != null)
 		{
 			GameObject instance = Object.Instantiate(gameObject, pos, Quaternion.identity);
 			Spawned++;
 			// Instances with either component are not destroyed here.
-			if (!(instance.GetComponent<TimedDestruction>() != null) && !(instance.GetComponent<ZNetView>() != null))
+			if (instance.GetComponent<TimedDestruction>() == null && instance.GetComponent<ZNetView>() == null)
 			{
 				Object.Destroy(instance, 6f);
 			}

@@ -149,7 +149,7 @@ internal static class SpellIcons
 	public static Color ColourOf(string id)
 	{
 		// A null id or an id missing from Colours gets the fixed colour (0.7, 0.4, 1).
-		return (!(id != null) || !Colours.TryGetValue(id, out var colour)) ? new Color(0.7f, 0.4f, 1f) : colour;
+		return (id == null || !Colours.TryGetValue(id, out var colour)) ? new Color(0.7f, 0.4f, 1f) : colour;
 	}
 
 	public static Sprite For(string id)
@@ -265,7 +265,7 @@ internal static class SpellIcons
 						}
 					}
 				}
-				sprite = ((!(statusEffect != null)) ? null : statusEffect.m_icon);
+				sprite = ((statusEffect == null) ? null : statusEffect.m_icon);
 			}
 			else
 			{
